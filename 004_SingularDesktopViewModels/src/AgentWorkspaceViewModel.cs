@@ -1,0 +1,158 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
+using System.Reactive.Linq;
+using ReactiveUI;
+using Singular.Contracts;
+using Singular.Desktop.ViewModels.Services;
+
+namespace Singular.Desktop.ViewModels;
+
+/// <summary>
+/// Tracks the selected project and member and owns the conversation, event log and team activity
+/// built for them; each is disposed before it is replaced.
+/// </summary>
+public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
+{
+    private readonly IOrchestrationClient _client;
+    private ProjectViewModel? _selectedProject;
+    private ProjectMemberViewModel? _selectedMember;
+    private ConversationViewModel? _conversation;
+    private EventLogViewModel? _events;
+    private TeamActivityViewModel? _teamActivity;
+
+    // Collected here so disposing the workspace releases its subscriptions.
+    private readonly CompositeDisposable _subs = new();
+
+    public AgentWorkspaceViewModel(
+        IOrchestrationClient client,
+        ReadOnlyObservableCollection<ProjectViewModel> projects,
+        ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> newProjectCommand)
+    {
+        _client = client;
+        Projects = projects;
+        NewProjectCommand = newProjectCommand;
+
+        // A null project, or one with no members, leaves SelectedMember null.
+        this.WhenAnyValue(x => x.SelectedProject)
+            .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(p =>
+            {
+                // One click opens the team, not a drill-down.
+                SelectedMember = p?.Members.FirstOrDefault();
+                OnSelectedProjectChanged(p);
+            })
+            .DisposeWith(_subs);
+
+        this.WhenAnyValue(x => x.SelectedMember)
+            .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(OnSelectedMemberChanged)
+            .DisposeWith(_subs);
+    }
+
+    public ReadOnlyObservableCollection<ProjectViewModel> Projects { get; }
+
+    /// Command passed in for creating a new project.
+    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> NewProjectCommand { get; }
+
+    public ProjectViewModel? SelectedProject
+    {
+        get => _selectedProject;
+        set => this.RaiseAndSetIfChanged(ref _selectedProject, value);
+    }
+
+    public ProjectMemberViewModel? SelectedMember
+    {
+        get => _selectedMember;
+        set => this.RaiseAndSetIfChanged(ref _selectedMember, value);
+    }
+
+    public ConversationViewModel? Conversation
+    {
+        get => _conversation;
+        private set => this.RaiseAndSetIfChanged(ref _conversation, value);
+    }
+
+    public EventLogViewModel? Events
+    {
+        get => _events;
+        private set => this.RaiseAndSetIfChanged(ref _events, value);
+    }
+
+    /// Activity of the selected project's team.
+    public TeamActivityViewModel? TeamActivity
+    {
+        get => _teamActivity;
+        private set => this.RaiseAndSetIfChanged(ref _teamActivity, value);
+    }
+
+    private void OnSelectedProjectChanged(ProjectViewModel? project)
+    {
+        // The previous team's activity is disposed before anything else, so it is never left
+        // running when no team is shown.
+        TeamActivity?.Dispose();
+
+        if (project is null)
+        {
+            TeamActivity = null;
+            return;
+        }
+
+        // Activity events carry agent ids; names are what a human reads.
+        var teamId = project.Members.Select(m => m.LiveAgent?.TeamId).FirstOrDefault(t => t is not null);
+        if (teamId is null)
+        {
+            TeamActivity = null;
+            return;
+        }
+
+        // Each live agent id may sit on only one member, since ToDictionary throws on a duplicate
+        // key.
+        var names = project.Members
+            .Where(m => m.LiveAgent is not null)
+            .ToDictionary(m => m.LiveAgent!.Id, m => m.Name);
+        TeamActivity = new TeamActivityViewModel(teamId.Value, _client,
+            id => names.TryGetValue(id, out var n) ? n : id.ToString()[..8]);
+    }
+
+    private void OnSelectedMemberChanged(ProjectMemberViewModel? m)
+    {
+        // Both close before the new ones open; a member without a live agent leaves both null.
+        Conversation?.Dispose();
+        Events?.Dispose();
+
+        var agentId = m?.LiveAgent?.Id;
+        if (agentId is null)
+        {
+            Conversation = null;
+            Events = null;
+            return;
+        }
+
+        Conversation = new ConversationViewModel(agentId.Value, _client);
+        Events = new EventLogViewModel(agentId.Value, _client);
+
+        // Status changes from the agent's stream are written back so the member list shows live
+        // status. m is non-null here because agentId came from it.
+        _client.AgentEvents(agentId.Value)
+            .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(ev =>
+            {
+                if (ev.Payload is AgentEventPayload.StatusChanged sc && m!.LiveAgent is not null)
+                    m.LiveAgent.Status = sc.Current;
+            })
+            .DisposeWith(_subs);
+    }
+
+    public void Dispose()
+    {
+        // Subscriptions go first so no callback arrives while the child view models are being
+        // disposed.
+        _subs.Dispose();
+        Conversation?.Dispose();
+        Events?.Dispose();
+        TeamActivity?.Dispose();
+    }
+}

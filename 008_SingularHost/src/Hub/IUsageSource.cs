@@ -1,0 +1,15 @@
+using Singular.Hub.Protocol.V1;
+
+namespace Singular.Host.Hub;
+
+/// <summary>
+/// Backend hook for cross-host rate-limit observations. Each observation is handed to the
+/// subscriber's emit callback until the returned subscription is disposed.
+/// </summary>
+public interface IUsageSource
+{
+    /// <summary>
+    /// emit returns a Task, so delivery of each observation is asynchronous.
+    /// </summary>
+    IDisposable Subscribe(Func<UsagePush, Task> emit);
+}

@@ -1,0 +1,15 @@
+namespace Singular.Contracts;
+
+/// <summary>Well-known capability flags (open strings, §3.5). Namespace with '.' per spec §5.3.4.</summary>
+public static class Capabilities
+{
+    public const string Conversation = "conversation";
+    public const string Streaming = "streaming";
+    public const string ToolUse = "tool_use";
+    public const string Coding = "coding";
+    /// <summary>
+    /// Dotted values namespace a flag under a prefix; the undotted names above carry none.
+    /// </summary>
+    public const string ClaudeMessages = "claude.messages";
+    public const string TeamCoordinator = "team.coordinator";
+}
