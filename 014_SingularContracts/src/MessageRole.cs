@@ -5,4 +5,4 @@ namespace Singular.Contracts;
 /// <summary>
 /// User is value zero, so an unset role defaults to User.
 /// </summary>
-public enum MessageRole { User, Agent, System, Tool }
+public enum MessageRole { User, Agent, System, Tool, Assistant = Agent }

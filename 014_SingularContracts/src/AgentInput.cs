@@ -1,0 +1,3 @@
+namespace Singular.Contracts;
+
+public sealed record AgentInput(string Text, IReadOnlyDictionary<string, string>? Metadata = null, Guid? MessageId = null);
