@@ -15,7 +15,7 @@ public interface IOrchestrator
     /// </summary>
     Task DeleteTeamAsync(TeamId id, CancellationToken ct);
     Task<IReadOnlyList<TeamDefinition>> ListTeamsAsync(CancellationToken ct);
-    Task<TeamDefinition> GetTeamAsync(TeamId id, CancellationToken ct);
+    Task<TeamDefinition?> GetTeamAsync(TeamId id, CancellationToken ct);
 
     // Agent CRUD (team-aware)
     Task<AgentSummary> CreateAgentAsync(AgentDefinition definition, CancellationToken ct);
@@ -26,7 +26,7 @@ public interface IOrchestrator
     Task DeleteAgentAsync(AgentId id, CancellationToken ct);
     Task<AgentSummary> UpdateAgentAsync(AgentDefinition definition, CancellationToken ct);
     Task<IReadOnlyList<AgentSummary>> ListAgentsAsync(CancellationToken ct);
-    Task<AgentSummary> GetAgentAsync(AgentId id, CancellationToken ct);
+    Task<AgentSummary?> GetAgentAsync(AgentId id, CancellationToken ct);
 
     Task<AgentSummary> StartAgentAsync(AgentId id, CancellationToken ct);
     Task<AgentSummary> StopAgentAsync(AgentId id, CancellationToken ct);

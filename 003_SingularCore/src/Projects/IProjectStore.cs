@@ -14,7 +14,7 @@ public interface IProjectStore
     /// Projects are addressed by slug throughout this store.
     /// </summary>
     Task<IReadOnlyList<StoredProject>> ListAsync(CancellationToken ct);
-    Task<StoredProject> GetAsync(string slug, CancellationToken ct);
+    Task<StoredProject?> GetAsync(string slug, CancellationToken ct);
 
     /// <summary>Upsert the project metadata row; PROJECT.md + members/*.md are authoritative.</summary>
     Task SaveAsync(StoredProject project, CancellationToken ct);
