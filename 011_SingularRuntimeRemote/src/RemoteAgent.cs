@@ -134,6 +134,7 @@ public sealed class RemoteAgent : IAgent, IAsyncDisposable
             using var responseStream = _runtime.Session.Client.Subscribe(new RemoteSubscribeRequest
             {
                 MachineId = _runtime.MachineId.ToString(),
+                Method = "SubscribeToAgentEvents",
                 Payload = new SubscribeAgentEventsRequest { Id = IdProto() }.ToByteString(),
             }, _runtime.Session.AuthHeaders, cancellationToken: _lifetime.Token);
             // SubscriptionReady completes only once the stream's headers arrive.
