@@ -29,7 +29,7 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
     public AgentWorkspaceViewModel(
         IOrchestrationClient client,
         ReadOnlyObservableCollection<ProjectViewModel> projects,
-        ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> newProjectCommand)
+        ReactiveCommand<Unit, Unit> newProjectCommand)
     {
         _client = client;
         Projects = projects;
@@ -55,7 +55,7 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
     public ReadOnlyObservableCollection<ProjectViewModel> Projects { get; }
 
     /// Command passed in for creating a new project.
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> NewProjectCommand { get; }
+    public ReactiveCommand<Unit, Unit> NewProjectCommand { get; }
 
     public ProjectViewModel? SelectedProject
     {

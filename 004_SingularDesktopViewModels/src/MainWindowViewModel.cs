@@ -475,8 +475,8 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
                 var def = new AgentDefinition(
                     Id: AgentId.New(),
                     Name: project.Name + " / " + member.Name,
-                    Type: member.AgentType,
-                    Team: runtimeTeam,
+                    AgentType: member.AgentType,
+                    TeamId: runtimeTeam,
                     Config: config);
                 // Order matters: spawn, then cache, then persist the live id. If the save fails,
                 // the agent runs and is cached, but the project file keeps no live id, so later

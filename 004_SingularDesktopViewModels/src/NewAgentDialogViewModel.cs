@@ -244,24 +244,24 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
     public string WorktreePath =>
         System.IO.Path.Combine(WorktreesRoot, AgentFolderName());
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ChooseRepoCommand { get; }
+    public ReactiveCommand<Unit, Unit> ChooseRepoCommand { get; }
 
     /// <summary>
     /// Runs <c>git init</c> (or its IGitService equivalent) on RepoPath and
     /// re-probes. Disabled while RepoPath is empty or already a git repo.
     /// </summary>
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> InitializeRepoCommand { get; }
+    public ReactiveCommand<Unit, Unit> InitializeRepoCommand { get; }
 
     /// <summary>
     /// Toggles the inline new-branch sub-form. Opens an empty text box; on
     /// confirm the branch is created off <c>SelectedBranch</c>.
     /// </summary>
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> StartCreateBranchCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ConfirmCreateBranchCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CancelCreateBranchCommand { get; }
+    public ReactiveCommand<Unit, Unit> StartCreateBranchCommand { get; }
+    public ReactiveCommand<Unit, Unit> ConfirmCreateBranchCommand { get; }
+    public ReactiveCommand<Unit, Unit> CancelCreateBranchCommand { get; }
 
-    public ReactiveCommand<System.Reactive.Unit, AgentDefinition> CreateCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CancelCommand { get; }
+    public ReactiveCommand<Unit, AgentDefinition> CreateCommand { get; }
+    public ReactiveCommand<Unit, Unit> CancelCommand { get; }
 
     /// <summary>True while the user is typing a new branch name inline; the
     /// View uses this to swap the branch row between combo-box and text-box.</summary>
@@ -438,7 +438,7 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
             Id: _agentId,
             Name: Name.Trim(),
             AgentType: SelectedType!.AgentType,
-            Team: null,
+            TeamId: null,
             Config: cfg);
 
         void AddString(string key, string value)

@@ -480,9 +480,9 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
             Name: Name.Trim(),
             CreatedAt: DateTimeOffset.UtcNow,
             RepoPath: RepoPath,
-            ParentBranch: SelectedBranch,
+            BaseBranch: SelectedBranch,
             WorktreeMode: WorktreeMode,
-            WorktreePath: sharedWorktreePath,
+            SharedWorktreePath: sharedWorktreePath,
             Notes: "",
             Team: orgTeam);
 

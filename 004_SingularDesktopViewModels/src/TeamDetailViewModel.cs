@@ -152,9 +152,9 @@ public sealed class TeamDetailViewModel : ReactiveObject, IDisposable
             Name: "New member",
             AgentType: firstType,
             Model: null,
-            Tags: Array.Empty<string>(),
-            Prompt: "",
-            Env: new Dictionary<string, string>());
+            Tools: Array.Empty<string>(),
+            SystemPrompt: "",
+            Extra: new Dictionary<string, string>());
         await _store.SaveMemberAsync(_slug, member);
         var summary = new MemberSummaryViewModel(member);
         _members.AddOrUpdate(summary);

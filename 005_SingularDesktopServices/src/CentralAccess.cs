@@ -88,8 +88,8 @@ public sealed class CentralAccess : ICentralAccess, IDisposable
         // A JSON null body yields an empty list rather than an error.
         var requests = await response.Content.ReadFromJsonAsync<List<JoinRequestDto>>(ct) ?? [];
         return requests.Select(r => new JoinRequest(
-            r.RequestId, JoinRequestKind.NewHub, r.DisplayName, r.Path, r.Os, r.Arch, r.Version,
-            r.Fingerprint, r.CreatedAt, r.ExistingHub, Code: null)).ToList();
+            r.RequestId, JoinRequestKind.Hub, r.DisplayName, r.Path, r.Os, r.Arch, r.Version,
+            r.Fingerprint, r.CreatedAt, r.ExistingHub, Detail: null)).ToList();
     }
 
     public async System.Threading.Tasks.Task DecideJoinRequestAsync(Guid requestId, bool approve, CancellationToken ct)

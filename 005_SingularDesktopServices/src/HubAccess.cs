@@ -2,7 +2,6 @@ using Google.Protobuf.WellKnownTypes;
 
 using Grpc.Core;
 
-using Singular.Contracts.V1;
 using Singular.Desktop.ViewModels.Services;
 using Singular.Hub.Protocol.V1;
 using Singular.Runtime.Remote;

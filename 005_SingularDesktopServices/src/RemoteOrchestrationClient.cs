@@ -6,7 +6,6 @@ using Grpc.Core;
 using Singular.Contracts;
 using Singular.Core.Orchestration;
 using Singular.Desktop.ViewModels.Services;
-using Singular.Hub.Contracts;
 using Singular.Hub.Protocol.V1;
 using Singular.Protocol;
 using Singular.Protocol.V1;

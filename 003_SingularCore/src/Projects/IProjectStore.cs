@@ -13,24 +13,24 @@ public interface IProjectStore
     /// <summary>
     /// Projects are addressed by slug throughout this store.
     /// </summary>
-    Task<IReadOnlyList<StoredProject>> ListAsync(CancellationToken ct);
-    Task<StoredProject?> GetAsync(string slug, CancellationToken ct);
+    Task<IReadOnlyList<StoredProject>> ListAsync(CancellationToken ct = default);
+    Task<StoredProject?> GetAsync(string slug, CancellationToken ct = default);
 
     /// <summary>Upsert the project metadata row; PROJECT.md + members/*.md are authoritative.</summary>
-    Task SaveAsync(StoredProject project, CancellationToken ct);
+    Task SaveAsync(StoredProject project, CancellationToken ct = default);
 
     /// <summary>
     /// Deletion is by slug, matching GetAsync.
     /// </summary>
-    Task DeleteAsync(string slug, CancellationToken ct);
+    Task DeleteAsync(string slug, CancellationToken ct = default);
 
     /// <summary>Writes projects/{project}/members/{agent}.md (structured profile, as SaveTeamAsync does).</summary>
-    Task SaveAgentAsync(string projectSlug, ProjectAgent agent, CancellationToken ct);
+    Task SaveAgentAsync(string projectSlug, ProjectAgent agent, CancellationToken ct = default);
 
     /// <summary>
     /// Counterpart of SaveAgentAsync, addressed by the project slug and the agent slug.
     /// </summary>
-    Task DeleteAgentAsync(string projectSlug, string agentSlug, CancellationToken ct);
+    Task DeleteAgentAsync(string projectSlug, string agentSlug, CancellationToken ct = default);
 }
 
 /// <summary>

@@ -7,13 +7,13 @@ namespace Singular.Core.Teams;
 /// </summary>
 public interface ITeamStore
 {
-    Task<IReadOnlyList<StoredTeam>> ListAsync(CancellationToken ct);
-    Task<StoredTeam?> GetAsync(string slug, CancellationToken ct);
-    Task SaveAsync(StoredTeam team, CancellationToken ct);
-    Task DeleteTeamAsync(string slug, CancellationToken ct);
+    Task<IReadOnlyList<StoredTeam>> ListAsync(CancellationToken ct = default);
+    Task<StoredTeam?> GetAsync(string slug, CancellationToken ct = default);
+    Task SaveAsync(StoredTeam team, CancellationToken ct = default);
+    Task DeleteTeamAsync(string slug, CancellationToken ct = default);
 
-    Task SaveMemberAsync(string teamSlug, StoredMember member, CancellationToken ct);
-    Task DeleteMemberAsync(string teamSlug, string memberSlug, CancellationToken ct);
+    Task SaveMemberAsync(string teamSlug, StoredMember member, CancellationToken ct = default);
+    Task DeleteMemberAsync(string teamSlug, string memberSlug, CancellationToken ct = default);
 
     /// <summary>
     /// Slugify a human name into a URL-safe file-system name (lowercase,

@@ -24,19 +24,19 @@ public interface ICentralAccess
     string? SignedInEmail { get; }
 
     /// <summary>Signs in to the central node at <paramref name="centralUrl"/> and stores the JWT.</summary>
-    Task SignInAsync(string centralUrl, string email, string password, CancellationToken ct);
+    Task SignInAsync(string centralUrl, string email, string password, CancellationToken ct = default);
 
     /// <summary>Forgets the central session.</summary>
     void SignOut();
 
     /// <summary>The federated tree (hubs, machines, agents) rooted at the central node.</summary>
-    Task<CentralTree> GetTreeAsync(CancellationToken ct);
+    Task<CentralTree> GetTreeAsync(CancellationToken ct = default);
 
     /// <summary>The central's pending join requests.</summary>
-    Task<IReadOnlyList<JoinRequest>> ListJoinRequestsAsync(CancellationToken ct);
+    Task<IReadOnlyList<JoinRequest>> ListJoinRequestsAsync(CancellationToken ct = default);
 
     /// <summary>Approves or declines a join request by id.</summary>
-    Task DecideJoinRequestAsync(Guid requestId, bool approve, CancellationToken ct);
+    Task DecideJoinRequestAsync(Guid requestId, bool approve, CancellationToken ct = default);
 }
 
 /// <summary>
@@ -51,13 +51,13 @@ public interface IHubAccess
     string? SignedInEmail { get; }
 
     /// <summary>Signs in to the Hub at <paramref name="hubUrl"/> and stores the JWT.</summary>
-    Task SignInAsync(string hubUrl, string email, string password, CancellationToken ct);
+    Task SignInAsync(string hubUrl, string email, string password, CancellationToken ct = default);
 
     /// <summary>Forgets the Hub session.</summary>
     void SignOut();
 
     /// <summary>Lists the machines registered with the Hub.</summary>
-    Task<IReadOnlyList<RemoteMachine>> ListMachinesAsync(CancellationToken ct);
+    Task<IReadOnlyList<RemoteMachine>> ListMachinesAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Creates an orchestration client for <paramref name="machineId"/>. The caller owns disposal;
@@ -66,14 +66,14 @@ public interface IHubAccess
     IOrchestrationClient CreateClient(Guid machineId);
 
     /// <summary>The Hub's pending join requests.</summary>
-    Task<IReadOnlyList<JoinRequest>> ListJoinRequestsAsync(CancellationToken ct);
+    Task<IReadOnlyList<JoinRequest>> ListJoinRequestsAsync(CancellationToken ct = default);
 
     /// <summary>Approves or declines a join request by id.</summary>
-    Task DecideJoinRequestAsync(Guid requestId, bool approve, CancellationToken ct);
+    Task DecideJoinRequestAsync(Guid requestId, bool approve, CancellationToken ct = default);
 
     /// <summary>Lists pending tool-plugin install requests.</summary>
-    Task<IReadOnlyList<JoinRequest>> ListToolRequestsAsync(CancellationToken ct);
+    Task<IReadOnlyList<JoinRequest>> ListToolRequestsAsync(CancellationToken ct = default);
 
     /// <summary>Approves or declines a tool-plugin install request by id.</summary>
-    Task DecideToolRequestAsync(Guid requestId, bool approve, CancellationToken ct);
+    Task DecideToolRequestAsync(Guid requestId, bool approve, CancellationToken ct = default);
 }

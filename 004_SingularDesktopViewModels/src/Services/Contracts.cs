@@ -1,4 +1,3 @@
-using Singular.Contracts.Resources;
 
 namespace Singular.Desktop.ViewModels.Services;
 
