@@ -33,9 +33,12 @@ public sealed class App : Application {
 
     public override async void OnFrameworkInitializationCompleted() {
         Services = DesktopServices.Build();
+        var themes = Services.GetRequiredService<IThemeService>();
+        // The app follows every theme change, from the top bar, Settings or the saved choice.
+        themes.ThemeChanges.Subscribe(t => RequestedThemeVariant = t == AppTheme.Light ? ThemeVariant.Light : ThemeVariant.Dark);
         // The saved theme is applied before the window is created; App.axaml requests Dark as the
         // starting variant.
-        Services.GetRequiredService<IThemeService>().Set(Services.GetRequiredService<IUserSettings>().Theme);
+        themes.Set(Services.GetRequiredService<IUserSettings>().Theme);
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) {
             var shellVm = Services.GetRequiredService<MainWindowViewModel>();

@@ -31,3 +31,25 @@ public interface IThemeService
     /// <summary>Flips between <see cref="AppTheme.Dark"/> and <see cref="AppTheme.Light"/>.</summary>
     void Toggle();
 }
+
+/// <summary>
+/// The process-local <see cref="IThemeService"/>: starts on <see cref="AppTheme.Dark"/>, the variant
+/// App.axaml requests, and publishes each change to its subscribers.
+/// </summary>
+public sealed class ThemeService : IThemeService
+{
+    private readonly Subject<AppTheme> _changes = new();
+
+    public AppTheme Current { get; private set; } = AppTheme.Dark;
+
+    public IObservable<AppTheme> ThemeChanges => _changes.AsObservable();
+
+    public void Set(AppTheme theme)
+    {
+        if (theme == Current) return;
+        Current = theme;
+        _changes.OnNext(theme);
+    }
+
+    public void Toggle() => Set(Current == AppTheme.Dark ? AppTheme.Light : AppTheme.Dark);
+}

@@ -2,7 +2,7 @@ using Avalonia.Controls;
 
 namespace Singular.Desktop.Views;
 
-public sealed class DashboardView : UserControl
+public sealed partial class DashboardView : UserControl
 {
     public DashboardView()
     {

@@ -30,6 +30,6 @@ public sealed partial class SettingsView : UserControl
             if (top is not null) await top.Launcher.LaunchUriAsync(ctx.Input);
             // Set output even without a top level, so the view model's awaited interaction always
             // completes.
-            ctx.SetOutput(System.Reactive.Unit.Default);
+            ctx.SetOutput(ReactiveUI.Primitives.RxVoid.Default);
         });
 }
