@@ -42,7 +42,7 @@ public class Program
         // database or agent socket is set up.
         if (hostOptions.PublishToolDirectory is not null)
         {
-            try { return await ToolPublisher.RunAsync(hostOptions); }
+            try { return await ToolPublisher.RunAsync(hostOptions, CancellationToken.None); }
             finally { await Log.CloseAndFlushAsync(); }
         }
 
@@ -109,8 +109,7 @@ public class Program
                         teamBridgeArgs.Add("--hub-data-dir");
                         teamBridgeArgs.Add(hostOptions.DataDirectory);
                     }
-                    o.TeamBridge = new AgentExecutableSpec(teamBridgeExe, teamBridgeArgs,
-                        AllowTrustedArguments: false, AllowTrustedWorkingDirectory: false);
+                    o.TeamBridge = new AgentExecutableSpec(teamBridgeExe, teamBridgeArgs);
                 }
                 else
                     Log.Warning("TeamBridge assembly not found; agents will run without team tools. "
@@ -124,16 +123,16 @@ public class Program
                 var (claudeExe, claudeArgs) = ResolveClaudeSpec(hostOptions);
                 var spec = new AgentExecutableSpec(
                     ExecutablePath: claudeExe,
-                    Arguments: [.. claudeArgs, .. hostOptions.AgentToolArgs()],
-                    AllowTrustedArguments: true,
-                    AllowTrustedWorkingDirectory: true,
-                    EnvironmentPassthroughPrefixes: ["ANTHROPIC_*", "CLAUDE_*"]);
+                    ExtraArgs: [.. claudeArgs, .. hostOptions.AgentToolArgs()],
+                    SupportsMcpConfig: true,
+                    SupportsToolPermissions: true,
+                    EnvironmentPassthrough: ["ANTHROPIC_*", "CLAUDE_*"]);
 
                 return new LocalProcessAgentFactory(
                     agentType: "claude.code",
-                    spec: spec,
+                    executable: spec,
                     options: sp.GetRequiredService<LocalRuntimeOptions>(),
-                    connections: sp.GetRequiredService<AgentConnectionRegistry>(),
+                    registry: sp.GetRequiredService<AgentConnectionRegistry>(),
                     launcher: sp.GetRequiredService<IProcessLauncher>(),
                     loggerFactory: sp.GetRequiredService<ILoggerFactory>());
             });
@@ -147,14 +146,12 @@ public class Program
             {
                 builder.Services.AddSingleton<IAgentFactory>(sp => new LocalProcessAgentFactory(
                     agentType: "openai.assistant",
-                    spec: new AgentExecutableSpec(
+                    executable: new AgentExecutableSpec(
                         ExecutablePath: "dotnet",
-                        Arguments: [openAiDll],
-                        AllowTrustedArguments: false,
-                        AllowTrustedWorkingDirectory: false,
-                        EnvironmentPassthroughPrefixes: ["OPENAI_*"]),
+                        ExtraArgs: [openAiDll],
+                        EnvironmentPassthrough: ["OPENAI_*"]),
                     options: sp.GetRequiredService<LocalRuntimeOptions>(),
-                    connections: sp.GetRequiredService<AgentConnectionRegistry>(),
+                    registry: sp.GetRequiredService<AgentConnectionRegistry>(),
                     launcher: sp.GetRequiredService<IProcessLauncher>(),
                     loggerFactory: sp.GetRequiredService<ILoggerFactory>()));
             }
@@ -167,16 +164,16 @@ public class Program
                     hubUrl: hostOptions.HubUrl!,
                     joinCode: hostOptions.HubJoinCode,
                     dataDirectory: hostOptions.DataDirectory,
-                    hostInstanceId: hostOptions.MachineName ?? Environment.MachineName,
-                    directorySource: new OrchestratorDirectorySource(
+                    displayName: hostOptions.MachineName ?? Environment.MachineName,
+                    directory: new OrchestratorDirectorySource(
                         sp.GetRequiredService<IOrchestrator>(),
                         hostOptions.LendAgents),
                     dispatcher: new OrchestratorRoutedCallDispatcher(
                         sp.GetRequiredService<IOrchestrator>(),
                         hostOptions.LendAgents),
-                    conversationSource: new OrchestratorConversationSource(
+                    conversations: new OrchestratorConversationSource(
                         sp.GetRequiredService<IOrchestrator>()),
-                    logger: sp.GetRequiredService<ILogger<HubConnector>>())
+                    log: sp.GetRequiredService<ILogger<HubConnector>>())
                 {
                     JoinUnder = hostOptions.HubJoinUnder,
                     ToolCache = toolCache,

@@ -68,10 +68,13 @@ public sealed class LocalAgentProcess : IAgent, IAsyncDisposable
     /// <summary>Launches the process and waits for its gRPC session to connect.</summary>
     public async Task StartAsync(CancellationToken ct)
     {
-        if (_process is not null)
+        // A running process is already started; one that has exited (a stop, a crash) is launched
+        // anew.
+        if (_process is { HasExited: false })
         {
             return;
         }
+        _stopRequested = false;
         SetStatus(AgentStatus.Initializing);
 
         // The token is registered before launch so that an agent that connects very quickly

@@ -46,12 +46,12 @@ public sealed class LocalAgentRuntime : IAgentRuntime, IAsyncDisposable
         _events.OnNext(new RuntimeEvent.AgentSpawned(agent.Id, agent.AgentType, DateTimeOffset.UtcNow));
 
         // A crash is an Error payload seen while the agent's status is Errored; an Error event
-        // under any other status is not reported. The attempt is always passed as 1.
+        // under any other status is not reported. The crash count is always passed as 1.
         agent.Events.Subscribe(ev =>
         {
-            if (ev.Payload is AgentEventPayload.Error && agent.Status == AgentStatus.Errored)
+            if (ev.Payload is AgentEventPayload.Error error && agent.Status == AgentStatus.Errored)
             {
-                SupervisionDecision decision = _supervision.OnCrash(agent.Id, attempt: 1);
+                SupervisionDecision decision = _supervision.OnCrash(agent.Id, crashCount: 1, new InvalidOperationException(error.Message));
                 _log.LogInformation("Supervision for {AgentId}: {Decision}", agent.Id, decision);
                 _events.OnNext(new RuntimeEvent.AgentCrashed(agent.Id, "crash", DateTimeOffset.UtcNow));
                 // The decision is only reported; the local runtime does not restart the agent.

@@ -49,6 +49,14 @@ public sealed partial class LocalProcessAgentFactory : IAgentFactory
         _loggerFactory = loggerFactory;
     }
 
+    private readonly AgentExecutableSpec _executable;
+    private readonly LocalRuntimeOptions _options;
+    private readonly AgentConnectionRegistry _registry;
+    private readonly IProcessLauncher _launcher;
+    private readonly ILoggerFactory _loggerFactory;
+
+    public string AgentType { get; }
+
     public bool CanCreate(AgentDefinition definition) => definition.AgentType == AgentType;
 
     public Task<IAgent> CreateAsync(AgentDefinition definition, CancellationToken ct)

@@ -255,7 +255,7 @@ public sealed class McpStdioServer
                     {
                         FromAgentId = new AgentIdMessage { Value = agentId },
                         ToAgentId = target.AgentId,
-                        Mode = RoutingModeProto.Unicast,
+                        Mode = RoutingModeProto.Direct,
                         Text = text
                     }, cancellationToken: ct);
                     ToolResult(id, $"Delivered to \"{target.Name}\" (message {ack.MessageId}). No reply is implied.", false);
@@ -266,12 +266,12 @@ public sealed class McpStdioServer
                     var question = args?["question"]?.GetValue<string>();
                     if (string.IsNullOrWhiteSpace(question))
                     { ToolResult(id, "ask_coordinator requires a non-empty question", true); break; }
-                    // Routing to the coordinator is selected by Mode ToCoordinator.
+                    // Routing to the coordinator is selected by Mode Coordinator.
                     var ack = await client.SendToTeammateAsync(new SendToTeammateRequest
                     {
                         FromAgentId = new AgentIdMessage { Value = agentId },
                         ToAgentId = new AgentIdMessage { Value = Guid.Empty.ToString() },
-                        Mode = RoutingModeProto.ToCoordinator,
+                        Mode = RoutingModeProto.Coordinator,
                         Text = question
                     }, cancellationToken: ct);
                     ToolResult(id, $"Question routed to the coordinator (message {ack.MessageId}). The answer arrives asynchronously as a team message.", false);

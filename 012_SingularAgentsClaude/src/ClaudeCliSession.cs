@@ -273,7 +273,7 @@ public sealed class ClaudeCliSession : IAsyncDisposable
             }
 
             case "assistant":
-                EmitAssistantBlocks(raw, onEvent, ct);
+                await EmitAssistantBlocks(raw, onEvent, ct);
                 break;
 
             case "result":
@@ -318,12 +318,11 @@ public sealed class ClaudeCliSession : IAsyncDisposable
         }
     }
 
-    private static async void EmitAssistantBlocks(JsonObject raw, Func<ClaudeStreamEvent, Task> onEvent, CancellationToken ct)
+    private static async Task EmitAssistantBlocks(JsonObject raw, Func<ClaudeStreamEvent, Task> onEvent, CancellationToken ct)
     {
-        // Fire-and-forget: nothing above this catches, so an unexpected shape
-        // from `claude` (a null where a string is expected, a malformed
-        // JsonNode, a tool input that won't serialize) must not crash the host
-        // process.
+        // Awaited by the dispatcher, so the blocks are emitted before the turn's result. An
+        // unexpected shape from `claude` (a null where a string is expected, a malformed
+        // JsonNode, a tool input that won't serialize) must not crash the agent process.
         try
         {
             var content = raw["message"]?["content"]?.AsArray();
@@ -331,13 +330,10 @@ public sealed class ClaudeCliSession : IAsyncDisposable
             foreach (var block in content)
             {
                 if (block is null) continue;
+                // Text blocks were already streamed as text deltas, so only tool calls are taken
+                // from the full assistant message.
                 switch (block["type"]?.GetValue<string>())
                 {
-                    case "text":
-                        var text = block["text"]?.GetValue<string>() ?? "";
-                        if (text.Length > 0)
-                            await onEvent(new ClaudeStreamEvent.Text(text));
-                        break;
                     case "tool_use":
                         var id = block["id"]?.GetValue<string>() ?? "";
                         var name = block["name"]?.GetValue<string>() ?? "";

@@ -193,9 +193,9 @@ public sealed class HubRelayedInterAgentBus : IInterAgentBus
             // which is not actionable noise.
             if (quietWhenUnmanaged)
                 throw new InvalidOperationException("No remote teammates on the hub team");
-            throw new InvalidOperationException(roster.Error.Length > 0
-                ? roster.Error
-                : "No remote teammates matched — pair this machine and add the agent to a hub team");
+            // The hub's response carries no error text, so the reason given is this one.
+            throw new InvalidOperationException(
+                "No remote teammates matched — pair this machine and add the agent to a hub team");
         }
         // Guid.Parse throws FormatException if the hub returns an id that is not a GUID.
         return roster.MessageIds.Select(Guid.Parse).ToList();

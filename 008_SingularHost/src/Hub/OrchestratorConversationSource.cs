@@ -6,11 +6,6 @@ using Singular.Hub.Protocol.V1;
 namespace Singular.Host.Hub;
 
 /// <summary>Conversation messages as they land, pushed to each hub subscriber.</summary>
-public interface IConversationSource
-{
-    IDisposable Subscribe(Func<ConversationPush, Task> emit);
-}
-
 public sealed class OrchestratorConversationSource : IConversationSource
 {
     private readonly IOrchestrator orchestrator;

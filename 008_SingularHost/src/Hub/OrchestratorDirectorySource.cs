@@ -9,11 +9,6 @@ namespace Singular.Host.Hub;
 /// Derives the hub's view of this machine — its live agents and teams — from the
 /// orchestrator, on demand. No cached state to go stale.
 /// </summary>
-public interface IDirectorySource
-{
-    Task<DirectorySnapshot> BuildSnapshotAsync(CancellationToken ct);
-}
-
 public sealed class OrchestratorDirectorySource : IDirectorySource
 {
     private readonly IOrchestrator orchestrator;

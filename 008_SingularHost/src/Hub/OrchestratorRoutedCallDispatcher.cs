@@ -5,7 +5,6 @@ using Singular.Contracts;
 using Singular.Core.Coordination;
 using Singular.Core.Orchestration;
 using Singular.Host.Orchestration;
-using Singular.Hub.Contracts;
 using Singular.Hub.Protocol.V1;
 using Singular.Protocol.V1;
 using Singular.Protocol;

@@ -6,11 +6,6 @@ using Singular.Hub.Protocol.V1;
 namespace Singular.Host.Hub;
 
 /// <summary>Completed turn usage, pushed as turns finish.</summary>
-public interface IUsageSource
-{
-    IDisposable Subscribe(Func<UsagePush, Task> emit);
-}
-
 public sealed class OrchestratorUsageSource : IUsageSource
 {
     private readonly IOrchestrator orchestrator;

@@ -56,7 +56,7 @@ public sealed class InterAgentGrpcService : InterAgentBus.InterAgentBusBase
         var mode = request.Mode switch
         {
             RoutingModeProto.Direct => InterAgentRoutingMode.Direct,
-            RoutingModeProto.Mention => InterAgentRoutingMode.Mention,
+            RoutingModeProto.Coordinator => InterAgentRoutingMode.Coordinator,
             RoutingModeProto.Broadcast => InterAgentRoutingMode.Broadcast,
             _ => throw new RpcException(new Status(StatusCode.InvalidArgument, $"unknown routing mode {request.Mode}")),
         };
