@@ -186,10 +186,10 @@ public class Program
                 // and the bus. Skipped when --hub-url is unset (filesystem fallback applies —
                 // xcopy deployments and Pa11 stay filesystem-anchored end-to-end).
                 builder.Services.AddSingleton<ITeamRelay>(_ => new HubTeamRelayClient(hostOptions.HubUrl!, hostOptions.DataDirectory));
-                // The cast relies on HubTeamRelayClient also implementing IInterAgentBus;
-                // otherwise resolving the bus throws InvalidCastException. Both services then
-                // share one singleton.
-                builder.Services.AddSingleton<IInterAgentBus>(sp => (IInterAgentBus)sp.GetRequiredService<ITeamRelay>());
+                // Local teammates through the orchestrator's own bus, the rest through the relay.
+                builder.Services.AddSingleton<IInterAgentBus>(sp => new HubRelayedInterAgentBus(
+                    (Orchestrator)sp.GetRequiredService<IOrchestrator>(), sp.GetRequiredService<IOrchestrator>(),
+                    sp.GetRequiredService<ITeamRelay>(), sp.GetRequiredService<ILogger<HubRelayedInterAgentBus>>()));
             }
 
             // Config-driven team provisioning: materialize each configured team on startup unless
