@@ -32,7 +32,7 @@ public static class Program
         using var stop = new CancellationTokenSource();
 
         using var channel = UdsChannelFactory.Create(parsed.SocketPath);
-        using var call = new AgentRuntime.AgentRuntimeClient(channel).Connect(cancellationToken: stop.Token);
+        using var call = new AgentRuntime.AgentRuntimeClient(channel).Connect();
         long sequence = 0;
         Task Send(AgentEventPayload payload, string? token = null)
         {
@@ -95,8 +95,12 @@ public static class Program
                 await session.Result.DisposeAsync();
         }
 
-        // Ending the event stream lets the host see a clean end rather than a dropped connection.
+        // Ending the event stream, and waiting for the host to end its side, lets the host see a
+        // clean end rather than a dropped connection.
         await call.RequestStream.CompleteAsync();
+        using var drain = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        try { while (await call.ResponseStream.MoveNext(drain.Token)) { } }
+        catch (RpcException) { /* the host went first */ }
         return 0;
     }
 

@@ -99,6 +99,14 @@ public sealed class HostJobTests(LocalHost host)
 
         Assert.Equal(AgentStatusProto.AgentStatusIdle, (await Client.StartAgentAsync(new StartAgentRequest { Id = agent.Id })).Agent.Status);
         Assert.Equal(AgentStatusProto.AgentStatusIdle, await Listed());
+
+        // Its events still reach the host after the restart.
+        using var timeout = new CancellationTokenSource(Wait);
+        using var events = Client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent.Id }, cancellationToken: timeout.Token);
+        await Task.Delay(200);
+        await Client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent.Id, Text = "back again" });
+        while (await events.ResponseStream.MoveNext(timeout.Token) && events.ResponseStream.Current.TurnCompleted is null) { }
+        Assert.True(events.ResponseStream.Current.TurnCompleted.Ok);
         await Client.DeleteAgentAsync(new DeleteAgentRequest { Id = agent.Id });
     }
 
