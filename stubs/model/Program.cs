@@ -3,13 +3,13 @@
 // made from the user's own last message, streamed as server-sent events (message_start,
 // content_block_start/delta/stop, message_delta with usage, message_stop) when the request asks
 // for a stream, or as one JSON message otherwise. Point the CLI at it with ANTHROPIC_BASE_URL.
-// Listens where --urls says (default http://127.0.0.1:5199).
+// Listens where --urls says (default http://localhost:5199).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
-    builder.WebHost.UseUrls("http://127.0.0.1:5199");
+    builder.WebHost.UseUrls("http://localhost:5199");
 var app = builder.Build();
 
 app.MapPost("/v1/messages", async (HttpContext http) =>

@@ -69,6 +69,7 @@ public sealed class HostJobTests(LocalHost host)
         var agent = await AgentAsync("writer", team.Id);
         Assert.Equal(AgentStatusProto.AgentStatusIdle, agent.Status);
         Assert.Contains("conversation", agent.Capabilities);
+        Assert.Equal(("writer", team.Id.Value), (agent.Name, agent.TeamId.Value));
 
         Assert.Contains((await Client.ListAgentsAsync(new ListAgentsRequest())).Agents, a => a.Id.Value == agent.Id.Value);
         var got = (await Client.GetAgentAsync(new GetAgentRequest { Id = agent.Id })).Agent;

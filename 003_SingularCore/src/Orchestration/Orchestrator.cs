@@ -185,7 +185,7 @@ public sealed class Orchestrator(
         SubscribeToAgent(agent);
         await agent.StartAsync(ct);
 
-        return ToSummary(agent, row.CreatedAt);
+        return ToSummary(agent, row.CreatedAt) with { Name = row.Name, TeamId = definition.TeamId };
     }
 
     public async Task DeleteAgentAsync(AgentId id, CancellationToken ct)
