@@ -73,3 +73,41 @@ public sealed record TeamBridgeArgs(string AgentId, string SocketPath, string? H
         return args[++i];
     }
 }
+
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        TeamBridgeArgs parsed;
+        try
+        {
+            parsed = TeamBridgeArgs.Parse(args);
+        }
+        catch (ArgumentException ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 2;
+        }
+
+        // stdout carries the MCP stream, so every log line goes to stderr.
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .WriteTo.Console(standardErrorFromLevel: Serilog.Events.LogEventLevel.Verbose)
+            .CreateLogger();
+        try
+        {
+            using var channel = Singular.Protocol.UdsChannelFactory.Create(parsed.SocketPath);
+            var client = new Singular.Protocol.V1.InterAgentBus.InterAgentBusClient(channel);
+            using var remoteTools = parsed.HubUrl is not null && parsed.HubDataDir is not null
+                ? new HubRemoteTools(parsed.HubUrl, parsed.HubDataDir, Log.Logger)
+                : null;
+            var server = new McpStdioServer(client, parsed.AgentId, Log.Logger, remoteTools);
+            await server.RunAsync(CancellationToken.None);
+            return 0;
+        }
+        finally
+        {
+            await Log.CloseAndFlushAsync();
+        }
+    }
+}
