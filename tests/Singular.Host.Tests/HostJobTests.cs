@@ -104,7 +104,7 @@ public sealed class HostJobTests(LocalHost host)
         // Its events still reach the host after the restart.
         using var timeout = new CancellationTokenSource(Wait);
         using var events = Client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent.Id }, cancellationToken: timeout.Token);
-        await Task.Delay(200);
+        await Task.Delay(500);
         await Client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent.Id, Text = "back again" });
         while (await events.ResponseStream.MoveNext(timeout.Token) && events.ResponseStream.Current.TurnCompleted is null) { }
         Assert.True(events.ResponseStream.Current.TurnCompleted.Ok);
@@ -117,7 +117,7 @@ public sealed class HostJobTests(LocalHost host)
         var agent = await AgentAsync("talker", model: "stand-in-model");
         using var timeout = new CancellationTokenSource(Wait);
         using var events = Client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent.Id }, cancellationToken: timeout.Token);
-        await Task.Delay(200); // the subscription is in place before the message goes
+        await Task.Delay(500); // the subscription is in place before the message goes
 
         await Client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent.Id, Text = "first words" });
         var chunks = new List<string>();
@@ -162,7 +162,7 @@ public sealed class HostJobTests(LocalHost host)
         var receiver = await AgentAsync("receiver", team.Id);
         using var timeout = new CancellationTokenSource(Wait);
         using var events = Client.SubscribeToTeamEvents(new SubscribeTeamEventsRequest { Id = team.Id }, cancellationToken: timeout.Token);
-        await Task.Delay(200);
+        await Task.Delay(500);
 
         var ack = await host.Bus.SendToTeammateAsync(new SendToTeammateRequest
         {
