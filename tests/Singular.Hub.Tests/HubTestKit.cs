@@ -45,53 +45,28 @@ public sealed class TestHub : IAsyncDisposable
     }
 }
 
-/// <summary>
-/// One host process (Singular.Host.dll from the build output) with its own data dir, port and
-/// socket: one machine. Its console lines are kept for the test to wait on.
-/// </summary>
-public sealed class TestHost : IAsyncDisposable
+/// <summary>A dll from this build output run with `dotnet`, its console lines kept to wait on.</summary>
+public sealed class ChildProcess : IAsyncDisposable
 {
     private readonly Process _process;
     private readonly ConcurrentQueue<string> _lines = new();
 
-    private TestHost(Process process, string dataDir, int port)
-    {
-        _process = process;
-        DataDir = dataDir;
-        Port = port;
-    }
+    private ChildProcess(Process process) => _process = process;
 
-    public string DataDir { get; }
-    public int Port { get; }
-    public string CredentialPath => Path.Combine(DataDir, "hub-credential.json");
     public IEnumerable<string> Lines => _lines;
 
-    /// <summary>Starts a host; <paramref name="prepare"/> may put files in its data dir first.</summary>
-    public static TestHost Start(string name, IEnumerable<string> hubArgs, Action<string>? prepare = null)
+    public static ChildProcess Start(string dll, IEnumerable<string> args, Dictionary<string, string>? env = null, string? workDir = null)
     {
-        var dataDir = Directory.CreateTempSubdirectory("singular-hub-test-").FullName;
-        prepare?.Invoke(dataDir);
-        var port = FreePort();
-        var start = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            WorkingDirectory = dataDir,
-        };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Singular.Host.dll"),
-                     "--port", port.ToString(), "--data-dir", dataDir, "--socket", Path.Combine(dataDir, "agent.sock"),
-                     "--machine-name", name }.Concat(hubArgs))
-            start.ArgumentList.Add(arg);
-        // Log files go to the data dir, not the user's.
-        start.Environment["XDG_CONFIG_HOME"] = dataDir;
-
-        var process = Process.Start(start)!;
-        var host = new TestHost(process, dataDir, port);
-        process.OutputDataReceived += (_, e) => { if (e.Data is not null) host._lines.Enqueue(e.Data); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) host._lines.Enqueue(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        return host;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workDir ?? "" };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        foreach (var (name, value) in env ?? []) start.Environment[name] = value;
+        var child = new ChildProcess(Process.Start(start)!);
+        child._process.OutputDataReceived += (_, e) => { if (e.Data is not null) child._lines.Enqueue(e.Data); };
+        child._process.ErrorDataReceived += (_, e) => { if (e.Data is not null) child._lines.Enqueue(e.Data); };
+        child._process.BeginOutputReadLine();
+        child._process.BeginErrorReadLine();
+        return child;
     }
 
     /// <summary>Waits until <paramref name="count"/> console lines contain <paramref name="text"/>.</summary>
@@ -105,21 +80,7 @@ public sealed class TestHost : IAsyncDisposable
             if (_process.HasExited) break;
             await Task.Delay(200);
         }
-        throw new TimeoutException($"no line with '{text}' (x{count}); the host said:\n{string.Join('\n', _lines)}");
-    }
-
-    public string? StoredCredential() =>
-        File.Exists(CredentialPath)
-            ? JsonDocument.Parse(File.ReadAllText(CredentialPath)).RootElement.GetProperty("Credential").GetString()
-            : null;
-
-    public Guid MachineId => Guid.Parse(File.ReadAllText(Path.Combine(DataDir, "machine.id")).Trim());
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
+        throw new TimeoutException($"no line with '{text}' (x{count}); the process said:\n{string.Join('\n', _lines)}");
     }
 
     public async ValueTask DisposeAsync()
@@ -130,6 +91,62 @@ public sealed class TestHost : IAsyncDisposable
             await _process.WaitForExitAsync();
         }
         _process.Dispose();
+    }
+}
+
+/// <summary>
+/// One host (Singular.Host.dll) with its own data dir, port and socket: one machine.
+/// </summary>
+public sealed class TestHost : IAsyncDisposable
+{
+    private readonly ChildProcess _process;
+
+    private TestHost(ChildProcess process, string dataDir, int port)
+    {
+        _process = process;
+        DataDir = dataDir;
+        Port = port;
+    }
+
+    public string DataDir { get; }
+    public int Port { get; }
+    public string CredentialPath => Path.Combine(DataDir, "hub-credential.json");
+    public IEnumerable<string> Lines => _process.Lines;
+
+    /// <summary>Starts a host; <paramref name="prepare"/> may put files in its data dir first.</summary>
+    public static TestHost Start(string name, IEnumerable<string> hubArgs, Action<string>? prepare = null, Dictionary<string, string>? env = null)
+    {
+        var dataDir = Directory.CreateTempSubdirectory("singular-hub-test-").FullName;
+        prepare?.Invoke(dataDir);
+        var port = FreePort();
+        env ??= [];
+        // Log files go to the data dir, not the user's.
+        env["XDG_CONFIG_HOME"] = dataDir;
+        var process = ChildProcess.Start("Singular.Host.dll",
+            ["--port", port.ToString(), "--data-dir", dataDir, "--socket", Path.Combine(dataDir, "agent.sock"), "--machine-name", name, .. hubArgs],
+            env, dataDir);
+        return new TestHost(process, dataDir, port);
+    }
+
+    public Task<string> WaitForLineAsync(string text, TimeSpan timeout, int count = 1) => _process.WaitForLineAsync(text, timeout, count);
+
+    public string? StoredCredential() =>
+        File.Exists(CredentialPath)
+            ? JsonDocument.Parse(File.ReadAllText(CredentialPath)).RootElement.GetProperty("Credential").GetString()
+            : null;
+
+    public Guid MachineId => Guid.Parse(File.ReadAllText(Path.Combine(DataDir, "machine.id")).Trim());
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _process.DisposeAsync();
         try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 

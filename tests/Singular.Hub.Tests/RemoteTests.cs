@@ -1,0 +1,170 @@
+using System.Reactive.Threading.Tasks;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using Microsoft.Extensions.Logging.Abstractions;
+using Singular.Contracts;
+using Singular.Core.Orchestration;
+using Singular.Desktop.Services;
+using Singular.Desktop.ViewModels;
+using Singular.Desktop.ViewModels.Services;
+using ReactiveUI;
+using Singular.Runtime.Remote;
+
+namespace Singular.Hub.Tests;
+
+/// <summary>
+/// The stand-in model, the stand-in hub and one host paired by join code, its agents running the
+/// claude CLI against the stand-in model: the machine the desktop and Runtime.Remote drive.
+/// </summary>
+public sealed class PairedMachine : IAsyncLifetime
+{
+    private ChildProcess? _model;
+
+    public TestHub Hub { get; private set; } = null!;
+    public TestHost Host { get; private set; } = null!;
+    public RemoteMachine Machine { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var modelPort = TestHost.FreePort();
+        _model = ChildProcess.Start("Singular.Stubs.Model.dll", ["--urls", $"http://localhost:{modelPort}"]);
+        await _model.WaitForLineAsync("Now listening on", TimeSpan.FromSeconds(30));
+        Hub = await TestHub.StartAsync();
+        Host = TestHost.Start("remote-box", ["--hub-url", Hub.Url, "--hub-join-code", TestHub.JoinCode], env: new()
+        {
+            ["ANTHROPIC_BASE_URL"] = $"http://localhost:{modelPort}",
+            ["ANTHROPIC_API_KEY"] = "placeholder",
+            ["CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC"] = "1",
+        });
+        await Host.WaitForLineAsync("Hub link up", TimeSpan.FromSeconds(60));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.DisposeAsync();
+        await Hub.DisposeAsync();
+        if (_model is not null) await _model.DisposeAsync();
+    }
+}
+
+[CollectionDefinition("paired")]
+public sealed class PairedCollection : ICollectionFixture<PairedMachine>;
+
+[Collection("paired")]
+public class RemoteTests(PairedMachine paired)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+
+    private async Task<HubAccess> SignedInAsync()
+    {
+        var access = new HubAccess();
+        await access.SignInAsync(paired.Hub.Url, TestHub.Email, TestHub.Password, CancellationToken.None);
+        return access;
+    }
+
+    [Fact]
+    public async Task HostLink_HelloSnapshotsAndHeartbeats_ListMachinesShowsItOnlineWithItsAgents()
+    {
+        await using var local = new GrpcOrchestrationClient(paired.Host.Port, NullLogger<GrpcOrchestrationClient>.Instance);
+        var agent = await local.CreateAgentAsync(AgentDefinition.Create("link-check", "claude.code"), CancellationToken.None);
+        using var access = await SignedInAsync();
+        try
+        {
+            var expected = (await local.ListAgentsAsync(CancellationToken.None)).Count;
+            // The snapshot goes out with the next heartbeat (15 s).
+            var listed = await TestHost.EventuallyAsync(async () =>
+                (await access.ListMachinesAsync(CancellationToken.None))
+                    .FirstOrDefault(m => m.Id == paired.Host.MachineId && m.Online && m.AgentCount == expected),
+                Wait, "machine online with its agent count");
+
+            Assert.Equal("remote-box", listed.Name);
+            Assert.True(paired.Hub.State.FindMachine(listed.Id.ToString())!.Heartbeats >= 1);
+        }
+        finally
+        {
+            await local.DeleteAgentAsync(agent.Id, CancellationToken.None);
+        }
+    }
+
+    [Fact]
+    public async Task Desktop_WrongPasswordShowsTheError()
+    {
+        using var access = new HubAccess();
+        var settings = new SettingsViewModel(new FixedTheme(), ReactiveCommand.Create(() => { }), hubAccess: access)
+        {
+            HubUrl = paired.Hub.Url, HubEmail = TestHub.Email, HubPassword = "not-the-password",
+        };
+
+        await settings.SignInCommand.Execute();
+
+        Assert.False(access.IsSignedIn);
+        Assert.StartsWith("Sign-in failed:", settings.HubStatus);
+        Assert.Contains("Email or password is wrong", settings.HubStatus);
+    }
+
+    [Fact]
+    public async Task Desktop_SignsIn_SeesTheMachine_AndDrivesAnAgentOnItThroughTheHub()
+    {
+        using var access = new HubAccess();
+        var settings = new SettingsViewModel(new FixedTheme(), ReactiveCommand.Create(() => { }), hubAccess: access)
+        {
+            HubUrl = paired.Hub.Url, HubEmail = TestHub.Email, HubPassword = TestHub.Password,
+        };
+        await settings.SignInCommand.Execute();
+        Assert.True(settings.IsSignedIn, settings.HubStatus);
+        var machine = (await access.ListMachinesAsync(CancellationToken.None)).Single(m => m.Id == paired.Host.MachineId);
+        Assert.True(machine.Online);
+
+        // What the top-bar switcher points the shell at for a remote machine.
+        var client = access.CreateClient(machine.Id);
+        var agent = await client.CreateAgentAsync(AgentDefinition.Create("remote-chat", "claude.code"));
+        Assert.Contains(await client.ListAgentsAsync(), a => a.Id == agent.Id);
+        var reply = client.ConversationEvents(agent.Id)
+            .OfType<ConversationStreamEvent.FullMessage>()
+            .FirstAsync(m => m.Message.Role == MessageRole.Agent)
+            .Timeout(Wait)
+            .ToTask();
+
+        await client.StartAgentAsync(agent.Id);
+        await client.SendMessageAsync(agent.Id, "hello across the hub");
+
+        Assert.Contains("hello across the hub", (await reply).Message.Text);
+        var stopped = await client.StopAgentAsync(agent.Id);
+        Assert.Equal(AgentStatus.Stopped, stopped.Status);
+        await client.DeleteAgentAsync(agent.Id);
+        Assert.DoesNotContain(await client.ListAgentsAsync(), a => a.Id == agent.Id);
+
+        // The host pushed the turn and its usage to the hub.
+        var pushed = paired.Hub.State.FindMachine(machine.Id.ToString())!;
+        await TestHost.EventuallyAsync(() => Task.FromResult(pushed.Usage.Any(u => u.AgentId == agent.Id.Value.ToString()) ? pushed : null),
+            Wait, "usage push");
+        Assert.Contains(pushed.Conversations, c => c.AgentId == agent.Id.Value.ToString() && c.Text.Contains("hello across the hub") && c.Role != "user");
+    }
+
+    [Fact]
+    public async Task RuntimeRemote_SpawnsSendsReadsEventsAndRemovesAnAgentOnTheMachine()
+    {
+        using var session = await HubSession.SignInAsync(paired.Hub.Url, TestHub.Email, TestHub.Password, CancellationToken.None);
+        await using var runtime = new RemoteAgentRuntime(session, paired.Host.MachineId);
+
+        var agent = await runtime.SpawnAsync(AgentDefinition.Create("remote-runtime", "claude.code"), CancellationToken.None);
+        var turn = agent.Events.Select(e => e.Payload).OfType<AgentEventPayload.TurnCompleted>().FirstAsync().Timeout(Wait).ToTask();
+        var text = agent.Events.Select(e => e.Payload).OfType<AgentEventPayload.MessageChunk>()
+            .TakeUntil(turn.ToObservable()).Aggregate("", (all, c) => all + c.Text).ToTask();
+        await agent.StartAsync(CancellationToken.None);
+        await agent.SendAsync(new AgentInput("ping via Runtime.Remote"), CancellationToken.None);
+
+        Assert.True((await turn).Ok);
+        Assert.Contains("ping via Runtime.Remote", await text);
+        await runtime.RemoveAsync(agent.Id, CancellationToken.None);
+        Assert.DoesNotContain(await runtime.ListAsync(CancellationToken.None), a => a.Id == agent.Id);
+    }
+
+    private sealed class FixedTheme : IThemeService
+    {
+        public AppTheme Current => AppTheme.Dark;
+        public IObservable<AppTheme> ThemeChanges { get; } = new Subject<AppTheme>();
+        public void Set(AppTheme theme) { }
+        public void Toggle() { }
+    }
+}
