@@ -219,12 +219,15 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         // current-page reference so the sidebar nav items light up when
         // CurrentPage changes after construction.
         this.WhenAnyValue(x => x.CurrentPage)
-            .Subscribe(_ =>
+            .Subscribe(page =>
             {
                 this.RaisePropertyChanged(nameof(IsDashboardSelected));
                 this.RaisePropertyChanged(nameof(IsWorkspaceSelected));
                 this.RaisePropertyChanged(nameof(IsTeamsSelected));
                 this.RaisePropertyChanged(nameof(IsSettingsSelected));
+                this.RaisePropertyChanged(nameof(IsApprovalsSelected));
+                if (page is SettingsViewModel) _ = RefreshMachinesAsync();
+                if (page is ApprovalsViewModel approvals) _ = approvals.RefreshAsync();
             })
             .DisposeWith(_subs);
     }
@@ -259,6 +262,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         AgentWorkspaceViewModel => NavPage.Workspace,
         TeamsViewModel => NavPage.Teams,
         SettingsViewModel => NavPage.Settings,
+        ApprovalsViewModel => NavPage.Approvals,
         _ => NavPage.Dashboard,
     };
 
@@ -268,6 +272,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
     public bool IsWorkspaceSelected => CurrentPage is AgentWorkspaceViewModel;
     public bool IsTeamsSelected => CurrentPage is TeamsViewModel;
     public bool IsSettingsSelected => CurrentPage is SettingsViewModel;
+    public bool IsApprovalsSelected => CurrentPage is ApprovalsViewModel;
 
     private AppTheme _theme;
     public AppTheme Theme
@@ -314,6 +319,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         NavPage.Workspace => Workspace,
         NavPage.Teams => Teams,
         NavPage.Settings => Settings,
+        NavPage.Approvals => (object?)Approvals ?? Dashboard,
         _ => Dashboard,
     };
 

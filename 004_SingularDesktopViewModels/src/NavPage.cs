@@ -11,6 +11,8 @@ public enum NavPage
     Teams,
     /// <summary>Local preferences.</summary>
     Settings,
+    /// <summary>Join and tool requests awaiting a yes.</summary>
+    Approvals,
 }
 
 /// <summary>Which root a desktop tree node represents (hub or machine).</summary>

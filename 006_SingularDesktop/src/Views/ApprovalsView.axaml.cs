@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+
+namespace Singular.Desktop.Views;
+
+/// <summary>Approvals page — the hub's join and tool requests, each approved or rejected.</summary>
+public sealed partial class ApprovalsView : UserControl
+{
+    public ApprovalsView() => InitializeComponent();
+}
