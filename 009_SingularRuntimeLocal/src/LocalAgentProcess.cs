@@ -287,6 +287,8 @@ public sealed class LocalAgentProcess : IAgent, IAsyncDisposable
         if (_process is not null)
         {
             try { await _process.KillAsync().ConfigureAwait(false); } catch { /* ignore */ }
+            // The monitor reads the exit code, so it ends before the process is disposed.
+            if (_processMonitor is not null) await _processMonitor.ConfigureAwait(false);
             await _process.DisposeAsync().ConfigureAwait(false);
         }
         _events.OnCompleted();
