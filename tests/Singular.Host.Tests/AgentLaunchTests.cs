@@ -45,6 +45,7 @@ public sealed class AgentLaunchTests
         Assert.Equal(AgentStatus.Failed, agent.Status);
         Assert.True(launcher.Handle!.HasExited || await Exits(launcher.Handle));
         await agent.DisposeAsync();
+        Directory.Delete(dataDir, recursive: true);
     }
 
     [Fact]

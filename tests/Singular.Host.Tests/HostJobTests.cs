@@ -47,6 +47,7 @@ public sealed class HostJobTests(LocalHost host)
         using var exit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await child.Process.WaitForExitAsync(exit.Token);
         Assert.Equal(0, child.Process.ExitCode);
+        Directory.Delete(dataDir, recursive: true);
     }
 
     [Fact]
