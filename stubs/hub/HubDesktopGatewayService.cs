@@ -7,7 +7,7 @@ using Singular.Hub.Protocol.V1;
 
 namespace Singular.Stubs.Hub;
 
-public sealed class HubDesktopGatewayService(HubState state, ILogger<HubDesktopGatewayService> log) : HubDesktopGateway.HubDesktopGatewayBase
+public sealed class HubDesktopGatewayService(HubState state, IHostApplicationLifetime lifetime, ILogger<HubDesktopGatewayService> log) : HubDesktopGateway.HubDesktopGatewayBase
 {
     public override Task<SignInResponse> SignIn(SignInRequest request, ServerCallContext context)
     {
@@ -69,7 +69,8 @@ public sealed class HubDesktopGatewayService(HubState state, ILogger<HubDesktopG
         if (request.Method.Length == 0)
             throw new RpcException(new Status(StatusCode.InvalidArgument, "method is required"));
         var link = state.RequireLink(request.MachineId);
-        var ct = context.CancellationToken;
+        using var stopping = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, lifetime.ApplicationStopping);
+        var ct = stopping.Token;
         var subscriptionId = Guid.NewGuid().ToString("N");
         var events = link.OpenSubscription(subscriptionId);
         try

@@ -8,7 +8,7 @@ using Singular.Tools;
 
 namespace Singular.Stubs.Hub;
 
-public sealed class HubGatewayService(HubState state, ILogger<HubGatewayService> log) : HubGateway.HubGatewayBase
+public sealed class HubGatewayService(HubState state, IHostApplicationLifetime lifetime, ILogger<HubGatewayService> log) : HubGateway.HubGatewayBase
 {
     public override Task<RedeemJoinCodeResponse> RedeemJoinCode(RedeemJoinCodeRequest request, ServerCallContext context)
     {
@@ -60,7 +60,9 @@ public sealed class HubGatewayService(HubState state, ILogger<HubGatewayService>
 
     public override async Task Connect(IAsyncStreamReader<HostToHub> requestStream, IServerStreamWriter<HubToHost> responseStream, ServerCallContext context)
     {
-        var ct = context.CancellationToken;
+        // Links end when the hub stops, so hosts notice at once rather than at the shutdown timeout.
+        using var stopping = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, lifetime.ApplicationStopping);
+        var ct = stopping.Token;
         if (!await requestStream.MoveNext(ct) || requestStream.Current.PayloadCase != HostToHub.PayloadOneofCase.Hello)
             throw new RpcException(new Status(StatusCode.InvalidArgument, "the first message must be a HostHello"));
 
