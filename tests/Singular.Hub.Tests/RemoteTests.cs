@@ -8,6 +8,8 @@ using Singular.Desktop.Services;
 using Singular.Desktop.ViewModels;
 using Singular.Desktop.ViewModels.Services;
 using ReactiveUI;
+using Singular.Protocol;
+using Singular.Protocol.V1;
 using Singular.Runtime.Remote;
 
 namespace Singular.Hub.Tests;
@@ -22,7 +24,15 @@ public sealed class PairedMachine : IAsyncLifetime
 
     public TestHub Hub { get; private set; } = null!;
     public TestHost Host { get; private set; } = null!;
-    public RemoteMachine Machine { get; private set; } = null!;
+    private int _modelPort;
+
+    /// <summary>The claude CLI of a host's agents talks to the stand-in model.</summary>
+    public Dictionary<string, string> AgentEnvironment() => new()
+    {
+        ["ANTHROPIC_BASE_URL"] = $"http://localhost:{_modelPort}",
+        ["ANTHROPIC_API_KEY"] = "placeholder",
+        ["CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC"] = "1",
+    };
 
     public async Task InitializeAsync()
     {
@@ -30,12 +40,8 @@ public sealed class PairedMachine : IAsyncLifetime
         _model = ChildProcess.Start("Singular.Stubs.Model.dll", ["--urls", $"http://localhost:{modelPort}"]);
         await _model.WaitForLineAsync("Now listening on", TimeSpan.FromSeconds(30));
         Hub = await TestHub.StartAsync();
-        Host = TestHost.Start("remote-box", ["--hub-url", Hub.Url, "--hub-join-code", TestHub.JoinCode], env: new()
-        {
-            ["ANTHROPIC_BASE_URL"] = $"http://localhost:{modelPort}",
-            ["ANTHROPIC_API_KEY"] = "placeholder",
-            ["CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC"] = "1",
-        });
+        _modelPort = modelPort;
+        Host = TestHost.Start("remote-box", ["--hub-url", Hub.Url, "--hub-join-code", TestHub.JoinCode], env: AgentEnvironment());
         await Host.WaitForLineAsync("Hub link up", TimeSpan.FromSeconds(60));
     }
 
@@ -158,6 +164,47 @@ public class RemoteTests(PairedMachine paired)
         Assert.Contains("ping via Runtime.Remote", await text);
         await runtime.RemoveAsync(agent.Id, CancellationToken.None);
         Assert.DoesNotContain(await runtime.ListAsync(CancellationToken.None), a => a.Id == agent.Id);
+    }
+
+    [Fact]
+    public async Task TeamBus_WithAHub_ListsAndReachesTeammatesOnAnotherMachine()
+    {
+        await using var other = TestHost.Start("other-box", ["--hub-url", paired.Hub.Url, "--hub-join-code", TestHub.JoinCode], env: paired.AgentEnvironment());
+        await other.WaitForLineAsync("Hub link up", Wait);
+        await using var here = new GrpcOrchestrationClient(paired.Host.Port, NullLogger<GrpcOrchestrationClient>.Instance);
+        await using var there = new GrpcOrchestrationClient(other.Port, NullLogger<GrpcOrchestrationClient>.Instance);
+        var sender = await here.CreateAgentAsync(AgentDefinition.Create("sender", "claude.code")
+            with { TeamId = (await here.CreateTeamAsync("crew", CancellationToken.None)).Id }, CancellationToken.None);
+        var receiver = await there.CreateAgentAsync(AgentDefinition.Create("receiver", "claude.code")
+            with { TeamId = (await there.CreateTeamAsync("crew", CancellationToken.None)).Id }, CancellationToken.None);
+        using var socket = UdsChannelFactory.Create(Path.Combine(paired.Host.DataDir, "agent.sock"));
+        var bus = new InterAgentBus.InterAgentBusClient(socket);
+        var senderId = new AgentIdMessage { Value = sender.Id.Value.ToString() };
+        var receiverId = receiver.Id.Value.ToString();
+        try
+        {
+            // Both machines' snapshots must have reached the hub.
+            var mates = await TestHost.EventuallyAsync(async () =>
+            {
+                var listed = await bus.ListTeammatesAsync(new ListTeammatesRequest { AgentId = senderId });
+                return listed.Teammates.Any(t => t.AgentId.Value == receiverId) ? listed : null;
+            }, Wait, "the remote teammate listed");
+            Assert.Equal("receiver", mates.Teammates.Single(t => t.AgentId.Value == receiverId).Name);
+
+            var ack = await bus.SendToTeammateAsync(new SendToTeammateRequest
+            {
+                FromAgentId = senderId, ToAgentId = new AgentIdMessage { Value = receiverId }, Mode = RoutingModeProto.Direct, Text = "over the hub",
+            });
+
+            Assert.True(Guid.TryParse(ack.MessageId, out _));
+            var pushed = paired.Hub.State.FindMachine(other.MachineId.ToString())!;
+            await TestHost.EventuallyAsync(() => Task.FromResult(pushed.Conversations.Any(c => c.AgentId == receiverId && c.Text.Contains("over the hub")) ? pushed : null),
+                Wait, "the relayed message in the receiver's conversation");
+        }
+        finally
+        {
+            await here.DeleteAgentAsync(sender.Id, CancellationToken.None);
+        }
     }
 
     private sealed class FixedTheme : IThemeService
