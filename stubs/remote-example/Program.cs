@@ -43,7 +43,8 @@ Console.WriteLine($"Started; status {agent.Status}");
 await agent.SendAsync(new AgentInput(Arg("text", "Hello from another machine")), ct);
 var turn = await turnDone.Task.WaitAsync(ct);
 Console.WriteLine();
-Console.WriteLine($"Turn completed ok={turn.Ok} usage={turn.Usage}");
+Console.WriteLine($"Turn completed ok={turn.Ok}; tokens in/out: " +
+    string.Join(", ", turn.Usage?.Models.Select(m => $"{m.Model} {m.InputTokens}/{m.OutputTokens}") ?? []));
 
 await agent.StopAsync(ct);
 await runtime.RemoveAsync(agent.Id, ct);

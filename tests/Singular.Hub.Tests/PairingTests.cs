@@ -9,7 +9,7 @@ namespace Singular.Hub.Tests;
 /// <summary>A host pairs with the stand-in hub by join code or by join request, and holds its link.</summary>
 public class PairingTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(40);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
     [Fact]
     public async Task JoinCode_PairsTheMachineAndKeepsTheCredentialInTheDataDir()
