@@ -75,6 +75,8 @@ public sealed class LocalHost : IAsyncLifetime
     public string DataDir { get; } = Directory.CreateTempSubdirectory("singular-host-test-").FullName;
     public Protocol.V1.Orchestration.OrchestrationClient Client { get; private set; } = null!;
     public InterAgentBus.InterAgentBusClient Bus { get; private set; } = null!;
+    /// <summary>What a host needs in its environment for its agents to reach the stand-in model.</summary>
+    public IReadOnlyDictionary<string, string> ModelEnvironment { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
@@ -84,12 +86,15 @@ public sealed class LocalHost : IAsyncLifetime
         await _model.WaitForLineAsync("Now listening on", TimeSpan.FromSeconds(30));
 
         var port = ChildProcess.FreePort();
-        _host = StartHost(DataDir, ["--port", port.ToString()], new Dictionary<string, string>
+        ModelEnvironment = new Dictionary<string, string>
         {
             ["ANTHROPIC_BASE_URL"] = $"http://localhost:{modelPort}",
             ["ANTHROPIC_API_KEY"] = "placeholder",
             ["CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC"] = "1",
-        });
+            // The CLI offers the team tools to the stand-in model at once rather than behind a search.
+            ["ENABLE_TOOL_SEARCH"] = "false",
+        };
+        _host = StartHost(DataDir, ["--port", port.ToString(), "--agent-env", "ENABLE_TOOL_SEARCH"], new(ModelEnvironment));
         await _host.WaitForLineAsync("READY", TimeSpan.FromSeconds(60));
         _channel = GrpcChannel.ForAddress($"http://localhost:{port}");
         Client = new Protocol.V1.Orchestration.OrchestrationClient(_channel);
