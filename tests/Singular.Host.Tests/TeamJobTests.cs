@@ -42,7 +42,7 @@ public sealed class TeamJobTests(LocalHost host)
     {
         using var timeout = new CancellationTokenSource(Wait);
         using var events = Client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent }, cancellationToken: timeout.Token);
-        await Task.Delay(300);
+        await Task.Delay(500);
         var ack = await Client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent, Text = text });
         var reply = "";
         while (await events.ResponseStream.MoveNext(timeout.Token))
@@ -59,7 +59,7 @@ public sealed class TeamJobTests(LocalHost host)
     {
         using var timeout = new CancellationTokenSource(Wait);
         using var events = Client.SubscribeToTeamEvents(new SubscribeTeamEventsRequest { Id = trio.Team }, cancellationToken: timeout.Token);
-        await Task.Delay(300);
+        await Task.Delay(500);
         await act();
         var seen = new List<TeamEventProto>();
         while (seen.Count < count && await events.ResponseStream.MoveNext(timeout.Token))

@@ -49,7 +49,7 @@ public sealed class TeamProvisioningTests(LocalHost host)
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             var lead = agents.Single(a => a.Name == "lead").Id;
             using var events = client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = lead }, cancellationToken: timeout.Token);
-            await Task.Delay(300);
+            await Task.Delay(500);
             await client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = lead, Text = "hello" });
             while (await events.ResponseStream.MoveNext(timeout.Token) && events.ResponseStream.Current.TurnCompleted is null) { }
             Assert.Contains(events.ResponseStream.Current.TurnCompleted.Usage.Models, m => m.Model == "stand-in-lead");
