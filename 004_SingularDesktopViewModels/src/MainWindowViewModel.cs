@@ -507,6 +507,9 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         await RefreshProjectsAsync();
 
         // Open the new project in the Workspace page.
+        // The bound Projects list takes the new row on the main-thread scheduler, which posts its work:
+        // wait for the work queued so far, so the row is there to select.
+        await Observable.Return(0).ObserveOn(RxSchedulers.MainThreadScheduler);
         var vm = Projects.FirstOrDefault(p => p.Slug == project.Slug);
         if (vm is not null) Workspace.SelectedProject = vm;
         // The count is the team size, not the number of agents that actually spawned.

@@ -1,17 +1,23 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI.Avalonia;
 using Singular.Desktop;
+using Singular.Desktop.Services;
 
 namespace Singular.Desktop.Tests;
 
 /// <summary>
 /// One headless Avalonia app for the assembly, running the real <see cref="App"/>: its
-/// DesktopServices.Build seeds the stores and starts the host. The app's data folder is a temp dir.
+/// DesktopServices.Build seeds the stores and starts the host. The app's data folder is a temp dir,
+/// and the host's agents talk to the stand-in model (stubs/model), started here first.
 /// </summary>
 public static class Desktop
 {
@@ -24,6 +30,7 @@ public static class Desktop
         // The app keeps settings, teams, projects and worktrees under ApplicationData, which follows this.
         Directory.CreateDirectory(ConfigHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        StartModel();
         // The UI thread: the app is set up with the desktop lifetime (App then makes the shell window
         // and loads it, as at start) and the dispatcher runs the tests' work from then on.
         var ready = new TaskCompletionSource<ClassicDesktopStyleApplicationLifetime>();
@@ -39,9 +46,71 @@ public static class Desktop
             catch (Exception ex) { ready.TrySetException(ex); }
         }) { IsBackground = true, Name = "ui" }.Start();
         Lifetime = ready.Task.GetAwaiter().GetResult();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            // The host and its agents go with their process tree; the data folder after them.
+            CurrentApp.Services.GetRequiredService<HostProcessLauncher>().StopAsync().Wait(TimeSpan.FromSeconds(5));
+            try { Directory.Delete(ConfigHome, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
     }
 
     public static App CurrentApp => (App)Application.Current!;
+
+    /// <summary>
+    /// `dotnet Singular.Stubs.Model.dll` on a free port; the app's host and its agents inherit the
+    /// environment that points the claude CLI at it.
+    /// </summary>
+    private static void StartModel()
+    {
+        var port = FreePort();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = ConfigHome };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Singular.Stubs.Model.dll"));
+        start.ArgumentList.Add("--urls");
+        start.ArgumentList.Add($"http://localhost:{port}");
+        var model = Process.Start(start)!;
+        var listening = new TaskCompletionSource();
+        model.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening on") == true) listening.TrySetResult(); };
+        model.ErrorDataReceived += (_, _) => { };
+        model.BeginOutputReadLine();
+        model.BeginErrorReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { model.Kill(true); } catch (InvalidOperationException) { } };
+        if (!listening.Task.Wait(TimeSpan.FromSeconds(30))) throw new TimeoutException("stand-in model did not start");
+        Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", $"http://localhost:{port}");
+        Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "placeholder");
+        Environment.SetEnvironmentVariable("CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC", "1");
+    }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public static bool Listening(int port)
+    {
+        try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, port); return true; }
+        catch (SocketException) { return false; }
+    }
+
+    /// <summary>A git repository with one commit on main.</summary>
+    public static string GitRepo()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(ConfigHome, "repos", Guid.NewGuid().ToString("N"))).FullName;
+        Git(dir, "init", "-q", "-b", "main");
+        Git(dir, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "--allow-empty", "-m", "init");
+        return dir;
+    }
+
+    public static string Git(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true };
+        foreach (var a in args) start.ArgumentList.Add(a);
+        using var git = Process.Start(start)!;
+        var output = git.StandardOutput.ReadToEnd();
+        git.WaitForExit();
+        return output;
+    }
 
     /// <summary>Runs a test body on the UI thread.</summary>
     public static Task Run(Func<Task> body) => Dispatcher.UIThread.InvokeAsync(body);
