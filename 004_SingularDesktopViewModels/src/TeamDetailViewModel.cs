@@ -161,6 +161,8 @@ public sealed class TeamDetailViewModel : ReactiveObject, IDisposable
         // Must run before the selection change below, because OnSelectedMemberChanged looks the
         // member up in _loaded with First and would throw if it were absent.
         _loaded = _loaded with { Members = (_loaded.Members.Append(member)).ToList() };
+        // The bound Members list takes the row on the main-thread scheduler; wait so the list can show it selected.
+        await Observable.Return(0).ObserveOn(RxSchedulers.MainThreadScheduler);
         SelectedMember = summary;
     }
 

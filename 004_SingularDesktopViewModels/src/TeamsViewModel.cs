@@ -138,6 +138,8 @@ public sealed class TeamsViewModel : ReactiveObject, IDisposable
             // Nothing is added locally unless the save succeeds.
             await _store.SaveAsync(team);
             _teams.AddOrUpdate(new TeamSummaryViewModel(team));
+            // The bound Teams list takes the row on the main-thread scheduler; wait so the list can show it selected.
+            await Observable.Return(0).ObserveOn(RxSchedulers.MainThreadScheduler);
             // Selecting the new row creates and loads its detail panel.
             SelectedTeam = _teams.Lookup(slug).Value;
             StatusMessage = $"Created {team.Name}.";

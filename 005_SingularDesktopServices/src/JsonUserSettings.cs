@@ -97,7 +97,7 @@ public sealed class JsonUserSettings : IUserSettings
 
     private static string DefaultPath()
     {
-        var root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         return System.IO.Path.Combine(root, "Singular", "settings.json");
     }
 

@@ -46,10 +46,11 @@ public static class DesktopServices
     /// </summary>
     public static IServiceProvider Build()
     {
-        Log.Logger = SingularLogging.Base("desktop",
-            Path.Combine(SingularLogging.ResolveLogDirectory("desktop"), "desktop-.log")).CreateLogger();
+        // Settings first: they create the data folder (ApplicationData) that the rest is kept under.
         var settings = new JsonUserSettings();
         var dataDir = Path.GetDirectoryName(settings.Path)!;
+        Log.Logger = SingularLogging.Base("desktop",
+            Path.Combine(SingularLogging.ResolveLogDirectory("desktop"), "desktop-.log")).CreateLogger();
 
         var services = new ServiceCollection();
         services.AddLogging(b => b.AddSerilog(dispose: true));

@@ -149,6 +149,7 @@ public class DesktopJobTests
 
         Click(ButtonWithTip(view, "New team"));
         await Until(() => vm.Teams.Detail?.Name == "Untitled team", what: "new team");
+        await Until(() => All<ListBox>(view).Any(l => l.SelectedItem == vm.Teams.SelectedTeam), what: "new team selected in the list");
         var slug = vm.Teams.Detail!.Slug;
         var teamDir = Path.Combine(DataDir, "teams", slug);
         await Until(() => All<Grid>(view).Any(g => g.DataContext == vm.Teams.Detail));
@@ -163,6 +164,7 @@ public class DesktopJobTests
 
         Click(ButtonWithTip(view, "Add member"));
         await Until(() => vm.Teams.Detail.Editor is not null && All<ScrollViewer>(view).Any(s => s.DataContext == vm.Teams.Detail.Editor), what: "member editor");
+        await Until(() => All<ListBox>(view).Any(l => l.SelectedItem == vm.Teams.Detail.SelectedMember), what: "new member selected in the list");
         var editor = All<ScrollViewer>(view).First(s => s.DataContext == vm.Teams.Detail.Editor);
         var memberFile = Path.Combine(teamDir, "members", vm.Teams.Detail.Editor!.Slug + ".md");
         Assert.True(File.Exists(memberFile));
