@@ -29,7 +29,7 @@ public sealed partial class NewProjectDialog : Window
             }
             catch
             {
-                // Surfaced inline via ErrorMessage. Keep the dialog open so the user can fix it.
+                // Surfaced inline via StatusMessage. Keep the dialog open so the user can fix it.
             }
         };
         // A null result tells the caller nothing was created.
