@@ -1,4 +1,5 @@
 using Grpc.Core;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Singular.Contracts;
 using Singular.Protocol;
@@ -15,11 +16,13 @@ public sealed class AgentRuntimeService : AgentRuntime.AgentRuntimeBase
 {
     private readonly AgentConnectionRegistry _registry;
     private readonly ILogger<AgentRuntimeService> _log;
+    private readonly IHostApplicationLifetime _lifetime;
 
-    public AgentRuntimeService(AgentConnectionRegistry registry, ILogger<AgentRuntimeService> log)
+    public AgentRuntimeService(AgentConnectionRegistry registry, ILogger<AgentRuntimeService> log, IHostApplicationLifetime lifetime)
     {
         _registry = registry;
         _log = log;
+        _lifetime = lifetime;
     }
 
     public override async Task Connect(
@@ -27,7 +30,9 @@ public sealed class AgentRuntimeService : AgentRuntime.AgentRuntimeBase
         IServerStreamWriter<HostCommand> responseStream,
         ServerCallContext context)
     {
-        var ct = context.CancellationToken;
+        // The call ends when the host stops, so an open agent call doesn't hold up its shutdown.
+        using var stopping = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, _lifetime.ApplicationStopping);
+        var ct = stopping.Token;
         if (!await requestStream.MoveNext(ct).ConfigureAwait(false))
             return;
 
@@ -61,6 +66,10 @@ public sealed class AgentRuntimeService : AgentRuntime.AgentRuntimeBase
             await session.Subscribed.WaitAsync(ct).ConfigureAwait(false);
             while (await requestStream.MoveNext(ct).ConfigureAwait(false))
                 session.Publish(requestStream.Current.ToDomain());
+            session.Complete();
+        }
+        catch (OperationCanceledException) when (_lifetime.ApplicationStopping.IsCancellationRequested)
+        {
             session.Complete();
         }
         catch (Exception ex)
