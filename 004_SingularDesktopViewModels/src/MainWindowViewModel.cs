@@ -182,6 +182,8 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
 
         NewAgentCommand = ReactiveCommand.CreateFromTask(NewAgentAsync);
         NewProjectCommand = ReactiveCommand.CreateFromTask(NewProjectAsync);
+        StartAgentCommand = ReactiveCommand.CreateFromTask<AgentViewModel>(a => ChangeAgentAsync(a, _client.StartAgentAsync, "Start"));
+        StopAgentCommand = ReactiveCommand.CreateFromTask<AgentViewModel>(a => ChangeAgentAsync(a, _client.StopAgentAsync, "Stop"));
         RefreshCommand = ReactiveCommand.CreateFromTask(RefreshAsync);
         ToggleThemeCommand = ReactiveCommand.CreateFromTask(ToggleThemeAsync);
         NavigateCommand = ReactiveCommand.Create<NavPage>(page => CurrentPage = PageFor(page));
@@ -291,6 +293,10 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
     public ReactiveCommand<Unit, Unit> NewAgentCommand { get; }
 
     public ReactiveCommand<Unit, Unit> NewProjectCommand { get; }
+
+    public ReactiveCommand<AgentViewModel, Unit> StartAgentCommand { get; }
+
+    public ReactiveCommand<AgentViewModel, Unit> StopAgentCommand { get; }
 
     public ReactiveCommand<Unit, Unit> RefreshCommand { get; }
 
@@ -564,6 +570,19 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         catch (Exception ex)
         {
             StatusMessage = $"Create failed: {ex.Message}";
+        }
+    }
+
+    private async Task ChangeAgentAsync(AgentViewModel agent, Func<AgentId, CancellationToken, Task<AgentSummary>> change, string verb)
+    {
+        try
+        {
+            agent.Update(await change(agent.Id, default));
+            StatusMessage = $"{agent.Name} is {agent.Status}.";
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"{verb} failed: {ex.Message}";
         }
     }
 

@@ -227,7 +227,7 @@ public class DesktopJobTests
     });
 
     [Fact]
-    public Task J5_workspace_streams_a_reply_once_with_events_and_reopens_from_the_dashboard() => Run(async () =>
+    public Task J5_workspace_stops_and_starts_a_member_streams_a_reply_once_with_events_and_reopens_from_the_dashboard() => Run(async () =>
     {
         var (window, vm) = await OpenShell();
         var project = vm.Projects.Single(p => p.Name == ProjectName);
@@ -235,6 +235,10 @@ public class DesktopJobTests
         Click(ButtonWithTip(window, "Workspace"));
         await Until(() => vm.Workspace.Conversation is not null && vm.Workspace.SelectedMember?.LiveAgent?.Status == AgentStatus.Idle, 60000, "member ready");
         var view = All<AgentWorkspaceView>(window).Single();
+        Click(ButtonWith(view, "Stop"));
+        await Until(() => vm.Workspace.SelectedMember!.LiveAgent!.Status == AgentStatus.Stopped, 60000, "member stopped");
+        Click(ButtonWith(view, "Start"));
+        await Until(() => vm.Workspace.SelectedMember!.LiveAgent!.Status == AgentStatus.Idle, 60000, "member started again");
 
         All<TextBox>(view).Single(t => t.PlaceholderText?.StartsWith("Type a message") == true).Text = "ping";
         Click(ButtonWith(view, "Send"));
