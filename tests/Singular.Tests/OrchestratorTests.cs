@@ -40,6 +40,7 @@ public class OrchestratorTests
         var definition = AgentDefinition.Create("dev", "claude.code", config) with { TeamId = team.Id };
         var created = await orchestrator.CreateAgentAsync(definition, default);
         Assert.Equal(AgentStatus.Idle, created.Status);
+        Assert.Equal([definition.Id], (await orchestrator.GetTeamAsync(team.Id, default))!.AgentIds);
 
         var updated = await orchestrator.UpdateAgentAsync(definition with { Name = "developer" }, default);
         Assert.Equal("developer", updated.Name);
@@ -48,6 +49,7 @@ public class OrchestratorTests
 
         await orchestrator.DeleteAgentAsync(definition.Id, default);
         Assert.Empty(await orchestrator.ListAgentsAsync(default));
+        Assert.Empty(Assert.Single(await orchestrator.ListTeamsAsync(default)).AgentIds);
         Assert.Empty(await runtime.ListAsync(default));
         await orchestrator.DeleteTeamAsync(team.Id, default);
         Assert.Empty(await orchestrator.ListTeamsAsync(default));

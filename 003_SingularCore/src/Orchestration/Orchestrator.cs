@@ -153,6 +153,18 @@ public sealed class Orchestrator(
         _identities[definition.Id] = new AgentIdentity(definition.Name, definition.TeamId, teamName);
     }
 
+    /// <summary>Rewrites the member lists of the given teams from the agents' own team ids.</summary>
+    private static async Task UpdateRostersAsync(SingularDbContext db, CancellationToken ct, params Guid?[] teamIds)
+    {
+        foreach (var id in teamIds.OfType<Guid>().Distinct())
+        {
+            if (await db.Teams.FindAsync([id], ct) is not { } team) continue;
+            var members = await db.Agents.Where(a => a.TeamId == id).Select(a => a.Id).ToListAsync(ct);
+            team.AgentIdsJson = System.Text.Json.JsonSerializer.Serialize(members);
+        }
+        await db.SaveChangesAsync(ct);
+    }
+
     public async Task<AgentSummary> CreateAgentAsync(AgentDefinition definition, CancellationToken ct)
     {
         await using var db = await dbFactory.CreateDbContextAsync(ct);
@@ -168,6 +180,7 @@ public sealed class Orchestrator(
 
         db.Agents.Add(row);
         await db.SaveChangesAsync(ct);
+        await UpdateRostersAsync(db, ct, row.TeamId);
         // The identity is recorded before spawning, so the agent's first messages are already
         // labelled.
         await RememberIdentityAsync(db, definition, ct);
@@ -216,6 +229,7 @@ public sealed class Orchestrator(
 
             db.Agents.Remove(row);
             await db.SaveChangesAsync(ct);
+            await UpdateRostersAsync(db, ct, row.TeamId);
         }
         conversations.Clear(id);
         _identities.TryRemove(id, out _);
@@ -236,6 +250,7 @@ public sealed class Orchestrator(
         var (_, storedRuntime) = StoredAgentConfig.Deserialize(row.ConfigJson);
         row.ConfigJson = StoredAgentConfig.Serialize(definition.Config, storedRuntime);
         await db.SaveChangesAsync(ct);
+        await UpdateRostersAsync(db, ct, previousTeam, row.TeamId);
         await RememberIdentityAsync(db, definition, ct);
 
         // The old coordinator is notified only when the team really changed.
