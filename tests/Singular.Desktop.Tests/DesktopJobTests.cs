@@ -22,7 +22,7 @@ namespace Singular.Desktop.Tests;
 /// name order: the workspace job uses the project the new-project job made, and quitting comes last.
 /// </summary>
 [TestCaseOrderer("Singular.Desktop.Tests.ByName", "Singular.Desktop.Tests")]
-public class DesktopJobTests
+public partial class DesktopJobTests
 {
     private const string ProjectName = "Shop";
 
@@ -44,7 +44,7 @@ public class DesktopJobTests
         return dialog;
     }
 
-    private static TextBox Box(Window dialog, string placeholder) =>
+    private static TextBox Box(Avalonia.Visual dialog, string placeholder) =>
         All<TextBox>(dialog).Single(t => t.PlaceholderText == placeholder);
 
     private static string Text(TextBlock block) =>
