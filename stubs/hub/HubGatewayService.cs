@@ -123,6 +123,7 @@ public sealed class HubGatewayService(HubState state, IHostApplicationLifetime l
                             machine.DisplayName, message.Usage.TurnId, message.Usage.AgentId, message.Usage.Models.Count);
                         break;
                     case HostToHub.PayloadOneofCase.LibraryState:
+                        machine.LibraryState = message.LibraryState;
                         log.LogInformation("Library state from {Name}: {Applied} of {Count} tools applied",
                             machine.DisplayName, message.LibraryState.Tools.Count(t => t.Applied), message.LibraryState.Tools.Count);
                         break;

@@ -30,6 +30,8 @@ public sealed class Machine(string id, string displayName, string credential)
     public IReadOnlyList<string> ToolLabels { get; set; } = [];
     public MachineLink? Link { get; set; }
     public long Heartbeats { get; set; }
+    /// <summary>The host's last report of which library tools it applied, and why not the others.</summary>
+    public LibraryState? LibraryState { get; set; }
     public ConcurrentQueue<ConversationPush> Conversations { get; } = new();
     public ConcurrentQueue<UsagePush> Usage { get; } = new();
 }

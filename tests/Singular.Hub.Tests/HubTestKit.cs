@@ -83,6 +83,14 @@ public sealed class ChildProcess : IAsyncDisposable
         throw new TimeoutException($"no line with '{text}' (x{count}); the process said:\n{string.Join('\n', _lines)}");
     }
 
+    /// <summary>Waits for the process to end and gives its exit code.</summary>
+    public async Task<int> ExitCodeAsync(TimeSpan timeout)
+    {
+        using var cts = new CancellationTokenSource(timeout);
+        await _process.WaitForExitAsync(cts.Token);
+        return _process.ExitCode;
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (!_process.HasExited)

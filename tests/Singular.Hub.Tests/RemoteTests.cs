@@ -16,7 +16,8 @@ namespace Singular.Hub.Tests;
 
 /// <summary>
 /// The stand-in model, the stand-in hub and one host paired by join code, its agents running the
-/// claude CLI against the stand-in model: the machine the desktop and Runtime.Remote drive.
+/// claude CLI against the stand-in model: the machine the desktop and Runtime.Remote drive. A second
+/// host, the lender, lends its agents and wears the tool label dev-tools.
 /// </summary>
 public sealed class PairedMachine : IAsyncLifetime
 {
@@ -24,6 +25,7 @@ public sealed class PairedMachine : IAsyncLifetime
 
     public TestHub Hub { get; private set; } = null!;
     public TestHost Host { get; private set; } = null!;
+    public TestHost Lender { get; private set; } = null!;
     private int _modelPort;
 
     /// <summary>The claude CLI of a host's agents talks to the stand-in model.</summary>
@@ -32,6 +34,8 @@ public sealed class PairedMachine : IAsyncLifetime
         ["ANTHROPIC_BASE_URL"] = $"http://localhost:{_modelPort}",
         ["ANTHROPIC_API_KEY"] = "placeholder",
         ["CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC"] = "1",
+        // Passed on with --agent-env: the CLI offers the team tools to the stand-in model directly.
+        ["ENABLE_TOOL_SEARCH"] = "false",
     };
 
     public async Task InitializeAsync()
@@ -41,13 +45,17 @@ public sealed class PairedMachine : IAsyncLifetime
         await _model.WaitForLineAsync("Now listening on", TimeSpan.FromSeconds(30));
         Hub = await TestHub.StartAsync();
         _modelPort = modelPort;
-        Host = TestHost.Start("remote-box", ["--hub-url", Hub.Url, "--hub-join-code", TestHub.JoinCode], env: AgentEnvironment());
+        Host = TestHost.Start("remote-box", ["--hub-url", Hub.Url, "--hub-join-code", TestHub.JoinCode, "--agent-env", "ENABLE_TOOL_SEARCH"], env: AgentEnvironment());
+        Lender = TestHost.Start("lender-box", ["--hub-url", Hub.Url, "--hub-join-code", TestHub.JoinCode, "--agent-env", "ENABLE_TOOL_SEARCH",
+            "--lend-agents", "--tool-labels", "dev-tools"], env: AgentEnvironment());
         await Host.WaitForLineAsync("Hub link up", TimeSpan.FromSeconds(60));
+        await Lender.WaitForLineAsync("Hub link up", TimeSpan.FromSeconds(60));
     }
 
     public async Task DisposeAsync()
     {
         await Host.DisposeAsync();
+        await Lender.DisposeAsync();
         await Hub.DisposeAsync();
         if (_model is not null) await _model.DisposeAsync();
     }
