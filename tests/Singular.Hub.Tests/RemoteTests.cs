@@ -177,8 +177,7 @@ public class RemoteTests(PairedMachine paired)
     [Fact]
     public async Task TeamBus_WithAHub_ListsAndReachesTeammatesOnAnotherMachine()
     {
-        await using var other = TestHost.Start("other-box", ["--hub-url", paired.Hub.Url, "--hub-join-code", TestHub.JoinCode], env: paired.AgentEnvironment());
-        await other.WaitForLineAsync("Hub link up", Wait);
+        var other = paired.Lender;
         await using var here = new GrpcOrchestrationClient(paired.Host.Port, NullLogger<GrpcOrchestrationClient>.Instance);
         await using var there = new GrpcOrchestrationClient(other.Port, NullLogger<GrpcOrchestrationClient>.Instance);
         var sender = await here.CreateAgentAsync(AgentDefinition.Create("sender", "claude.code")

@@ -112,7 +112,7 @@ public class ToolAndLendingTests(PairedMachine paired) : IDisposable
         await InDirectoryAsync(paired.Host, lead);
         await InDirectoryAsync(paired.Lender, worker);
 
-        Assert.Contains("\"name\":\"worker\"", await TurnAsync(paired.Host, lead, "Who is here?\ntool: list_teammates {}"));
+        // Listing and a direct send across machines: RemoteTests.TeamBus_WithAHub_ListsAndReachesTeammatesOnAnotherMachine.
         Assert.StartsWith("The tool said: Question routed to the coordinator",
             await TurnAsync(paired.Lender, worker, "Ask.\ntool: ask_coordinator {\"question\":\"may I merge?\"}"));
         await PushedAsync(paired.Host, lead, "[team-question from \"worker\" to you as coordinator] may I merge?");
