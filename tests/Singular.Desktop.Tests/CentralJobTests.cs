@@ -20,7 +20,7 @@ public partial class DesktopJobTests
 
     private static async Task<(WebApplication App, string Url)> StartCentral(params string[] args)
     {
-        var url = $"http://localhost:{FreePort()}";
+        var url = $"http://localhost:{ChildProcess.FreePort()}";
         var app = CentralServer.Build(["--urls", url, "--Logging:LogLevel:Default", "Warning", .. args]);
         await app.StartAsync();
         return (app, url);
@@ -62,6 +62,16 @@ public partial class DesktopJobTests
     private static Button RowButton(ApprovalsView view, string name, string content) =>
         All<Button>(view).Single(b => b.Content as string == content && b.DataContext is JoinRequestViewModel { Name: var n } && n == name);
 
+    /// <summary>Signed in to Central, on the Approvals page with Central's three requests listed.</summary>
+    private static async Task<(MainWindow Window, MainWindowViewModel Vm, ApprovalsView View)> CentralApprovals(string url)
+    {
+        var (window, vm) = await OpenShell();
+        await SignInToCentral(window, url, CentralPassword);
+        Click(ButtonWithTip(window, "Approvals"));
+        await Until(() => All<ApprovalsView>(window).Any() && vm.Approvals!.Requests.Count == 3, what: "requests");
+        return (window, vm, All<ApprovalsView>(window).Single());
+    }
+
     [Fact]
     public Task E3_central_sign_in_shows_a_wrong_password_and_an_unconfirmed_email() => Run(async () =>
     {
@@ -85,11 +95,7 @@ public partial class DesktopJobTests
     {
         var (central, url) = await StartCentral();
         await using var _ = central;
-        var (window, vm) = await OpenShell();
-        await SignInToCentral(window, url, CentralPassword);
-        Click(ButtonWithTip(window, "Approvals"));
-        await Until(() => All<ApprovalsView>(window).Any() && vm.Approvals!.Requests.Count == 3, what: "requests");
-        var view = All<ApprovalsView>(window).Single();
+        var (window, vm, view) = await CentralApprovals(url);
 
         // Another session rejects "warehouse" first.
         using var other = new CentralAccess();
@@ -142,11 +148,7 @@ public partial class DesktopJobTests
     {
         var (central, url) = await StartCentral();
         await using var _ = central;
-        var (window, vm) = await OpenShell();
-        await SignInToCentral(window, url, CentralPassword);
-        Click(ButtonWithTip(window, "Approvals"));
-        await Until(() => All<ApprovalsView>(window).Any() && vm.Approvals!.Requests.Count == 3, what: "requests");
-        var view = All<ApprovalsView>(window).Single();
+        var (window, vm, view) = await CentralApprovals(url);
         Assert.Equal(new[] { "field", "warehouse", "partner" }, vm.Approvals!.Requests.Select(r => r.Name));
         Assert.Contains(All<TextBlock>(view), t => t.Text == "3 waiting");
         Assert.Contains(All<TextBlock>(view), t => t.Text == "windows · arm64 · 1.0.0");

@@ -62,29 +62,13 @@ public static class Desktop
     /// </summary>
     private static void StartModel()
     {
-        var port = FreePort();
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = ConfigHome };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Singular.Stubs.Model.dll"));
-        start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add($"http://localhost:{port}");
-        var model = Process.Start(start)!;
-        var listening = new TaskCompletionSource();
-        model.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening on") == true) listening.TrySetResult(); };
-        model.ErrorDataReceived += (_, _) => { };
-        model.BeginOutputReadLine();
-        model.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { model.Kill(true); } catch (InvalidOperationException) { } };
-        if (!listening.Task.Wait(TimeSpan.FromSeconds(30))) throw new TimeoutException("stand-in model did not start");
+        var port = ChildProcess.FreePort();
+        var model = ChildProcess.Start("Singular.Stubs.Model.dll", ["--urls", $"http://localhost:{port}"], workDir: ConfigHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { model.Process.Kill(true); } catch (InvalidOperationException) { } };
+        model.WaitForLineAsync("Now listening on", TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", $"http://localhost:{port}");
         Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "placeholder");
         Environment.SetEnvironmentVariable("CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC", "1");
-    }
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     public static bool Listening(int port)

@@ -89,7 +89,7 @@ public partial class DesktopJobTests
         var sp = CurrentApp.Services;
         // What DesktopServices leaves when the host does not start: the client on a port nothing serves.
         var vm = new MainWindowViewModel(
-            new SwitchableOrchestrationClient(new GrpcOrchestrationClient(FreePort(), NullLogger<GrpcOrchestrationClient>.Instance)),
+            new SwitchableOrchestrationClient(new GrpcOrchestrationClient(ChildProcess.FreePort(), NullLogger<GrpcOrchestrationClient>.Instance)),
             sp.GetRequiredService<IAgentCatalog>(), new ThemeService(), sp.GetRequiredService<IUserSettings>(),
             sp.GetRequiredService<IClaudeCliProbe>(), sp.GetRequiredService<ITeamStore>(), _ => Task.FromResult<AgentDefinition?>(null));
         var window = new MainWindow { DataContext = vm };

@@ -44,9 +44,7 @@ public sealed class HostJobTests(LocalHost host)
         Assert.Contains("\"ok\":true", await http.GetStringAsync($"http://localhost:{healthPort}/healthz"));
 
         parent.Kill();
-        using var exit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        await child.Process.WaitForExitAsync(exit.Token);
-        Assert.Equal(0, child.Process.ExitCode);
+        Assert.Equal(0, await child.ExitCodeAsync(TimeSpan.FromSeconds(30)));
         Directory.Delete(dataDir, recursive: true);
     }
 

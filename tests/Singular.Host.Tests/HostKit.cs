@@ -1,65 +1,8 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Grpc.Net.Client;
 using Singular.Protocol;
 using Singular.Protocol.V1;
 
 namespace Singular.Host.Tests;
-
-/// <summary>A dll from this build output run with `dotnet`, its console lines kept to wait on.</summary>
-public sealed class ChildProcess : IAsyncDisposable
-{
-    private readonly ConcurrentQueue<string> _lines = new();
-
-    private ChildProcess(Process process) => Process = process;
-
-    public Process Process { get; }
-
-    public static ChildProcess Start(string dll, IEnumerable<string> args, IReadOnlyDictionary<string, string> env, string workDir)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workDir };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        foreach (var (name, value) in env) start.Environment[name] = value;
-        var child = new ChildProcess(Process.Start(start)!);
-        child.Process.OutputDataReceived += (_, e) => { if (e.Data is not null) child._lines.Enqueue(e.Data); };
-        child.Process.ErrorDataReceived += (_, e) => { if (e.Data is not null) child._lines.Enqueue(e.Data); };
-        child.Process.BeginOutputReadLine();
-        child.Process.BeginErrorReadLine();
-        return child;
-    }
-
-    public async Task<string> WaitForLineAsync(string text, TimeSpan timeout)
-    {
-        var deadline = DateTime.UtcNow + timeout;
-        while (DateTime.UtcNow < deadline)
-        {
-            if (_lines.FirstOrDefault(l => l.Contains(text, StringComparison.Ordinal)) is { } line) return line;
-            if (Process.HasExited) break;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException($"no line with '{text}'; the process said:\n{string.Join('\n', _lines)}");
-    }
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        if (!Process.HasExited)
-        {
-            Process.Kill(entireProcessTree: true);
-            await Process.WaitForExitAsync();
-        }
-        Process.Dispose();
-    }
-}
 
 /// <summary>
 /// The stand-in model API and one host started as a user would, with the claude CLI pointed at the

@@ -37,22 +37,7 @@ public sealed class TeamJobTests(LocalHost host)
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
     private Protocol.V1.Orchestration.OrchestrationClient Client => host.Client;
 
-    /// <summary>One user turn of an agent: the text of its reply to this message.</summary>
-    private async Task<string> TurnAsync(AgentIdMessage agent, string text)
-    {
-        using var timeout = new CancellationTokenSource(Wait);
-        using var events = Client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent }, cancellationToken: timeout.Token);
-        await Task.Delay(500);
-        var ack = await Client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent, Text = text });
-        var reply = "";
-        while (await events.ResponseStream.MoveNext(timeout.Token))
-        {
-            var ev = events.ResponseStream.Current;
-            if (ev.MessageChunk is { } chunk && chunk.InReplyTo == ack.MessageId) reply += chunk.Text;
-            if (ev.TurnCompleted is { } turn && turn.InReplyTo == ack.MessageId) break;
-        }
-        return reply;
-    }
+    private Task<string> TurnAsync(AgentIdMessage agent, string text) => AgentTurns.ReplyAsync(Client, agent, text, Wait);
 
     /// <summary>The team's events while <paramref name="act"/> runs, until <paramref name="count"/> have come.</summary>
     private async Task<List<TeamEventProto>> TeamEventsAsync(Trio trio, int count, Func<Task> act)

@@ -45,63 +45,6 @@ public sealed class TestHub : IAsyncDisposable
     }
 }
 
-/// <summary>A dll from this build output run with `dotnet`, its console lines kept to wait on.</summary>
-public sealed class ChildProcess : IAsyncDisposable
-{
-    private readonly Process _process;
-    private readonly ConcurrentQueue<string> _lines = new();
-
-    private ChildProcess(Process process) => _process = process;
-
-    public IEnumerable<string> Lines => _lines;
-
-    public static ChildProcess Start(string dll, IEnumerable<string> args, Dictionary<string, string>? env = null, string? workDir = null)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workDir ?? "" };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        foreach (var (name, value) in env ?? []) start.Environment[name] = value;
-        var child = new ChildProcess(Process.Start(start)!);
-        child._process.OutputDataReceived += (_, e) => { if (e.Data is not null) child._lines.Enqueue(e.Data); };
-        child._process.ErrorDataReceived += (_, e) => { if (e.Data is not null) child._lines.Enqueue(e.Data); };
-        child._process.BeginOutputReadLine();
-        child._process.BeginErrorReadLine();
-        return child;
-    }
-
-    /// <summary>Waits until <paramref name="count"/> console lines contain <paramref name="text"/>.</summary>
-    public async Task<string> WaitForLineAsync(string text, TimeSpan timeout, int count = 1)
-    {
-        var deadline = DateTime.UtcNow + timeout;
-        while (DateTime.UtcNow < deadline)
-        {
-            var matches = _lines.Where(l => l.Contains(text, StringComparison.Ordinal)).ToList();
-            if (matches.Count >= count) return matches[count - 1];
-            if (_process.HasExited) break;
-            await Task.Delay(200);
-        }
-        throw new TimeoutException($"no line with '{text}' (x{count}); the process said:\n{string.Join('\n', _lines)}");
-    }
-
-    /// <summary>Waits for the process to end and gives its exit code.</summary>
-    public async Task<int> ExitCodeAsync(TimeSpan timeout)
-    {
-        using var cts = new CancellationTokenSource(timeout);
-        await _process.WaitForExitAsync(cts.Token);
-        return _process.ExitCode;
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        if (!_process.HasExited)
-        {
-            _process.Kill(entireProcessTree: true);
-            await _process.WaitForExitAsync();
-        }
-        _process.Dispose();
-    }
-}
-
 /// <summary>
 /// One host (Singular.Host.dll) with its own data dir, port and socket: one machine.
 /// </summary>
@@ -126,7 +69,7 @@ public sealed class TestHost : IAsyncDisposable
     {
         var dataDir = Directory.CreateTempSubdirectory("singular-hub-test-").FullName;
         prepare?.Invoke(dataDir);
-        var port = FreePort();
+        var port = ChildProcess.FreePort();
         env ??= [];
         // Log files go to the data dir, not the user's.
         env["XDG_CONFIG_HOME"] = dataDir;
@@ -144,13 +87,6 @@ public sealed class TestHost : IAsyncDisposable
             : null;
 
     public Guid MachineId => Guid.Parse(File.ReadAllText(Path.Combine(DataDir, "machine.id")).Trim());
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     public async ValueTask DisposeAsync()
     {

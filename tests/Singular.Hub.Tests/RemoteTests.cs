@@ -40,7 +40,7 @@ public sealed class PairedMachine : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var modelPort = TestHost.FreePort();
+        var modelPort = ChildProcess.FreePort();
         _model = ChildProcess.Start("Singular.Stubs.Model.dll", ["--urls", $"http://localhost:{modelPort}"]);
         await _model.WaitForLineAsync("Now listening on", TimeSpan.FromSeconds(30));
         Hub = await TestHub.StartAsync();

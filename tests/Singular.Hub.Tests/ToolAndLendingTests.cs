@@ -185,7 +185,7 @@ public class ToolAndLendingTests(PairedMachine paired) : IDisposable
     /// <summary>`Singular.Host --data-dir DIR --hub-url URL --publish-tool TOOL`, its logs kept in DIR.</summary>
     private ChildProcess Publish(string dataDir, string toolDir) =>
         ChildProcess.Start("Singular.Host.dll", ["--data-dir", dataDir, "--hub-url", paired.Hub.Url, "--publish-tool", toolDir],
-            new() { ["XDG_CONFIG_HOME"] = dataDir }, dataDir);
+            new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = dataDir }, dataDir);
 
     private async Task PublishApprovedAsync(string toolDir, string name)
     {
@@ -245,22 +245,10 @@ public class ToolAndLendingTests(PairedMachine paired) : IDisposable
         TestHost.EventuallyAsync(() => Task.FromResult(paired.Hub.State.FindMachine(host.MachineId.ToString())!.Conversations
             .FirstOrDefault(c => c.AgentId == agent.Value && c.Role != "user" && c.Text.Contains(text))), Wait, $"'{text}' answered by {agent.Value}");
 
-    /// <summary>One user turn of an agent: the text of its reply to this message.</summary>
     private static async Task<string> TurnAsync(TestHost host, AgentIdMessage agent, string text)
     {
         var client = Client(host, out var channel);
         using var _ = channel;
-        using var timeout = new CancellationTokenSource(Wait);
-        using var events = client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent }, cancellationToken: timeout.Token);
-        await Task.Delay(500);
-        var ack = await client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent, Text = text });
-        var reply = "";
-        while (await events.ResponseStream.MoveNext(timeout.Token))
-        {
-            var ev = events.ResponseStream.Current;
-            if (ev.MessageChunk is { } chunk && chunk.InReplyTo == ack.MessageId) reply += chunk.Text;
-            if (ev.TurnCompleted is { } turn && turn.InReplyTo == ack.MessageId) break;
-        }
-        return reply;
+        return await AgentTurns.ReplyAsync(client, agent, text, Wait);
     }
 }
