@@ -11,14 +11,16 @@ using Singular.Desktop.ViewModels.Services;
 namespace Singular.Desktop.ViewModels;
 
 /// <summary>
-/// Tracks the selected project and member and owns the conversation, event log and team activity
-/// built for them; each is disposed before it is replaced.
+/// Tracks the selected project and member, or one of the machine's agents, and owns the
+/// conversation, event log and team activity built for them; each is disposed before it is replaced.
 /// </summary>
 public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
 {
     private readonly IOrchestrationClient _client;
     private ProjectViewModel? _selectedProject;
     private ProjectMemberViewModel? _selectedMember;
+    private AgentViewModel? _selectedAgent;
+    private AgentViewModel? _openAgent;
     private ConversationViewModel? _conversation;
     private EventLogViewModel? _events;
     private TeamActivityViewModel? _teamActivity;
@@ -29,10 +31,12 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
     public AgentWorkspaceViewModel(
         IOrchestrationClient client,
         ReadOnlyObservableCollection<ProjectViewModel> projects,
-        ReactiveCommand<Unit, Unit> newProjectCommand)
+        ReactiveCommand<Unit, Unit> newProjectCommand,
+        ReadOnlyObservableCollection<AgentViewModel> agents)
     {
         _client = client;
         Projects = projects;
+        Agents = agents;
         NewProjectCommand = newProjectCommand;
 
         // A null project, or one with no members, leaves SelectedMember null.
@@ -46,13 +50,31 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
             })
             .DisposeWith(_subs);
 
+        // A member and an agent of the list are never selected together: the one picked last is
+        // open, and clearing one leaves the other open.
         this.WhenAnyValue(x => x.SelectedMember)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .Subscribe(OnSelectedMemberChanged)
+            .Subscribe(m =>
+            {
+                if (m is not null) SelectedAgent = null;
+                if (m is not null || SelectedAgent is null) Open(m?.LiveAgent);
+            })
+            .DisposeWith(_subs);
+
+        this.WhenAnyValue(x => x.SelectedAgent)
+            .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(a =>
+            {
+                if (a is not null) SelectedMember = null;
+                if (a is not null || SelectedMember is null) Open(a);
+            })
             .DisposeWith(_subs);
     }
 
     public ReadOnlyObservableCollection<ProjectViewModel> Projects { get; }
+
+    /// The agents of the machine the client points at.
+    public ReadOnlyObservableCollection<AgentViewModel> Agents { get; }
 
     /// Command passed in for creating a new project.
     public ReactiveCommand<Unit, Unit> NewProjectCommand { get; }
@@ -67,6 +89,19 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
     {
         get => _selectedMember;
         set => this.RaiseAndSetIfChanged(ref _selectedMember, value);
+    }
+
+    public AgentViewModel? SelectedAgent
+    {
+        get => _selectedAgent;
+        set => this.RaiseAndSetIfChanged(ref _selectedAgent, value);
+    }
+
+    /// The agent whose conversation is open, from the selected member or the agent list.
+    public AgentViewModel? OpenAgent
+    {
+        get => _openAgent;
+        private set => this.RaiseAndSetIfChanged(ref _openAgent, value);
     }
 
     public ConversationViewModel? Conversation
@@ -117,13 +152,14 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
             id => names.TryGetValue(id, out var n) ? n : id.ToString()[..8]);
     }
 
-    private void OnSelectedMemberChanged(ProjectMemberViewModel? m)
+    private void Open(AgentViewModel? agent)
     {
         // Both close before the new ones open; a member without a live agent leaves both null.
         Conversation?.Dispose();
         Events?.Dispose();
+        OpenAgent = agent;
 
-        var agentId = m?.LiveAgent?.Id;
+        var agentId = agent?.Id;
         if (agentId is null)
         {
             Conversation = null;
@@ -134,14 +170,14 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
         Conversation = new ConversationViewModel(agentId.Value, _client);
         Events = new EventLogViewModel(agentId.Value, _client);
 
-        // Status changes from the agent's stream are written back so the member list shows live
-        // status. m is non-null here because agentId came from it.
+        // Status changes from the agent's stream are written back so the lists show live status.
+        // agent is non-null here because agentId came from it.
         _client.AgentEvents(agentId.Value)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(ev =>
             {
-                if (ev.Payload is AgentEventPayload.StatusChanged sc && m!.LiveAgent is not null)
-                    m.LiveAgent.Status = sc.Current;
+                if (ev.Payload is AgentEventPayload.StatusChanged sc)
+                    agent!.Status = sc.Current;
             })
             .DisposeWith(_subs);
     }

@@ -24,6 +24,7 @@ public sealed record EventEntryViewModel(
             AgentEventPayload.Log l => ("log." + l.Level, l.Message),
             AgentEventPayload.Error e => ("error", e.Code + ": " + e.Message),
             AgentEventPayload.Hello h => ("hello", "caps=[" + string.Join(",", h.Capabilities) + "]"),
+            AgentEventPayload.TurnCompleted t => ("turn", t.Ok ? "completed" : t.Failure ?? "failed"),
             _ => ("unknown", ""),
         };
         return new EventEntryViewModel(ev.Timestamp, ev.Sequence, kind, description);

@@ -191,7 +191,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         // Must follow the Projects binding and the command creation above, since both are passed
         // in.
         Dashboard = new DashboardViewModel(_claudeProbe, Projects, NewProjectCommand, OpenProjectFromDashboard);
-        Workspace = new AgentWorkspaceViewModel(_client, Projects, NewProjectCommand);
+        Workspace = new AgentWorkspaceViewModel(_client, Projects, NewProjectCommand, Agents);
         Teams = new TeamsViewModel(_teamStore, _catalog);
         Central = centralAccess is null ? null : new CentralViewModel(centralAccess, _settings);
         // Null only when neither central nor hub access is supplied.
@@ -563,7 +563,10 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         {
             var summary = await _client.CreateAgentAsync(def);
             _agents.AddOrUpdate(new AgentViewModel(summary));
-            // The page switches only when creation succeeded.
+            // The page switches only when creation succeeded, with the agent open once the bound
+            // list has it.
+            await Observable.Return(0).ObserveOn(RxSchedulers.MainThreadScheduler);
+            Workspace.SelectedAgent = Agents.FirstOrDefault(a => a.Id == summary.Id);
             CurrentPage = Workspace;
             StatusMessage = $"Created {summary.Name}.";
         }

@@ -182,7 +182,12 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
     public WorktreeMode WorktreeMode
     {
         get => _worktreeMode;
-        set => this.RaiseAndSetIfChanged(ref _worktreeMode, value);
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _worktreeMode, value);
+            this.RaisePropertyChanged(nameof(IsPerMemberMode));
+            this.RaisePropertyChanged(nameof(IsSharedMode));
+        }
     }
 
     public bool IsPerMemberMode

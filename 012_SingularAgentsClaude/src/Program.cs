@@ -68,7 +68,12 @@ public static class Program
         var turns = Task.Run(async () =>
         {
             await foreach (var message in inbox.Reader.ReadAllAsync(stop.Token))
+            {
+                // The agent is busy for the length of the turn.
+                await Send(new AgentEventPayload.StatusChanged(AgentStatus.Idle, AgentStatus.Running));
                 await RunTurnAsync(session, message, Send, stop.Token);
+                await Send(new AgentEventPayload.StatusChanged(AgentStatus.Running, AgentStatus.Idle));
+            }
         });
 
         try

@@ -121,6 +121,7 @@ public sealed class HubDesktopGatewayService(HubState state, IHostApplicationLif
                     {
                         state.Leases[handle.LeaseId] = new Lease(handle);
                         log.LogInformation("Lease {LeaseId}: agent {Agent} on {Name} for {Seconds}s", handle.LeaseId, agent.Name, m.DisplayName, seconds);
+                        _ = ExpireAsync(handle.LeaseId, TimeSpan.FromSeconds(seconds));
                         return new BorrowAgentResponse { Granted = handle };
                     }
                     reasons.Add($"{agent.Name}: {decision.Reason}");
@@ -142,10 +143,30 @@ public sealed class HubDesktopGatewayService(HubState state, IHostApplicationLif
         state.RequireBearer(context);
         if (!state.Leases.TryRemove(request.LeaseId, out var lease))
             throw new RpcException(new Status(StatusCode.NotFound, "no such lease"));
+        await RevokeAsync(lease, context.CancellationToken);
+        return new ReturnLeaseResponse();
+    }
+
+    /// <summary>A lease not returned before its ExpiresAt is revoked on its lender then.</summary>
+    private async Task ExpireAsync(string leaseId, TimeSpan after)
+    {
+        try
+        {
+            await Task.Delay(after, lifetime.ApplicationStopping);
+            if (state.Leases.TryRemove(leaseId, out var lease))
+            {
+                log.LogInformation("Lease {LeaseId} expired", leaseId);
+                await RevokeAsync(lease, lifetime.ApplicationStopping);
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or RpcException) { }
+    }
+
+    private async Task RevokeAsync(Lease lease, CancellationToken ct)
+    {
         var revoke = new GrantLeasePayload { LeaseId = lease.Handle.LeaseId, AgentId = lease.Handle.AgentId };
         if (state.FindMachine(lease.Handle.LenderMachineId)?.Link is { } link)
-            await link.CallOkAsync("RevokeLease", revoke.ToByteString(), context.CancellationToken);
-        return new ReturnLeaseResponse();
+            await link.CallOkAsync("RevokeLease", revoke.ToByteString(), ct);
     }
 
     public override Task<ListJoinRequestsResponse> ListJoinRequests(ListJoinRequestsRequest request, ServerCallContext context)

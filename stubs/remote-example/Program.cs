@@ -1,6 +1,7 @@
 // Example (not a stand-in): signs in to a hub with HubSession and drives an agent on one of the
 // account's machines with RemoteAgentRuntime — spawn, start, send a message, read its events, remove.
 //   dotnet run --project stubs/remote-example -- --hub-url URL --email E --password P --machine NAME-OR-ID [--text T]
+using Grpc.Core;
 using Singular.Contracts;
 using Singular.Hub.Protocol.V1;
 using Singular.Runtime.Remote;
@@ -13,14 +14,25 @@ string Arg(string name, string? fallback = null) =>
 using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(3));
 var ct = timeout.Token;
 
-using var session = await HubSession.SignInAsync(Arg("hub-url"), Arg("email"), Arg("password"), ct);
+HubSession signedIn;
+try { signedIn = await HubSession.SignInAsync(Arg("hub-url"), Arg("email"), Arg("password"), ct); }
+catch (RpcException ex)
+{
+    Console.Error.WriteLine($"Sign-in failed: {ex.Status.Detail}");
+    return 1;
+}
+using var session = signedIn;
 Console.WriteLine($"Signed in; the session ends at {session.ExpiresAt:u}");
 
 // The machine by id or by its display name.
 var machines = await session.Client.ListMachinesAsync(new ListMachinesRequest(), session.AuthHeaders, cancellationToken: ct);
 var wanted = Arg("machine");
-var machine = machines.Machines.FirstOrDefault(m => m.MachineId == wanted || m.DisplayName == wanted)
-    ?? throw new InvalidOperationException($"no machine {wanted} on this hub");
+var machine = machines.Machines.FirstOrDefault(m => m.MachineId == wanted || m.DisplayName == wanted);
+if (machine is null)
+{
+    Console.Error.WriteLine($"No machine {wanted} on this hub");
+    return 1;
+}
 Console.WriteLine($"Machine {machine.DisplayName} ({machine.MachineId}) online={machine.Online} agents={machine.AgentCount}");
 
 await using var runtime = new RemoteAgentRuntime(session, Guid.Parse(machine.MachineId));
@@ -49,3 +61,4 @@ Console.WriteLine($"Turn completed ok={turn.Ok}; tokens in/out: " +
 await agent.StopAsync(ct);
 await runtime.RemoveAsync(agent.Id, ct);
 Console.WriteLine($"Removed agent {agent.Id.Value}");
+return 0;

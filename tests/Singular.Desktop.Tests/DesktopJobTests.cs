@@ -74,6 +74,10 @@ public partial class DesktopJobTests
         await Until(() => vm.IsRepo && vm.SelectedBranch is not null, what: "git init");
         Assert.True(Directory.Exists(Path.Combine(folder, ".git")));
         Assert.False(create.IsEffectivelyEnabled);   // the name is still empty
+        var sharedBranch = Box(dialog, "agent/<project-slug>");
+        Assert.False(sharedBranch.IsEffectivelyVisible);
+        All<RadioButton>(dialog).Single(r => r.Content as string == "Shared worktree (co-editing)").IsChecked = true;
+        await Until(() => sharedBranch.IsEffectivelyVisible, what: "shared branch box");
         All<TextBox>(dialog).First().Text = "   ";
         await Until(() => vm.Name == "   ");
         Assert.False(create.IsEffectivelyEnabled);
@@ -260,7 +264,7 @@ public partial class DesktopJobTests
     });
 
     [Fact]
-    public Task J6_new_agent_dialog_creates_the_agent_on_the_host() => Run(async () =>
+    public Task J6_new_agent_dialog_creates_the_agent_on_the_host_and_the_workspace_list_opens_it() => Run(async () =>
     {
         var (window, vm) = await OpenShell();
         var repo = GitRepo();
@@ -280,6 +284,19 @@ public partial class DesktopJobTests
         var agent = Assert.Single(await CurrentApp.Services.GetRequiredService<IOrchestrationClient>().ListAgentsAsync(), a => a.Name == "Solo");
         Assert.Equal("claude.code", agent.AgentType);
         Assert.Contains(form.WorktreePath, Git(repo, "worktree", "list"));
+
+        await Until(() => All<AgentWorkspaceView>(window).Any(), what: "workspace");
+        var view = All<AgentWorkspaceView>(window).Single();
+        var solo = vm.Agents.Single(a => a.Id == agent.Id);
+        var list = All<ListBox>(view).Single(l => l.ItemsSource == vm.Agents);
+        await Until(() => list.SelectedItem == solo && vm.Workspace.OpenAgent == solo, what: "new agent open");
+        list.SelectedItem = null;
+        await Until(() => vm.Workspace.Conversation is null, what: "closed");
+        list.SelectedItem = solo;
+        await Until(() => vm.Workspace.Conversation is not null && solo.Status == AgentStatus.Idle, 60000, "opened from the list");
+        All<TextBox>(view).Single(t => t.PlaceholderText?.StartsWith("Type a message") == true).Text = "hello solo";
+        Click(ButtonWith(view, "Send"));
+        await Until(() => vm.Workspace.Conversation!.Messages.Any(m => m.Role == MessageRole.Agent && !m.IsStreaming && m.Text.Contains("hello solo")), 60000, "reply");
     });
 
     [Fact]

@@ -154,6 +154,64 @@ public sealed class HostJobTests(LocalHost host)
     }
 
     [Fact]
+    public async Task An_agent_is_running_during_each_turn_and_idle_after_it()
+    {
+        var agent = await AgentAsync("busy");
+        using var timeout = new CancellationTokenSource(Wait);
+        using var events = Client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = agent.Id }, cancellationToken: timeout.Token);
+        await Task.Delay(500);
+
+        var statuses = new List<AgentStatusProto>();
+        foreach (var text in new[] { "one", "two" })
+        {
+            await Client.SendMessageToAgentAsync(new SendMessageRequest { AgentId = agent.Id, Text = text });
+            var turnDone = false;
+            while (await events.ResponseStream.MoveNext(timeout.Token))
+            {
+                var ev = events.ResponseStream.Current;
+                turnDone |= ev.TurnCompleted is not null;
+                if (ev.StatusChanged is not { } changed) continue;
+                if (statuses.LastOrDefault() != changed.Current) statuses.Add(changed.Current);
+                if (turnDone && changed.Current == AgentStatusProto.AgentStatusIdle) break;
+            }
+        }
+        Assert.Equal([AgentStatusProto.AgentStatusRunning, AgentStatusProto.AgentStatusIdle,
+            AgentStatusProto.AgentStatusRunning, AgentStatusProto.AgentStatusIdle], statuses);
+        await Client.DeleteAgentAsync(new DeleteAgentRequest { Id = agent.Id });
+    }
+
+    [Fact]
+    public async Task A_team_event_stream_shows_agents_joining_and_leaving_it()
+    {
+        var team = await TeamAsync("roster");
+        var other = await TeamAsync("elsewhere");
+        using var timeout = new CancellationTokenSource(Wait);
+        using var events = Client.SubscribeToTeamEvents(new SubscribeTeamEventsRequest { Id = team.Id }, cancellationToken: timeout.Token);
+        await Task.Delay(500);
+        Task MoveAsync(Protocol.V1.AgentSummary agent, string name, TeamIdMessage to) => Client.UpdateAgentAsync(new UpdateAgentRequest
+        {
+            Definition = new AgentDefinitionProto { Id = agent.Id, Name = name, AgentType = "claude.code", TeamId = to },
+        }).ResponseAsync;
+
+        var created = await AgentAsync("joiner", team.Id);
+        var moved = await AgentAsync("mover", other.Id);
+        await MoveAsync(moved, "mover", team.Id);
+        await MoveAsync(moved, "renamed", team.Id);   // staying in the team is no roster change
+        await MoveAsync(created, "joiner", other.Id);
+        await Client.DeleteAgentAsync(new DeleteAgentRequest { Id = moved.Id });
+
+        var seen = new List<(TeamEventProto.PayloadOneofCase, string)>();
+        while (seen.Count < 4 && await events.ResponseStream.MoveNext(timeout.Token))
+        {
+            var ev = events.ResponseStream.Current;
+            seen.Add((ev.PayloadCase, (ev.AgentAdded?.AgentId ?? ev.AgentRemoved?.AgentId)?.Value ?? ""));
+        }
+        Assert.Equal([(TeamEventProto.PayloadOneofCase.AgentAdded, created.Id.Value), (TeamEventProto.PayloadOneofCase.AgentAdded, moved.Id.Value),
+            (TeamEventProto.PayloadOneofCase.AgentRemoved, created.Id.Value), (TeamEventProto.PayloadOneofCase.AgentRemoved, moved.Id.Value)], seen);
+        await Client.DeleteAgentAsync(new DeleteAgentRequest { Id = created.Id });
+    }
+
+    [Fact]
     public async Task A_team_event_stream_shows_a_message_routed_between_its_agents()
     {
         var team = await TeamAsync("routers");

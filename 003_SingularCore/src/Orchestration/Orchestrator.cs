@@ -190,6 +190,7 @@ public sealed class Orchestrator(
         if (definition.TeamId is { } assignedTeamId)
         {
             await teams.NotifyAgentAssignedAsync(assignedTeamId, definition.Id, definition.Name, ct);
+            PublishTeamEvent(assignedTeamId, new TeamEventPayload.AgentAdded(definition.Id));
         }
 
         var agent = await runtime.SpawnAsync(definition, ct);
@@ -225,6 +226,7 @@ public sealed class Orchestrator(
             {
                 // The coordinator is notified only when a stored row names a team.
                 await teams.NotifyAgentRemovedAsync(new TeamId(teamId), id, ct);
+                PublishTeamEvent(new TeamId(teamId), new TeamEventPayload.AgentRemoved(id));
             }
 
             db.Agents.Remove(row);
@@ -257,11 +259,14 @@ public sealed class Orchestrator(
         if (previousTeam is { } oldTeam && oldTeam != definition.TeamId?.Value)
         {
             await teams.NotifyAgentRemovedAsync(new TeamId(oldTeam), definition.Id, ct);
+            PublishTeamEvent(new TeamId(oldTeam), new TeamEventPayload.AgentRemoved(definition.Id));
         }
         // This is called even when the team is unchanged. It carries the current name.
         if (definition.TeamId is { } newTeam)
         {
             await teams.NotifyAgentAssignedAsync(newTeam, definition.Id, definition.Name, ct);
+            if (previousTeam != newTeam.Value)
+                PublishTeamEvent(newTeam, new TeamEventPayload.AgentAdded(definition.Id));
         }
 
         var live = await runtime.GetAsync(definition.Id, ct);
