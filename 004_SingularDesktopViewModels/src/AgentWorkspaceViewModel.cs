@@ -27,6 +27,8 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
 
     // Collected here so disposing the workspace releases its subscriptions.
     private readonly CompositeDisposable _subs = new();
+    /// <summary>The open agent's status updates; opening another agent replaces them.</summary>
+    private readonly SerialDisposable _statusUpdates = new();
 
     public AgentWorkspaceViewModel(
         IOrchestrationClient client,
@@ -157,6 +159,7 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
         // Both close before the new ones open; a member without a live agent leaves both null.
         Conversation?.Dispose();
         Events?.Dispose();
+        _statusUpdates.Disposable = null;
         OpenAgent = agent;
 
         var agentId = agent?.Id;
@@ -172,14 +175,13 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
 
         // Status changes from the agent's stream are written back so the lists show live status.
         // agent is non-null here because agentId came from it.
-        _client.AgentEvents(agentId.Value)
+        _statusUpdates.Disposable = _client.AgentEvents(agentId.Value)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(ev =>
             {
                 if (ev.Payload is AgentEventPayload.StatusChanged sc)
                     agent!.Status = sc.Current;
-            })
-            .DisposeWith(_subs);
+            }, _ => { });
     }
 
     public void Dispose()
@@ -187,6 +189,7 @@ public sealed class AgentWorkspaceViewModel : ReactiveObject, IDisposable
         // Subscriptions go first so no callback arrives while the child view models are being
         // disposed.
         _subs.Dispose();
+        _statusUpdates.Dispose();
         Conversation?.Dispose();
         Events?.Dispose();
         TeamActivity?.Dispose();

@@ -20,8 +20,9 @@ public sealed class EventLogViewModel : ReactiveObject, IDisposable
         // thread.
         _source.Connect().ObserveOn(RxSchedulers.MainThreadScheduler).Bind(out var entries).Subscribe().DisposeWith(_subs);
         Entries = entries;
-        // Events are appended in arrival order and never removed. Disposing ends the subscription.
-        client.AgentEvents(agentId).ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(ev => _source.Add(EventEntryViewModel.From(ev))).DisposeWith(_subs);
+        // Events are appended in arrival order and never removed. Disposing ends the subscription,
+        // and a stream that fails just ends the list.
+        client.AgentEvents(agentId).ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(ev => _source.Add(EventEntryViewModel.From(ev)), _ => { }).DisposeWith(_subs);
     }
 
     public ReadOnlyObservableCollection<EventEntryViewModel> Entries { get; }

@@ -228,6 +228,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
                 this.RaisePropertyChanged(nameof(IsTeamsSelected));
                 this.RaisePropertyChanged(nameof(IsSettingsSelected));
                 this.RaisePropertyChanged(nameof(IsApprovalsSelected));
+                this.RaisePropertyChanged(nameof(SelectedNav));
                 if (page is SettingsViewModel) _ = RefreshMachinesAsync();
                 if (page is ApprovalsViewModel approvals) _ = approvals.RefreshAsync();
             })
@@ -454,6 +455,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         // the project's agents. Best-effort: if team creation fails, the
         // agents still get spawned teamless.
         TeamId? runtimeTeam = null;
+        string? failure = null;
         try
         {
             var td = await _client.CreateTeamAsync(project.Name);
@@ -461,7 +463,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         }
         catch (Exception ex)
         {
-            StatusMessage = $"Team creation failed ({ex.Message}); spawning teamless.";
+            StatusMessage = failure = $"Team creation failed ({ex.Message}); spawning teamless.";
         }
 
         // Spawn one runtime agent per team member, persist the live id back to
@@ -504,7 +506,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
             {
                 // Don't fail the whole project creation because one agent
                 // couldn't spawn — surface it in the status bar and continue.
-                StatusMessage = "Failed to spawn " + member.Name + ": " + ex.Message;
+                StatusMessage = failure = "Failed to spawn " + member.Name + ": " + ex.Message;
             }
         }
 
@@ -518,8 +520,9 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         await Observable.Return(0).ObserveOn(RxSchedulers.MainThreadScheduler);
         var vm = Projects.FirstOrDefault(p => p.Slug == project.Slug);
         if (vm is not null) Workspace.SelectedProject = vm;
-        // The count is the team size, not the number of agents that actually spawned.
-        StatusMessage = $"Project '{project.Name}' created ({project.Team.Agents.Count} agents).";
+        // A failure on the way stays shown; without one every member spawned, so the count is the
+        // team size.
+        StatusMessage = failure ?? $"Project '{project.Name}' created ({project.Team.Agents.Count} agents).";
         CurrentPage = Workspace;
     }
 

@@ -157,6 +157,7 @@ public sealed class MemberEditorViewModel : ReactiveObject, System.IDisposable
         // " a, ,b " splits to ["a", "b"]; empty and whitespace-only entries are dropped.
         var tools = ToolsText.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
         var agentType = SelectedAgentType?.AgentType ?? _snapshot.AgentType;
+        var saving = (Name, SelectedAgentType, Model, ToolsText, SystemPrompt);
         // A blank name falls back to the slug and a blank model is stored as null; the prompt is
         // saved untrimmed.
         var updated = _snapshot with
@@ -173,9 +174,9 @@ public sealed class MemberEditorViewModel : ReactiveObject, System.IDisposable
             // The snapshot moves only after the store succeeds, so a failed save leaves the edits
             // dirty and retryable.
             _snapshot    = updated;
-            // Set explicitly because the fields did not change, so the dirty subscription won't
-            // fire.
-            IsDirty      = false;
+            // Set explicitly because the dirty subscription won't fire; an edit made while the
+            // store was saving keeps the editor dirty.
+            IsDirty      = saving != (Name, SelectedAgentType, Model, ToolsText, SystemPrompt);
             Status       = $"Saved at {System.DateTimeOffset.Now:HH:mm:ss}.";
             _onSaved(updated);
         }

@@ -364,12 +364,17 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
             SelectedBranch = null;
             return;
         }
+        // A probe that finishes after the path changed again leaves the state to the newer one.
+        var path = RepoPath;
         try
         {
-            IsRepo = await _git.IsRepoAsync(RepoPath);
+            var isRepo = await _git.IsRepoAsync(path);
+            if (path != RepoPath) return;
+            IsRepo = isRepo;
             if (IsRepo)
             {
-                var bs = await _git.ListBranchesAsync(RepoPath);
+                var bs = await _git.ListBranchesAsync(path);
+                if (path != RepoPath) return;
                 AvailableBranches = bs;
                 // Prefer main or master, else the first branch; an empty list leaves the selection
                 // null.

@@ -62,7 +62,7 @@ public sealed class SettingsViewModel : ReactiveObject
             (url, email, pass, signedIn) => !signedIn
                 && !string.IsNullOrWhiteSpace(url) && !string.IsNullOrWhiteSpace(email) && pass.Length > 0);
         SignInCommand = ReactiveCommand.CreateFromTask(SignInAsync, canSignIn);
-        SignOutCommand = ReactiveCommand.Create(SignOut, this.WhenAnyValue(x => x.IsSignedIn));
+        SignOutCommand = ReactiveCommand.CreateFromTask(SignOut, this.WhenAnyValue(x => x.IsSignedIn));
         ForgotPasswordCommand = ReactiveCommand.CreateFromTask(
             async () =>
             {
@@ -159,19 +159,20 @@ public sealed class SettingsViewModel : ReactiveObject
         }
         catch (Exception ex)
         {
-            // This also catches a failure in the save or the callback, which then shows as signed
-            // out.
-            IsSignedIn = false;
-            HubStatus = $"Sign-in failed: {Compact(ex.Message)}";
+            // This also catches a failure in the save or the callback, after which the session the
+            // hub gave is still shown as signed in.
+            IsSignedIn = _hub.IsSignedIn;
+            HubStatus = IsSignedIn ? $"Signed in as {_hub.SignedInEmail}; {Compact(ex.Message)}" : $"Sign-in failed: {Compact(ex.Message)}";
         }
     }
 
-    private void SignOut()
+    private async System.Threading.Tasks.Task SignOut()
     {
         _hub?.SignOut();
         IsSignedIn = false;
         HubStatus = "Not signed in";
-        _onHubStateChanged?.Invoke();
+        try { if (_onHubStateChanged is not null) await _onHubStateChanged(); }
+        catch (Exception ex) { HubStatus = $"Not signed in; {Compact(ex.Message)}"; }
     }
 
     /// <summary>

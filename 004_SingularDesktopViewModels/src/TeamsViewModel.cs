@@ -183,8 +183,15 @@ public sealed class TeamsViewModel : ReactiveObject, IDisposable
             // the detail's Save flow.
             team.Update(renamedTo);
         });
-        // Not awaited, so the detail shows default fields until the load finishes.
-        _ = Detail.LoadAsync();
+        // Not awaited, so the detail shows default fields until the load finishes; a failed load is
+        // reported.
+        _ = LoadDetail(Detail);
+
+        async Task LoadDetail(TeamDetailViewModel detail)
+        {
+            try { await detail.LoadAsync(); }
+            catch (Exception ex) { StatusMessage = $"Load failed: {ex.Message}"; }
+        }
     }
 
     public void Dispose()

@@ -30,15 +30,16 @@ public sealed class ClaudeCliProbe : IClaudeCliProbe
 				return new ClaudeCliStatus(false, null, null, "failed to start claude");
 			}
 
-			// stdout is drained before waiting, so a long version string can't fill the pipe and
-			// keep the process from exiting.
+			// Both streams are drained before waiting, so a long version string or error trace can't
+			// fill its pipe and keep the process from exiting.
+			var stderrTask = process.StandardError.ReadToEndAsync(ct);
 			var stdout = await process.StandardOutput.ReadToEndAsync(ct).ConfigureAwait(false);
 			await process.WaitForExitAsync(ct).ConfigureAwait(false);
 
 			// A non-zero exit reports trimmed stderr, or "claude exited N" when stderr is blank.
 			if (process.ExitCode != 0)
 			{
-				var stderr = await process.StandardError.ReadToEndAsync(ct).ConfigureAwait(false);
+				var stderr = await stderrTask.ConfigureAwait(false);
 				return new ClaudeCliStatus(false, null, null,
 					string.IsNullOrWhiteSpace(stderr) ? $"claude exited {process.ExitCode}" : stderr.Trim());
 			}

@@ -163,6 +163,12 @@ public sealed class GitService : IGitService
 			var stderr = await stderrTask.ConfigureAwait(false);
 			return (code, stdout, stderr);
 		}
+		catch (OperationCanceledException)
+		{
+			// A cancelled command is stopped rather than left running.
+			try { process.Kill(entireProcessTree: true); } catch { }
+			throw;
+		}
 		finally
 		{
 			process?.Dispose();

@@ -1,4 +1,4 @@
-using System.Reactive.Subjects;
+using System.Reactive.Linq;
 
 using Grpc.Core;
 using Grpc.Net.Client;
@@ -82,33 +82,30 @@ public sealed class GrpcOrchestrationClient : IOrchestrationClient, IAsyncDispos
 
     public IObservable<TeamEvent> TeamEvents(TeamId id)
     {
-        var subject = new Subject<TeamEvent>();
-        // The call starts here, when the method is invoked, not when someone subscribes. A plain
-        // Subject does not replay, so events read before the first subscriber attaches are lost.
-        _ = Task.Run(async () =>
+        // Each subscription opens its own call, and disposing the subscription cancels it.
+        return Observable.Create<TeamEvent>(async (observer, ct) =>
         {
             try
             {
-                using var call = _client.SubscribeToTeamEvents(new SubscribeTeamEventsRequest { Id = id.ToProto() });
+                using var call = _client.SubscribeToTeamEvents(new SubscribeTeamEventsRequest { Id = id.ToProto() }, cancellationToken: ct);
                 await foreach (var e in call.ResponseStream.ReadAllAsync())
                 {
                     var domain = FromProto(e);
                     // Payload kinds this mapper does not know are skipped, so the rest of the team
                     // stream keeps flowing.
-                    if (domain is not null) subject.OnNext(domain);
+                    if (domain is not null) observer.OnNext(domain);
                 }
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Grpc.Core.RpcException ex) when (ex.StatusCode == Grpc.Core.StatusCode.Cancelled)
             {
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Exception ex)
             {
-                subject.OnError(ex);
+                observer.OnError(ex);
             }
         });
-        return subject;
     }
 
     internal static TeamEvent? FromProto(Singular.Protocol.V1.TeamEventProto e)
@@ -147,38 +144,35 @@ public sealed class GrpcOrchestrationClient : IOrchestrationClient, IAsyncDispos
 
     public IObservable<AgentEvent> AgentEvents(AgentId id)
     {
-        var subject = new Subject<AgentEvent>();
-        _ = Task.Run(async () =>
+        return Observable.Create<AgentEvent>(async (observer, ct) =>
         {
             try
             {
-                using var call = _client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = id.ToProto() });
+                using var call = _client.SubscribeToAgentEvents(new SubscribeAgentEventsRequest { Id = id.ToProto() }, cancellationToken: ct);
                 await foreach (var e in call.ResponseStream.ReadAllAsync())
                 {
-                    subject.OnNext(e.ToDomain());
+                    observer.OnNext(e.ToDomain());
                 }
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Grpc.Core.RpcException ex) when (ex.StatusCode == Grpc.Core.StatusCode.Cancelled)
             {
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Exception ex)
             {
-                subject.OnError(ex);
+                observer.OnError(ex);
             }
         });
-        return subject;
     }
 
     public IObservable<ConversationStreamEvent> ConversationEvents(AgentId id)
     {
-        var subject = new Subject<ConversationStreamEvent>();
-        _ = Task.Run(async () =>
+        return Observable.Create<ConversationStreamEvent>(async (observer, ct) =>
         {
             try
             {
-                using var call = _client.StreamConversation(new StreamConversationRequest { Id = id.ToProto() });
+                using var call = _client.StreamConversation(new StreamConversationRequest { Id = id.ToProto() }, cancellationToken: ct);
                 await foreach (var e in call.ResponseStream.ReadAllAsync())
                 {
                     ConversationStreamEvent domain = e.KindCase switch
@@ -189,20 +183,19 @@ public sealed class GrpcOrchestrationClient : IOrchestrationClient, IAsyncDispos
                             new ConversationStreamEvent.Chunk(e.Chunk.MessageId, e.Chunk.Text, e.Chunk.IsFinal),
                         _ => throw new InvalidOperationException("unknown conversation event")
                     };
-                    subject.OnNext(domain);
+                    observer.OnNext(domain);
                 }
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Grpc.Core.RpcException ex) when (ex.StatusCode == Grpc.Core.StatusCode.Cancelled)
             {
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Exception ex)
             {
-                subject.OnError(ex);
+                observer.OnError(ex);
             }
         });
-        return subject;
     }
 
     public async ValueTask DisposeAsync()

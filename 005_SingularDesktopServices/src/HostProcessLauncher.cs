@@ -104,7 +104,11 @@ public sealed class HostProcessLauncher : IAsyncDisposable
     }
   }
 
-  public async ValueTask DisposeAsync() => await StopAsync();
+  public async ValueTask DisposeAsync()
+  {
+    await StopAsync();
+    _process?.Dispose();
+  }
 
   private static int FreePort()
   {

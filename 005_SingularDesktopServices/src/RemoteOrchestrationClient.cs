@@ -1,5 +1,4 @@
 using System.Reactive.Linq;
-using System.Reactive.Subjects;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
@@ -163,10 +162,8 @@ public sealed class RemoteOrchestrationClient : IOrchestrationClient
         ByteString payload,
         Func<ByteString, T?> map)
     {
-        var subject = new Subject<T?>();
-        // The stream opens as soon as this method runs, not on subscription, and a plain Subject
-        // keeps no backlog, so subscribers see only frames that arrive after they attach.
-        _ = Task.Run(async () =>
+        // The stream opens when someone subscribes, and disposing the subscription cancels it.
+        return Observable.Create<T?>(async (observer, ct) =>
         {
             try
             {
@@ -178,7 +175,7 @@ public sealed class RemoteOrchestrationClient : IOrchestrationClient
                         Payload = payload,
                     },
                     session.AuthHeaders,
-                    cancellationToken: CancellationToken.None);
+                    cancellationToken: ct);
 
                 await foreach (var frame in stream.ResponseStream.ReadAllAsync())
                 {
@@ -189,20 +186,19 @@ public sealed class RemoteOrchestrationClient : IOrchestrationClient
                         continue;
                     }
 
-                    subject.OnNext(map(frame.Payload));
+                    observer.OnNext(map(frame.Payload));
                 }
 
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (RpcException ex) when (ex.StatusCode == StatusCode.Cancelled)
             {
-                subject.OnCompleted();
+                observer.OnCompleted();
             }
             catch (Exception ex)
             {
-                subject.OnError(ex);
+                observer.OnError(ex);
             }
         });
-        return subject;
     }
 }

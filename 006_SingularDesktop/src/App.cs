@@ -44,7 +44,9 @@ public sealed class App : Application {
             var shellVm = Services.GetRequiredService<MainWindowViewModel>();
             var window = new MainWindow { DataContext = shellVm };
             desktop.MainWindow = window;
-            desktop.ShutdownRequested += async (_, _) => await Services.GetRequiredService<HostProcessLauncher>().StopAsync();
+            // Shutdown waits until the host has stopped. StopAsync runs off the UI thread, which
+            // this handler holds.
+            desktop.ShutdownRequested += (_, _) => Task.Run(Services.GetRequiredService<HostProcessLauncher>().StopAsync).GetAwaiter().GetResult();
             // Errors from the initial load are swallowed, so the shell window still opens with
             // whatever state it has.
             try { await shellVm.InitializeAsync(); }

@@ -15,7 +15,8 @@ public static class UdsChannelFactory
             ConnectCallback = async (_, ct) =>
             {
                 var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-                await socket.ConnectAsync(endpoint, ct);
+                try { await socket.ConnectAsync(endpoint, ct); }
+                catch { socket.Dispose(); throw; }
                 // ownsSocket makes disposing the stream also close the socket.
                 return new NetworkStream(socket, ownsSocket: true);
             },

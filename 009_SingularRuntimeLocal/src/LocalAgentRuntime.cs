@@ -30,8 +30,10 @@ public sealed class LocalAgentRuntime : IAgentRuntime, IAsyncDisposable
 
     public async Task<IAgent> SpawnAsync(AgentDefinition definition, CancellationToken ct)
     {
-        // Factory selection throws before anything is created, but creation runs before the
-        // duplicate-id check, so a duplicate is only caught after the agent has been built.
+        // Factory selection and the duplicate-id check throw before anything is created, so the
+        // factory never rewrites a running agent's directory and config.
+        if (_agents.ContainsKey(definition.Id))
+            throw new InvalidOperationException($"Agent {definition.Id} is already registered");
         IAgent agent = await SelectFactory(definition).CreateAsync(definition, ct);
 
         // Adding under a duplicate id would silently overwrite the registry entry (and leak the first agent) — fail loud

@@ -163,9 +163,10 @@ public sealed class RemoteAgent : IAgent, IAsyncDisposable
         }
         catch (Grpc.Core.RpcException rpc)
         {
-            // This has no effect once headers have arrived, so a stream error after that only ends
-            // the pump.
+            // This has no effect once headers have arrived; a stream error after that reaches the
+            // Events observers.
             _subscribed.TrySetException(rpc);
+            _events.OnError(rpc);
         }
         finally
         {

@@ -44,7 +44,7 @@ public sealed class ClaudeCliSession : IAsyncDisposable
 
     public string? SessionId { get; private set; }
     public string? Model { get; private set; }
-    public string Stderr => _stderr.ToString();
+    public string Stderr { get { lock (_stderr) return _stderr.ToString(); } }
 
     /// <summary>
     /// The `claude` argv for a session. Extracted from <see cref="StartAsync"/>
@@ -174,7 +174,8 @@ public sealed class ClaudeCliSession : IAsyncDisposable
 
         var proc = Process.Start(psi) ?? throw new InvalidOperationException("failed to start claude");
         var session = new ClaudeCliSession(proc, proc.StandardInput);
-        _ = Task.Run(() => session.PumpStdoutAsync(proc, ct));
+        // The pump outlives the start: it ends with the process's output, not with this call's token.
+        _ = Task.Run(() => session.PumpStdoutAsync(proc, CancellationToken.None));
         _ = Task.Run(() => session.PumpStderrAsync(proc));
 
         using var reg = ct.Register(() => session._initReady.TrySetCanceled(ct));
@@ -185,13 +186,14 @@ public sealed class ClaudeCliSession : IAsyncDisposable
             session._exited.Task,
             Task.Delay(TimeSpan.FromSeconds(3), ct));
         // HasExited is checked as well because the process can die just as the 3-second delay wins
-        // the race. In that case the exit code is read directly, and -1 is reported only when the
-        // process is still running.
+        // the race. The exit code is read before DisposeAsync disposes the process, and -1 is
+        // reported only when the process is still running two seconds later.
         if (initWaiter == session._exited.Task || proc.HasExited)
         {
+            var exitCode = proc.WaitForExit(2000) ? proc.ExitCode : -1;
             await session.DisposeAsync();
             throw new InvalidOperationException(
-                $"claude CLI exited during startup (code {(proc.HasExited ? proc.ExitCode : -1)}). stderr: {session.Stderr.Trim()}");
+                $"claude CLI exited during startup (code {exitCode}). stderr: {session.Stderr.Trim()}");
         }
         // When init is late, the session is returned anyway. SessionId and Model are filled in
         // later by the stdout pump once init arrives.
@@ -404,7 +406,7 @@ public sealed class ClaudeCliSession : IAsyncDisposable
         try {
             string? line;
             while ((line = await proc.StandardError.ReadLineAsync()) is not null)
-                _stderr.AppendLine(line);
+                lock (_stderr) _stderr.AppendLine(line);
         }
         catch
         {

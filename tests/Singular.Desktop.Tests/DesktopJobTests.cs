@@ -305,11 +305,12 @@ public partial class DesktopJobTests
         var port = CurrentApp.Services.GetRequiredService<HostProcessLauncher>().Port;
         Assert.True(Listening(port));
         // Quit as the window manager asks; the test keeps the app itself running. The open event
-        // streams end with the host, as they do while the app closes.
+        // streams end with the host, as they do while the app closes, and the views take that.
         Lifetime.ShutdownRequested += (_, e) => e.Cancel = true;
-        Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) => e.Handled = true;
         Assert.False(Lifetime.TryShutdown());
-        await Until(() => !Listening(port), what: "host stopped");
+        Assert.False(Listening(port));
+        var settled = DateTime.UtcNow.AddSeconds(2);
+        await Until(() => DateTime.UtcNow > settled);
     });
 }
 

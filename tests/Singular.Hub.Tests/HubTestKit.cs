@@ -27,16 +27,19 @@ public sealed class TestHub : IAsyncDisposable
     public string Url { get; }
     public HubState State => _app.Services.GetRequiredService<HubState>();
 
-    public static async Task<TestHub> StartAsync()
+    public static async Task<TestHub> StartAsync(int port = 0)
     {
         var app = HubServer.Build([
-            "--urls", "http://127.0.0.1:0",
+            "--urls", $"http://127.0.0.1:{port}",
             "--Hub:Email", Email, "--Hub:Password", Password, "--Hub:JoinCode", JoinCode, "--Hub:StateFile", "",
             "--Logging:LogLevel:Default", "Warning",
         ]);
         await app.StartAsync();
         return new TestHub(app, app.Urls.Single());
     }
+
+    /// <summary>Stops at once, dropping its open streams as a hub that goes away does.</summary>
+    public Task AbortAsync() => _app.StopAsync(new CancellationToken(canceled: true));
 
     public async ValueTask DisposeAsync()
     {

@@ -214,6 +214,48 @@ public class RemoteTests(PairedMachine paired)
         }
     }
 
+    [Fact]
+    public async Task RuntimeRemote_EventsEndWithTheErrorWhenTheHubGoesAway()
+    {
+        await using var hub = await TestHub.StartAsync();
+        await using var host = TestHost.Start("short-lived", ["--hub-url", hub.Url, "--hub-join-code", TestHub.JoinCode], env: paired.AgentEnvironment());
+        await host.WaitForLineAsync("Hub link up", Wait);
+        using var session = await HubSession.SignInAsync(hub.Url, TestHub.Email, TestHub.Password, CancellationToken.None);
+        await using var runtime = new RemoteAgentRuntime(session, host.MachineId);
+        var agent = await runtime.SpawnAsync(AgentDefinition.Create("short-lived", "claude.code"), CancellationToken.None);
+        var turn = agent.Events.Select(e => e.Payload).OfType<AgentEventPayload.TurnCompleted>().FirstAsync().Timeout(Wait).ToTask();
+        var end = agent.Events.LastOrDefaultAsync().Timeout(Wait).ToTask();
+        await agent.StartAsync(CancellationToken.None);
+        await agent.SendAsync(new AgentInput("still there?"), CancellationToken.None);
+        await turn;
+
+        await hub.AbortAsync();
+
+        await Assert.ThrowsAsync<Grpc.Core.RpcException>(() => end);
+    }
+
+    [Fact]
+    public async Task TeamBus_OnAnUnpairedMachine_BroadcastStillReachesItsOwnTeammates()
+    {
+        await using var unpaired = TestHost.Start("unpaired", ["--hub-url", paired.Hub.Url, "--agent-env", "ENABLE_TOOL_SEARCH"], env: paired.AgentEnvironment());
+        await unpaired.WaitForLineAsync("READY", Wait);
+        await using var client = new GrpcOrchestrationClient(unpaired.Port, NullLogger<GrpcOrchestrationClient>.Instance);
+        var team = (await client.CreateTeamAsync("crew", CancellationToken.None)).Id;
+        var sender = await client.CreateAgentAsync(AgentDefinition.Create("sender", "claude.code") with { TeamId = team }, CancellationToken.None);
+        await client.CreateAgentAsync(AgentDefinition.Create("listener", "claude.code") with { TeamId = team }, CancellationToken.None);
+        await TestHost.EventuallyAsync(async () =>
+            (await client.ListAgentsAsync(CancellationToken.None)).All(a => a.Status == AgentStatus.Idle) ? "idle" : null, Wait, "both agents idle");
+        using var socket = UdsChannelFactory.Create(Path.Combine(unpaired.DataDir, "agent.sock"));
+
+        var ack = await new InterAgentBus.InterAgentBusClient(socket).SendToTeammateAsync(new SendToTeammateRequest
+        {
+            FromAgentId = new AgentIdMessage { Value = sender.Id.Value.ToString() }, ToAgentId = new AgentIdMessage { Value = Guid.Empty.ToString() },
+            Mode = RoutingModeProto.Broadcast, Text = "the build is green",
+        });
+
+        Assert.True(Guid.TryParse(ack.MessageId, out _));
+    }
+
     private sealed class FixedTheme : IThemeService
     {
         public AppTheme Current => AppTheme.Dark;

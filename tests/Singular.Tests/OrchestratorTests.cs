@@ -2,9 +2,12 @@ using System.Reactive.Linq;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Singular.Contracts;
+using Singular.Core.Coordination;
 using Singular.Core.Orchestration;
 using Singular.Core.Persistence;
+using Singular.Core.Teams;
 using Singular.Runtime.Abstractions;
 
 namespace Singular.Tests;
@@ -13,18 +16,32 @@ public class OrchestratorTests
 {
     private static async Task<IOrchestrator> NewOrchestratorAsync(FakeRuntime runtime)
     {
+        var services = NewServices(runtime);
+        await CreateSchemaAsync(services);
+        return services.GetRequiredService<IOrchestrator>();
+    }
+
+    private static ServiceProvider NewServices(FakeRuntime runtime)
+    {
         var db = Path.Combine(Path.GetTempPath(), "singular-tests", Guid.NewGuid().ToString("N") + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(db)!);
-        var services = new ServiceCollection()
+        return new ServiceCollection()
             .AddLogging()
             .AddSingularCore($"Data Source={db}")
             .AddSingleton<IAgentRuntime>(runtime)
             .BuildServiceProvider();
-        await using (var ctx = await services.GetRequiredService<IDbContextFactory<SingularDbContext>>().CreateDbContextAsync())
-        {
-            await ctx.Database.EnsureCreatedAsync();
-        }
-        return services.GetRequiredService<IOrchestrator>();
+    }
+
+    private static async Task CreateSchemaAsync(ServiceProvider services)
+    {
+        await using var ctx = await services.GetRequiredService<IDbContextFactory<SingularDbContext>>().CreateDbContextAsync();
+        await ctx.Database.EnsureCreatedAsync();
+    }
+
+    private static async Task<AgentId> SpawnAsync(IOrchestrator orchestrator, string name, TeamId team, string role = "member")
+    {
+        var config = new Dictionary<string, JsonElement> { ["role"] = JsonSerializer.SerializeToElement(role) };
+        return (await orchestrator.CreateAgentAsync(AgentDefinition.Create(name, "claude.code", config) with { TeamId = team }, default)).Id;
     }
 
     [Fact]
@@ -40,6 +57,7 @@ public class OrchestratorTests
         var definition = AgentDefinition.Create("dev", "claude.code", config) with { TeamId = team.Id };
         var created = await orchestrator.CreateAgentAsync(definition, default);
         Assert.Equal(AgentStatus.Idle, created.Status);
+        Assert.Equal(("dev", team.Id), (created.Name, created.TeamId));
         Assert.Equal([definition.Id], (await orchestrator.GetTeamAsync(team.Id, default))!.AgentIds);
 
         var updated = await orchestrator.UpdateAgentAsync(definition with { Name = "developer" }, default);
@@ -65,6 +83,57 @@ public class OrchestratorTests
             orchestrator.UpdateAgentAsync(AgentDefinition.Create("ghost", "claude.code"), default));
     }
 
+    [Fact]
+    public async Task A_team_whose_first_load_failed_loads_on_the_next_call()
+    {
+        var services = NewServices(new FakeRuntime());
+        var registry = services.GetRequiredService<ITeamCoordinatorRegistry>();
+        var team = TeamId.New();
+        // No schema yet: the first load fails as a database that is not reachable does.
+        await Assert.ThrowsAnyAsync<Exception>(() => registry.GetOrCreateAsync(team, default));
+
+        await CreateSchemaAsync(services);
+        Assert.Equal(team, (await registry.GetOrCreateAsync(team, default)).TeamId);
+    }
+
+    [Fact]
+    public async Task A_result_that_cannot_reach_a_stopped_delegator_leaves_the_task_open()
+    {
+        var orchestrator = await NewOrchestratorAsync(new FakeRuntime());
+        var bus = (IInterAgentBus)orchestrator;
+        var remote = (IRemoteTeamDelivery)orchestrator;
+        var team = (await orchestrator.CreateTeamAsync("crew", default)).Id;
+        var lead = await SpawnAsync(orchestrator, "lead", team, "coordinator");
+        var worker = await SpawnAsync(orchestrator, "worker", team);
+        var local = await bus.DelegateTaskAsync(lead, worker, "build it", default);
+        var tester = AgentId.New();
+        var relayed = await remote.DelegateToRemoteTeammateAsync(lead, tester, "test it", (_, _) => Task.FromResult(Guid.NewGuid()), default);
+
+        await orchestrator.StopAgentAsync(lead, default);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bus.ReportResultAsync(worker, local.TaskId, "built", default));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            remote.DeliverFromRemoteTeammateAsync(tester, "tester", lead, "task_result", "tested", null, 0, default, relayed.TaskId));
+
+        await orchestrator.StartAgentAsync(lead, default);
+        await bus.ReportResultAsync(worker, local.TaskId, "built", default);
+        await remote.DeliverFromRemoteTeammateAsync(tester, "tester", lead, "task_result", "tested", null, 0, default, relayed.TaskId);
+    }
+
+    [Fact]
+    public async Task Provisioning_a_team_again_starts_only_its_stopped_members()
+    {
+        var orchestrator = await NewOrchestratorAsync(new FakeRuntime());
+        var ann = new StoredMember("ann", "ann", "claude.code", null, [], "You build.", new Dictionary<string, string>());
+        var template = new StoredTeam("crew", "crew", null, "", [ann, ann with { Slug = "bob", Name = "bob" }]);
+        Assert.Equal(["ann", "bob"], (await TeamProvisioner.EnsureAsync(orchestrator, template, NullLogger.Instance)).Created);
+
+        var bob = (await orchestrator.ListAgentsAsync(default)).Single(a => a.Name == "bob").Id;
+        await orchestrator.StopAgentAsync(bob, default);
+        var again = await TeamProvisioner.EnsureAsync(orchestrator, template, NullLogger.Instance);
+        Assert.Empty(again.Created);
+        Assert.Equal(["bob"], again.Started);
+    }
+
     private sealed class FakeRuntime : IAgentRuntime
     {
         private readonly Dictionary<AgentId, IAgent> _agents = new();
@@ -87,7 +156,9 @@ public class OrchestratorTests
     {
         public AgentId Id => definition.Id;
         public string AgentType => definition.AgentType;
-        public IReadOnlySet<string> Capabilities { get; } = new HashSet<string> { Singular.Contracts.Capabilities.Conversation };
+        public IReadOnlySet<string> Capabilities { get; } = definition.Config.TryGetValue("role", out var role) && role.GetString() == "coordinator"
+            ? new HashSet<string> { Singular.Contracts.Capabilities.Conversation, Singular.Contracts.Capabilities.TeamCoordinator }
+            : new HashSet<string> { Singular.Contracts.Capabilities.Conversation };
         public AgentStatus Status { get; private set; } = AgentStatus.Stopped;
         public IObservable<AgentEvent> Events => Observable.Never<AgentEvent>();
         public Task StartAsync(CancellationToken ct) { Status = AgentStatus.Idle; return Task.CompletedTask; }

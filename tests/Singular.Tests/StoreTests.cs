@@ -49,6 +49,37 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task Unknown_list_and_map_fields_of_a_member_survive_a_load_and_a_save()
+    {
+        const string handAdded = "labels: [ui, api]\nowner:\n  team: web\n";
+        static void AssertKept(string file)
+        {
+            var fields = Frontmatter.Parse(File.ReadAllText(file)).Fields;
+            Assert.Equal(["ui", "api"], ((IEnumerable<object>)fields["labels"]!).Select(l => l.ToString()));
+            Assert.Equal("web", ((IDictionary<object, object>)fields["owner"]!)["team"]);
+        }
+
+        var root = NewDir();
+        var teams = new FileSystemTeamStore(root, NullLogger<FileSystemTeamStore>.Instance);
+        var member = new StoredMember("ann", "Ann", "claude.code", null, [], "You build.", new Dictionary<string, string>());
+        await teams.SaveAsync(new StoredTeam("crew", "Crew", null, "", [member]), default);
+        var memberFile = Path.Combine(root, "crew", "members", "ann.md");
+        File.WriteAllText(memberFile, File.ReadAllText(memberFile).Replace("---\nYou build.", handAdded + "---\nYou build."));
+        await teams.SaveMemberAsync("crew", (await teams.GetAsync("crew", default))!.Members.Single(), default);
+        AssertKept(memberFile);
+
+        var projects = new FileSystemProjectStore(root, NullLogger<FileSystemProjectStore>.Instance);
+        var agent = new ProjectAgent("dev", "Dev", "claude.code", null, [], "You code.", "/tmp/wt/dev", "singular/app/dev", null,
+            new Dictionary<string, string>());
+        await projects.SaveAsync(new StoredProject("app", "App", DateTimeOffset.UtcNow, "/tmp/repo", "main",
+            WorktreeMode.PerMember, null, "", new ProjectTeam("App team", null, "", [agent])), default);
+        var agentFile = Path.Combine(root, "app", "members", "dev.md");
+        File.WriteAllText(agentFile, File.ReadAllText(agentFile).Replace("---\nYou code.", handAdded + "---\nYou code."));
+        await projects.SaveAgentAsync("app", (await projects.GetAsync("app", default))!.Team.Agents.Single(), default);
+        AssertKept(agentFile);
+    }
+
+    [Fact]
     public async Task Project_store_saves_lists_gets_and_deletes_projects()
     {
         var store = new FileSystemProjectStore(NewDir(), NullLogger<FileSystemProjectStore>.Instance);

@@ -32,11 +32,23 @@ public sealed class TeamCoordinatorRegistry : ITeamCoordinatorRegistry
 
     /// <summary>
     /// The token never reaches CreateAsync, so one caller cancelling cannot cancel the shared
-    /// hydration that other callers of the same team await.
+    /// hydration that other callers of the same team await. A failed hydration is dropped, so the
+    /// next call tries again.
     /// </summary>
-    public Task<ITeamCoordinator> GetOrCreateAsync(TeamId team, CancellationToken ct) =>
-        _coordinators.GetOrAdd(team, id => new Lazy<Task<ITeamCoordinator>>(
-            () => CreateAsync(id), LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+    public async Task<ITeamCoordinator> GetOrCreateAsync(TeamId team, CancellationToken ct)
+    {
+        var lazy = _coordinators.GetOrAdd(team, id => new Lazy<Task<ITeamCoordinator>>(
+            () => CreateAsync(id), LazyThreadSafetyMode.ExecutionAndPublication));
+        try
+        {
+            return await lazy.Value;
+        }
+        catch
+        {
+            _coordinators.TryRemove(new KeyValuePair<TeamId, Lazy<Task<ITeamCoordinator>>>(team, lazy));
+            throw;
+        }
+    }
 
     public async Task<ITeamCoordinator> ForAgentAsync(AgentId agent, CancellationToken ct)
     {

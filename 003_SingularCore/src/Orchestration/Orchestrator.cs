@@ -548,16 +548,25 @@ public sealed class Orchestrator(
                 _openTasks[tid] = open;
                 throw new InvalidOperationException($"Task {tid} is assigned to a different agent");
             }
-            // The timer is stopped before the result is delivered. Cancelling is what makes the
+            // Results always go out at hop 0 with no conversation id. The trace is the one
+            // recorded when the task was opened, and the delegator's current root is used only
+            // when none was recorded. A failed delivery puts the record back, so the task can still
+            // be reported or time out.
+            Guid done;
+            try
+            {
+                done = await DeliverAsync(team, from, senderName, to, kind, text, null, 0, ct,
+                    taskId, open.RootRunId ?? ActiveRootRun(to));
+            }
+            catch
+            {
+                _openTasks[tid] = open;
+                throw;
+            }
+            // The timer is stopped once the result is delivered. Cancelling is what makes the
             // waiting RunDelegationTimeoutAsync return without acting.
             open.TimeoutCts.Cancel();
             open.TimeoutCts.Dispose();
-
-            // Results always go out at hop 0 with no conversation id. The trace is the one
-            // recorded when the task was opened, and the delegator's current root is used only
-            // when none was recorded.
-            var done = await DeliverAsync(team, from, senderName, to, kind, text, null, 0, ct,
-                taskId, open.RootRunId ?? ActiveRootRun(to));
             PublishTeamEvent(open.TeamId, new TeamEventPayload.TaskCompleted(tid, from, to));
             log.LogInformation("Task {TaskId} completed by {Assignee} on another machine",
                 tid, from);
@@ -864,16 +873,25 @@ public sealed class Orchestrator(
             _openTasks[taskId] = open;
             throw new InvalidOperationException($"Task {taskId} is assigned to a different agent");
         }
+        Guid resultMessageId;
+        try
+        {
+            var team = await teams.GetOrCreateAsync(open.TeamId, ct);
+            var assigneeName = team.NameOf(from) ?? from.ToString();
+            resultMessageId = await DeliverAsync(
+                team, from, assigneeName, open.Delegator,
+                kind: "task_result", result, conversationId: null, hopCount: 0, ct, taskId,
+                // The report belongs to the same trace as whatever delegated it.
+                rootRunId: open.RootRunId ?? ActiveRootRun(from));
+        }
+        catch
+        {
+            // Undelivered, the task stays open: the assignee may report again, or it times out.
+            _openTasks[taskId] = open;
+            throw;
+        }
         open.TimeoutCts.Cancel();
         open.TimeoutCts.Dispose();
-
-        var team = await teams.GetOrCreateAsync(open.TeamId, ct);
-        var assigneeName = team.NameOf(from) ?? from.ToString();
-        var resultMessageId = await DeliverAsync(
-            team, from, assigneeName, open.Delegator,
-            kind: "task_result", result, conversationId: null, hopCount: 0, ct, taskId,
-            // The report belongs to the same trace as whatever delegated it.
-            rootRunId: open.RootRunId ?? ActiveRootRun(from));
         PublishTeamEvent(open.TeamId, new TeamEventPayload.TaskCompleted(taskId, from, open.Delegator));
         log.LogInformation("Task {TaskId} completed by {Assignee}", taskId, from);
         return resultMessageId;

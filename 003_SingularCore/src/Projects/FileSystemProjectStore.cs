@@ -205,7 +205,7 @@ public sealed class FileSystemProjectStore : IProjectStore
         // Preserve unknown frontmatter keys on the way out so we don't drop fields
         // authors added by hand. Known keys we re-emit from the typed model.
         foreach (var (k, v) in a.Extra)
-            if (!d.ContainsKey(k)) d[k] = v;
+            if (!d.ContainsKey(k)) d[k] = Frontmatter.FromPassThrough(v);
         return d;
     }
 
@@ -222,7 +222,7 @@ public sealed class FileSystemProjectStore : IProjectStore
         return [v.ToString()!];
     }
 
-    /// <summary>Unknown frontmatter scalars (stringified) for pass-through (e.g. shared_agent_id).</summary>
+    /// <summary>Unknown frontmatter keys for pass-through (e.g. shared_agent_id); a list or map as its flow text.</summary>
     private static IReadOnlyDictionary<string, string> ExtraFields(
         IReadOnlyDictionary<string, object?> fields,
         IReadOnlyCollection<string> known)
@@ -233,7 +233,7 @@ public sealed class FileSystemProjectStore : IProjectStore
             if (known.Contains(k, StringComparer.Ordinal)) continue;
             // Null-valued unknown keys are dropped, so they are not written back on the next save.
             if (v is null) continue;
-            extra[k] = v.ToString() ?? "";
+            extra[k] = Frontmatter.ToPassThrough(v);
         }
         return extra;
     }

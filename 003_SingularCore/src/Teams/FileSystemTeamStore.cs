@@ -200,7 +200,7 @@ public sealed class FileSystemTeamStore : ITeamStore
         foreach (var (k, v) in m.Extra)
         {
             // Known fields win over Extra entries with the same key.
-            if (!fields.ContainsKey(k)) fields[k] = v;
+            if (!fields.ContainsKey(k)) fields[k] = Frontmatter.FromPassThrough(v);
         }
         return fields;
     }
@@ -228,9 +228,9 @@ public sealed class FileSystemTeamStore : ITeamStore
         {
             if (known.Contains(k, StringComparer.Ordinal)) continue;
             if (v is null) continue;
-            // Only the ToString text is kept, so a nested map or list is written back as that text
-            // rather than as YAML structure.
-            extra[k] = v.ToString() ?? "";
+            // A nested map or list is kept as its flow text, which is written back as the same
+            // YAML structure.
+            extra[k] = Frontmatter.ToPassThrough(v);
         }
         return extra;
     }

@@ -110,6 +110,27 @@ public static class Frontmatter
             ? $"---\n---\n{normalisedBody}"
             : $"---\n{yaml}\n---\n{normalisedBody}";
     }
+
+    /// <summary>
+    /// A field's value as pass-through text: a scalar as it is, a list or map as its flow text, which
+    /// <see cref="FromPassThrough"/> turns back into the list or map.
+    /// </summary>
+    public static string ToPassThrough(object value) => value is string s
+        ? s
+        : new SerializerBuilder().JsonCompatible().Build().Serialize(value).TrimEnd('\n');
+
+    public static object FromPassThrough(string text)
+    {
+        if (!text.StartsWith('[') && !text.StartsWith('{')) return text;
+        try
+        {
+            return new DeserializerBuilder().Build().Deserialize<object>(text) ?? text;
+        }
+        catch (YamlDotNet.Core.YamlException)
+        {
+            return text;
+        }
+    }
 }
 
 /// <summary>

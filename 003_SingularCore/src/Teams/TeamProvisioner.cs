@@ -91,8 +91,10 @@ public static class TeamProvisioner
                 // Only stopped, failed or backing-off members are started. A running member keeps
                 // running with its updated definition.
                 if (current.Status is AgentStatus.Stopped or AgentStatus.Failed or AgentStatus.Backoff)
+                {
                     await orchestrator.StartAgentAsync(current.Id, ct);
-                startedNow.Add(definition.Name);
+                    startedNow.Add(definition.Name);
+                }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

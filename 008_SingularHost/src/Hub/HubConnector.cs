@@ -64,6 +64,8 @@ public sealed class HubConnector : BackgroundService
 
 	private ConversationOutbox? _ownOutbox;
 	private UsageOutbox? _usageOutbox;
+	/// <summary>Set once a stream's hello is accepted; RunAsync reads and clears it after the drop.</summary>
+	private bool _linkUp;
 
 	public HubConnector(
 		string hubUrl,
@@ -145,6 +147,10 @@ public sealed class HubConnector : BackgroundService
 			}
 			catch (Exception ex)
 			{
+				// A stream that came up before it dropped was a success, so the wait starts again
+				// from the floor.
+				if (_linkUp) backoff = BackoffFloor;
+				_linkUp = false;
 				log.LogWarning("Hub link down ({Message}); retrying in {Backoff}s", ex.Message, backoff.TotalSeconds);
 			}
 
@@ -169,8 +175,10 @@ public sealed class HubConnector : BackgroundService
 	{
 		if (File.Exists(CredentialPath))
 		{
-			// A file whose credential is empty is ignored, and pairing runs again.
-			var stored = JsonSerializer.Deserialize<StoredHubCredential>(await File.ReadAllTextAsync(CredentialPath, ct));
+			// A file whose credential is empty, or a torn write, is ignored, and pairing runs again.
+			StoredHubCredential? stored = null;
+			try { stored = JsonSerializer.Deserialize<StoredHubCredential>(await File.ReadAllTextAsync(CredentialPath, ct)); }
+			catch (JsonException) { }
 			if (stored?.Credential is { Length: > 0 })
 				return stored.Credential;
 		}
@@ -350,6 +358,7 @@ public sealed class HubConnector : BackgroundService
 			throw new CredentialRejectedException(ack.Reason);
 
 		log.LogInformation("Hub link up ({HubUrl})", hubUrl);
+		_linkUp = true;
 
 		var subscriptions = new ConcurrentDictionary<string, IDisposable>();
 
@@ -546,8 +555,14 @@ public sealed class HubConnector : BackgroundService
 					// the id an Unsubscribe sends back as UTF-8.
 					subscriptions[request.RequestId] = subscription;
 
-					// Acknowledge the subscribe itself; events follow.
-					await Send(Ok(request.RequestId, ByteString.Empty));
+					// Acknowledge the subscribe itself; events follow. A stream that dropped meanwhile
+					// has already released its map, so this subscription is released here.
+					try { await Send(Ok(request.RequestId, ByteString.Empty)); }
+					catch
+					{
+						if (subscriptions.TryRemove(request.RequestId, out var orphan)) orphan.Dispose();
+						throw;
+					}
 					break;
 				}
 				case "Unsubscribe":

@@ -146,8 +146,10 @@ public class HubOutbox<T> : IDisposable
         }
         finally
         {
-            // Releasing in finally keeps a failed send from blocking every later pump.
-            _pump.Release();
+            // Releasing in finally keeps a failed send from blocking every later pump. An outbox
+            // disposed during the send has nothing left to release.
+            try { _pump.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 

@@ -102,10 +102,11 @@ public sealed class HubRelayedInterAgentBus : IInterAgentBus
 
                 IReadOnlyList<Guid> remote = Array.Empty<Guid>();
                 // The quiet flag swaps the hub's error text for a fixed message. An empty remote
-                // roster is common when the team has no hub team.
+                // roster is common when the team has no hub team, and an unpaired or unreachable
+                // hub answers with an RpcException.
                 try { remote = await RelayAsync(from, null, "broadcast", text, conversationId, hopCount, ct, quietWhenUnmanaged: true); }
-                catch (InvalidOperationException) when (first is not null) { /* got it locally anyway */ }
-                catch (InvalidOperationException) when (localFailure is not null) { throw localFailure; }
+                catch (Exception x) when (x is InvalidOperationException or RpcException && first is not null) { /* got it locally anyway */ }
+                catch (Exception x) when (x is InvalidOperationException or RpcException && localFailure is not null) { throw localFailure; }
 
                 // The local message id wins over a hub id when both sends succeed.
                 if (first is not null) return first.Value;

@@ -212,8 +212,14 @@ public sealed class OrchestratorRoutedCallDispatcher : IRoutedCallDispatcher
             return Deny($"agent is {agent.Status}");
 
         // The lease is recorded only after every check has passed. A repeated lease_id overwrites
-        // the agent it held before.
-        _activeLeases[grant.LeaseId] = grant.AgentId;
+        // the agent it held before. The held-lease check is made again under the lock, so two
+        // grants for one agent that both passed it above cannot both be recorded.
+        lock (_activeLeases)
+        {
+            if (_activeLeases.Values.Contains(grant.AgentId))
+                return Deny("agent is already leased");
+            _activeLeases[grant.LeaseId] = grant.AgentId;
+        }
         return new LeaseGrantDecision { Granted = true };
     }
 
@@ -254,15 +260,27 @@ public sealed class OrchestratorRoutedCallDispatcher : IRoutedCallDispatcher
                     ev => emit(ToConversationEventBytes(ev), false),
                     _ => emit(ByteString.Empty, true),
                     () => emit(ByteString.Empty, true));
-                // Backfill history after subscribing to live events.
+                // Backfill history after subscribing to live events. It stops when the subscription
+                // is disposed, and a failed read ends the stream with the closed frame.
+                var backfill = new CancellationTokenSource();
                 _ = Task.Run(async () =>
                 {
-                    foreach (var message in await _orchestrator.GetConversationHistoryAsync(id, CancellationToken.None))
+                    try
                     {
-                        await emit(new ConversationEvent { Message = ToProto(message) }.ToByteString(), false);
+                        foreach (var message in await _orchestrator.GetConversationHistoryAsync(id, backfill.Token))
+                        {
+                            backfill.Token.ThrowIfCancellationRequested();
+                            await emit(new ConversationEvent { Message = ToProto(message) }.ToByteString(), false);
+                        }
+                    }
+                    catch (OperationCanceledException) when (backfill.IsCancellationRequested) { }
+                    catch
+                    {
+                        subscription.Dispose();
+                        await emit(ByteString.Empty, true);
                     }
                 });
-                return subscription;
+                return System.Reactive.Disposables.Disposable.Create(() => { backfill.Cancel(); subscription.Dispose(); });
             }
             default:
                 throw new NotSupportedException($"Unknown subscription method '{method}'");

@@ -132,6 +132,8 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
         // ends the stream without an error status. Try* is used because cancellation, completion
         // and error can race, and only the first one counts.
         using var reg = ctx.CancellationToken.Register(() => tcs.TrySetResult());
+        // A stream takes one write at a time, so each event waits for the one before it.
+        var writes = new SemaphoreSlim(1, 1);
 
         // Disposed before the registration (reverse declaration order) once the await below
         // returns, so no more events are pushed at a finished stream.
@@ -140,6 +142,7 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
             {
                 // A failed write is only logged, so the subscription and the call stay alive until
                 // cancellation, completion or an error.
+                await writes.WaitAsync();
                 try
                 {
                     await responseStream.WriteAsync(ev.ToProto());
@@ -147,6 +150,10 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
                 catch (Exception inner)
                 {
                     _log.LogDebug(inner, "write failed");
+                }
+                finally
+                {
+                    writes.Release();
                 }
             },
             ex => tcs.TrySetException(ex),
@@ -160,10 +167,12 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
         var id = request.Id.ToDomain();
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         using var reg = ctx.CancellationToken.Register(() => tcs.TrySetResult());
+        var writes = new SemaphoreSlim(1, 1);
 
         using var sub = _orchestrator.TeamEvents(id).Subscribe(
             async ev =>
             {
+                await writes.WaitAsync();
                 try
                 {
                     await responseStream.WriteAsync(ToProto(ev));
@@ -171,6 +180,10 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
                 catch (Exception inner)
                 {
                     _log.LogDebug(inner, "write failed");
+                }
+                finally
+                {
+                    writes.Release();
                 }
             },
             ex => tcs.TrySetException(ex),
@@ -182,21 +195,17 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
     {
         var id = request.Id.ToDomain();
 
-        // Send history first.
-        var history = await _orchestrator.GetConversationHistoryAsync(id, ctx.CancellationToken);
-        // History is written before the live subscription exists, so past messages reach the
-        // client ahead of any live events.
-        foreach (var msg in history)
-        {
-            await responseStream.WriteAsync(new ConversationEvent { Message = ToProto(msg) });
-        }
-
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         using var reg = ctx.CancellationToken.Register(() => tcs.TrySetResult());
+        // Held while the history goes out, so live events wait behind it and then go one at a time.
+        var writes = new SemaphoreSlim(0, 1);
 
+        // The live subscription is made before history is read, so a message posted meanwhile is
+        // sent live if the history misses it.
         using var sub = _orchestrator.ConversationEvents(id).Subscribe(
             async ev =>
             {
+                await writes.WaitAsync();
                 try
                 {
                     // Any other ConversationStreamEvent subtype is dropped without writing
@@ -223,9 +232,26 @@ public sealed class OrchestrationGrpcService : Singular.Protocol.V1.Orchestratio
                 {
                     _log.LogDebug(inner, "conv write failed");
                 }
+                finally
+                {
+                    writes.Release();
+                }
             },
             ex => tcs.TrySetException(ex),
             () => tcs.TrySetResult());
+
+        // Send history first.
+        try
+        {
+            foreach (var msg in await _orchestrator.GetConversationHistoryAsync(id, ctx.CancellationToken))
+            {
+                await responseStream.WriteAsync(new ConversationEvent { Message = ToProto(msg) });
+            }
+        }
+        finally
+        {
+            writes.Release();
+        }
         await tcs.Task;
     }
 
