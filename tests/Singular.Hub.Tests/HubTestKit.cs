@@ -27,10 +27,10 @@ public sealed class TestHub : IAsyncDisposable
     public string Url { get; }
     public HubState State => _app.Services.GetRequiredService<HubState>();
 
-    public static async Task<TestHub> StartAsync(int port = 0)
+    public static async Task<TestHub> StartAsync()
     {
         var app = HubServer.Build([
-            "--urls", $"http://127.0.0.1:{port}",
+            "--urls", "http://127.0.0.1:0",
             "--Hub:Email", Email, "--Hub:Password", Password, "--Hub:JoinCode", JoinCode, "--Hub:StateFile", "",
             "--Logging:LogLevel:Default", "Warning",
         ]);

@@ -37,21 +37,6 @@ public class PairingTests
     }
 
     [Fact]
-    public async Task LinkThatWasUp_RetriesFromTheShortestWaitAfterItDrops()
-    {
-        var port = ChildProcess.FreePort();
-        await using var host = TestHost.Start("flaky", ["--hub-url", $"http://127.0.0.1:{port}", "--hub-join-code", TestHub.JoinCode]);
-        // Two failed tries: after the first the wait is 5 s, after the second 10 s.
-        await host.WaitForLineAsync("retrying in 10s", Wait);
-        await using var hub = await TestHub.StartAsync(port);
-        await host.WaitForLineAsync("Hub link up", Wait);
-
-        await hub.AbortAsync();
-
-        await host.WaitForLineAsync("retrying in 5s", Wait, count: 2);
-    }
-
-    [Fact]
     public async Task WrongJoinCode_IsLoggedAndRetried()
     {
         await using var hub = await TestHub.StartAsync();

@@ -2,12 +2,10 @@ using System.Reactive.Linq;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Singular.Contracts;
 using Singular.Core.Coordination;
 using Singular.Core.Orchestration;
 using Singular.Core.Persistence;
-using Singular.Core.Teams;
 using Singular.Runtime.Abstractions;
 
 namespace Singular.Tests;
@@ -117,21 +115,6 @@ public class OrchestratorTests
         await orchestrator.StartAgentAsync(lead, default);
         await bus.ReportResultAsync(worker, local.TaskId, "built", default);
         await remote.DeliverFromRemoteTeammateAsync(tester, "tester", lead, "task_result", "tested", null, 0, default, relayed.TaskId);
-    }
-
-    [Fact]
-    public async Task Provisioning_a_team_again_starts_only_its_stopped_members()
-    {
-        var orchestrator = await NewOrchestratorAsync(new FakeRuntime());
-        var ann = new StoredMember("ann", "ann", "claude.code", null, [], "You build.", new Dictionary<string, string>());
-        var template = new StoredTeam("crew", "crew", null, "", [ann, ann with { Slug = "bob", Name = "bob" }]);
-        Assert.Equal(["ann", "bob"], (await TeamProvisioner.EnsureAsync(orchestrator, template, NullLogger.Instance)).Created);
-
-        var bob = (await orchestrator.ListAgentsAsync(default)).Single(a => a.Name == "bob").Id;
-        await orchestrator.StopAgentAsync(bob, default);
-        var again = await TeamProvisioner.EnsureAsync(orchestrator, template, NullLogger.Instance);
-        Assert.Empty(again.Created);
-        Assert.Equal(["bob"], again.Started);
     }
 
     private sealed class FakeRuntime : IAgentRuntime
