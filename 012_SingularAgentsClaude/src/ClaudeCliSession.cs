@@ -176,21 +176,24 @@ public sealed class ClaudeCliSession : IAsyncDisposable
         var session = new ClaudeCliSession(proc, proc.StandardInput);
         // The pump outlives the start: it ends with the process's output, not with this call's token.
         _ = Task.Run(() => session.PumpStdoutAsync(proc, CancellationToken.None));
-        _ = Task.Run(() => session.PumpStderrAsync(proc));
+        var stderrPump = Task.Run(() => session.PumpStderrAsync(proc));
 
         using var reg = ct.Register(() => session._initReady.TrySetCanceled(ct));
         // Bound the init wait: accept either init OR a short window post-spawn
         // to confirm the process didn't crash.
-        var initWaiter = await Task.WhenAny(
+        await Task.WhenAny(
             session._initReady.Task,
             session._exited.Task,
             Task.Delay(TimeSpan.FromSeconds(3), ct));
-        // HasExited is checked as well because the process can die just as the 3-second delay wins
-        // the race. The exit code is read before DisposeAsync disposes the process, and -1 is
-        // reported only when the process is still running two seconds later.
-        if (initWaiter == session._exited.Task || proc.HasExited)
+        // The end of output is checked rather than the winner, because the pump fails init just
+        // after it marks the end and either may win. HasExited is checked as well because the
+        // process can die just as the 3-second delay wins the race. The exit code and the rest of
+        // stderr are read before DisposeAsync disposes the process, and -1 is reported only when
+        // the process is still running two seconds later.
+        if (session._exited.Task.IsCompleted || proc.HasExited)
         {
             var exitCode = proc.WaitForExit(2000) ? proc.ExitCode : -1;
+            await Task.WhenAny(stderrPump, Task.Delay(TimeSpan.FromSeconds(2)));
             await session.DisposeAsync();
             throw new InvalidOperationException(
                 $"claude CLI exited during startup (code {exitCode}). stderr: {session.Stderr.Trim()}");
