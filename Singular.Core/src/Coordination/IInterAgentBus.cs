@@ -3,10 +3,10 @@ using Singular.Contracts;
 namespace Singular.Core.Coordination;
 
 /// <summary>
-/// Team-scoped inter-agent messaging (MULTI-AGENT-BUILD.md M-A2–M-A4). Direct messages are
+/// Team-scoped inter-agent messaging. Direct messages are
 /// byte-identical API sends and draw from the recipient's existing queue slot; coordinator routing
 /// carries origin metadata and a hop counter that caps relay loops; delegation is the coordinator →
-/// member instruction path of §9 M-A4.
+/// member instruction path.
 /// </summary>
 public interface IInterAgentBus
 {

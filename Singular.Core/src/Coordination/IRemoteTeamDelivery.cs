@@ -4,7 +4,7 @@ namespace Singular.Core.Coordination;
 
 /// <summary>
 /// Seam into the mesh Transport service for cross-mind (<c>mesh://</c>) conversational delivery,
-/// delegation, and result routing. Deliberately narrow: <see cref="InterAgentBus"/> never names
+/// delegation, and result routing. Deliberately narrow: <see cref="IInterAgentBus"/> never names
 /// the wire — it classifies refs as local team members vs remote peers and delegates the latter
 /// here. The adapter in Singular.Mesh.Host injects concrete frame construction (Send/Task/Result
 /// via <c>SendFrameRpc</c>) and the peer pointer's home; keeping Singular.Core free of mesh types
@@ -14,8 +14,8 @@ public interface IRemoteTeamDelivery
 {
     /// <summary>
     /// Delivers a conversational send addressed to one of this node's own
-    /// <c>mesh://{homePeer}/{agent}</c> pointers, enqueuing on the mind's regular queue
-    /// (MULTI-AGENT-BUILD.md M-A4). Returns the send id the sender may receipt.
+    /// <c>mesh://{homePeer}/{agent}</c> pointers, enqueuing on the mind's regular queue.
+    /// Returns the send id the sender may receipt.
     /// </summary>
     Task<Guid> DeliverFromRemoteTeammateAsync(
         AgentId from,
@@ -31,7 +31,7 @@ public interface IRemoteTeamDelivery
     /// <summary>
     /// Dispatches a delegation to a remote mind through the caller-supplied <paramref name="relay"/>
     /// (which resolves the recipient's home and wraps a Task frame), persisting a pending
-    /// <see cref="DelegatedTask"/> against the same task id the frame carries. On transport failure
+    /// delegation record against the same task id the frame carries. On transport failure
     /// the row is failed and the delegator sees the error as the tool-call result — no silent drop.
     /// </summary>
     Task<DelegationReceipt> DelegateToRemoteTeammateAsync(

@@ -3,8 +3,8 @@ using Singular.Contracts;
 namespace Singular.Core.Coordination;
 
 /// <summary>
-/// The per-team coordinator seam (MULTI-AGENT-BUILD.md §3.1, M-A2). A coordinator owns exactly one
-/// team; its dialect vocabulary (SPECIALISTS.md §4.6, M-A4) is the team's MEMBER NAMES — the names
+/// The per-team coordinator seam. A coordinator owns exactly one
+/// team; its dialect vocabulary is the team's MEMBER NAMES — the names
 /// WellemexBoard's DAG sigils already reference — never raw ids. Coordinators are a registry, not a
 /// JoinableTaskFactory: teammate traffic has no required main-thread affinity.
 /// </summary>
@@ -18,8 +18,8 @@ public interface ITeamCoordinator
     string NameOf(AgentId id);
 
     /// <summary>
-    /// The visibility surface: read-only roster with owner, status, reachability
-    /// (SPECIALISTS.md §4.5 C5a). Never invents an agent the registry doesn't have.
+    /// The visibility surface: read-only roster with owner, status, reachability.
+    /// Never invents an agent the registry doesn't have.
     /// </summary>
     Task<IReadOnlyList<TeammateInfo>> RosterAsync(AgentId requester, CancellationToken ct);
 

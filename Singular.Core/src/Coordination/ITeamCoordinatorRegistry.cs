@@ -3,7 +3,7 @@ using Singular.Contracts;
 namespace Singular.Core.Coordination;
 
 /// <summary>
-/// Resolves and hydrates the process's team coordinators (MULTI-AGENT-BUILD.md §9 M-A3). A
+/// Resolves and hydrates the process's team coordinators. A
 /// coordinator is created lazily per (host, team) pair rather than eagerly on membership changes,
 /// so the registry carries no EF writes on the agent CRUD path.
 /// </summary>
@@ -17,7 +17,7 @@ public interface ITeamCoordinatorRegistry
 
     /// <summary>
     /// An agent was assigned to a team (create / update of a member). Creates-or-updates the
-    /// coordinator so a coordinator that already exists learns about a mid-run assignment (MUTABLE-ROSTER.md §4.3).
+    /// coordinator so a coordinator that already exists learns about a mid-run assignment.
     /// </summary>
     Task NotifyAgentAssignedAsync(TeamId team, AgentId agent, string name, CancellationToken ct);
 

@@ -3,9 +3,9 @@ using Singular.Contracts;
 namespace Singular.Core.Coordination;
 
 /// <summary>
-/// Policy seam for all external/user-originated prompt sends (MULTI-AGENT-BUILD.md §9 M-A2). The
+/// Policy seam for all external/user-originated prompt sends. The
 /// default is fully dependency-free; WellemexBoard Advanced wires a resource-aware gate here at its
-/// public injection point (SPECIALISTS.md §4.7). Returned handles are single-use (§8).
+/// public injection point. Returned handles are single-use.
 /// </summary>
 public interface ITurnPolicy
 {

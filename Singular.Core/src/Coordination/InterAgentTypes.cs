@@ -2,12 +2,12 @@ using Singular.Contracts;
 
 namespace Singular.Core.Coordination;
 
-// Supporting types for inter-agent coordination (MULTI-AGENT-BUILD.md §9 M-A3–M-A4): the
+// Supporting types for inter-agent coordination: the
 // metadata keys stamped onto inter-agent frames and the routing mode of a teammate message.
 
 /// <summary>
-/// Correlation metadata stamped onto inter-agent frames (MULTI-AGENT-BUILD.md §9 M-A4). Mirrors
-/// the keys ADAPTERS.md §8.6 documents for inbound origin provenance, so a remote host forwarding
+/// Correlation metadata stamped onto inter-agent frames. Mirrors
+/// the keys documented for inbound origin provenance, so a remote host forwarding
 /// a member reply locally still carries origin in one shape. Metadata is transport-only except
 /// storage; Core copies only explicitly named keys into adapter frames.
 /// </summary>
@@ -25,7 +25,7 @@ public static class InterAgentMetadata
     /// Threads inter-agent frames into one conversation.
     /// </summary>
     public const string ConversationId = "conversation_id";
-    /// <summary>Coordinator relay count; enforces <see cref="Singular.Contracts.CoordinatorPolicies.ReroutePolicy.MaxHops"/>.</summary>
+    /// <summary>Coordinator relay count; enforces <see cref="Singular.Core.Orchestration.Orchestrator.MaxHops"/>.</summary>
     public const string HopCount = "hop_count";
     /// <summary>
     /// Correlates a "task" frame with its later "result" frame.

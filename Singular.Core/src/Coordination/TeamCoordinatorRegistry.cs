@@ -6,7 +6,7 @@ using Singular.Runtime.Abstractions;
 namespace Singular.Core.Coordination;
 
 /// <summary>
-/// Singleton registry of per-team coordinators (MULTI-AGENT-BUILD.md M-A2–M-A5).
+/// Singleton registry of per-team coordinators.
 /// Coordinators are created lazily and hydrated from the persisted Agent rows.
 /// </summary>
 public sealed class TeamCoordinatorRegistry : ITeamCoordinatorRegistry

@@ -6,7 +6,7 @@ namespace Singular.Core.Coordination;
 
 /// <summary>
 /// Materializes a team template (a TeamProfile, or saved stored markdown) into instance
-/// AgentDefinitions (MULTI-AGENT-BUILD.md §3.4 — "spawn an instance from a team template").
+/// AgentDefinitions.
 ///
 /// Teams are not living topology: TeamProfile is inert and fully editable, and an instance is
 /// just an ordinary team with ordinary agents plus membership metadata (`team` config field +
@@ -21,18 +21,18 @@ public static class TeamMaterializer
     public const string RoleConfigKey = "role";
     public const string CoordinatorRole = "coordinator";
 
-    /// <summary>Member tool set → adapter Config["tools"] (PcodeTeam.yml precedent, MEMBER-RUNTIME-PROFILES.md).</summary>
+    /// <summary>Member tool set → adapter Config["tools"].</summary>
     public const string ToolsConfigKey = "tools";
 
     /// <summary>Member permission posture → adapter Config["permission_mode"] (stock claude-code posture).</summary>
     public const string PermissionModeConfigKey = "permission_mode";
 
-    /// <summary>Member launch home (ClaudeCodeLocalAdapter honours <c>workdir</c>; tilde-expanded at materialization — Process.start does not expand ~).</summary>
+    /// <summary>Member launch home (LocalProcessAgentFactory honours <c>workdir</c>; tilde-expanded at materialization — Process.Start does not expand ~).</summary>
     public const string WorkdirConfigKey = "workdir";
 
     /// <summary>
     /// Expands a leading <c>~</c> (or <c>~/</c>) to the current user's profile directory. The shell
-    /// is not involved when <c>Process.start</c> receives an argv directly, so a literal <c>~</c>
+    /// is not involved when <c>Process.Start</c> receives an argv directly, so a literal <c>~</c>
     /// becomes the llama-server <c>--model</c> path and dies with <c>failed to open file</c>.
     /// </summary>
     public static string ExpandHome(string path)
@@ -57,10 +57,10 @@ public static class TeamMaterializer
             throw new InvalidOperationException($"Team template '{template.Slug}' has no members to instantiate");
 
         // Zero coordinators is allowed. Only two or more is rejected.
-        var coordinators = template.Members.Count(IsCoordinator);
-        if (coordinators > 1)
+        var coordinatorCount = template.Members.Count(IsCoordinator);
+        if (coordinatorCount > 1)
             throw new InvalidOperationException(
-                $"Team template '{template.Slug}' declares {coordinators} coordinators; at most one is allowed");
+                $"Team template '{template.Slug}' declares {coordinatorCount} coordinators; at most one is allowed");
 
         // No workdir synthesis: memory/report paths are genuinely per-agent
         // (MemoryPathContract / AgentCapabilityContract read each member's own Extra), so a

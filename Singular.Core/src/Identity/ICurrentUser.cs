@@ -1,8 +1,8 @@
 namespace Singular.Core.Identity;
 
 /// <summary>
-/// Effective user identity for ownership stamping and queries (USER-MANAGEMENT.md §4.1–§4.3,
-/// §6). Host settings hold the named local user entries; each client (CLI profile, Desktop
+/// Effective user identity for ownership stamping and queries. Host settings hold the named
+/// local user entries; each client (CLI profile, Desktop
 /// process) binds its own entry to the <c>SINGULAR_USER</c> environment variable at launch,
 /// so two users on one machine are always distinguishable — no operator resolves a process socket.
 /// </summary>

@@ -3,10 +3,10 @@ using Singular.Contracts;
 namespace Singular.Core.Orchestration;
 
 /// <summary>
-/// Events emitted by <see cref="IOrchestrator.StreamAgentAsync"/> describing an
+/// Events emitted by <see cref="IOrchestrator.ConversationEvents"/> describing an
 /// in-flight agent reply. Two flavours so streaming consumers can render
 /// chunks live while non-streaming consumers can stay on
-/// <see cref="IOrchestrator.SendToAgentAsync(string, string, CancellationToken)"/>.
+/// <see cref="IOrchestrator.SendMessageAsync"/>.
 ///
 /// The contract is intentionally framework-agnostic (no <see cref="System.IObservable{T}"/>)
 /// so other surfaces can wrap the same primitive without inheriting Rx
@@ -14,21 +14,6 @@ namespace Singular.Core.Orchestration;
 /// </summary>
 public abstract record ConversationStreamEvent
 {
-    /// <summary>
-    /// Copy constructor used by `with` expressions on derived records; the base holds no state, so
-    /// there is nothing to copy.
-    /// </summary>
-    protected ConversationStreamEvent(ConversationStreamEvent original)
-    {
-    }
-
-    /// <summary>
-    /// Protected so only derived records, such as the nested ones below, can construct events.
-    /// </summary>
-    protected ConversationStreamEvent()
-    {
-    }
-
     /// <summary>
     /// One incremental chunk of in-flight model output. Consumers should
     /// expect a matching <see cref="FullMessage"/> later.

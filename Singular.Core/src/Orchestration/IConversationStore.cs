@@ -4,7 +4,7 @@ namespace Singular.Core.Orchestration;
 
 /// <summary>
 /// Persists conversation transcripts for resident agents so users and peers can query conversation
-/// history through MCP and Desktop UI (MULTI-AGENT-BUILD.md §6.1).
+/// history through MCP and Desktop UI.
 /// </summary>
 public interface IConversationStore
 {

@@ -3,12 +3,12 @@ using Singular.Contracts;
 namespace Singular.Core.Orchestration;
 
 /// <summary>
-/// Team-aware public service surface (MULTI-AGENT-BUILD.md §5). Agents are members of teams;
+/// Team-aware public service surface. Agents are members of teams;
 /// CreateTeam/DeleteTeam/ListTeams manage the team shell, and agent CRUD takes a team context.
 /// </summary>
 public interface IOrchestrator
 {
-    // M-A2 — team management
+    // Team management
     Task<TeamDefinition> CreateTeamAsync(string name, CancellationToken ct);
     /// <summary>
     /// Team deletion; the registry's NotifyTeamDeleted drops the matching coordinator.
@@ -45,7 +45,7 @@ public interface IOrchestrator
     IObservable<ConversationStreamEvent> ConversationEvents(AgentId id);
 
     /// <summary>
-    /// Canonical conversation-received bridge (MULTI-AGENT-BUILD.md §4.4): every newly appended
+    /// Canonical conversation-received bridge: every newly appended
     /// ConversationMessage — user sends, agent-authored (including inter-agent deliveries), system —
     /// across every mind, fired exactly once. Hosts fan these out over the wire; deliberately NOT the
     /// per-agent ConversationStreamEvent stream, which exists for the API/MCP conversation-stream
@@ -54,9 +54,9 @@ public interface IOrchestrator
     IObservable<(AgentId Agent, ConversationMessage Message)> ConversationFeed { get; }
 
     /// <summary>
-    /// Canonical turn-usage bridge (token-cost estimator, 2026-05): every recorded
+    /// Canonical turn-usage bridge: every recorded
     /// TurnUsageRecord across every mind, fired exactly once. Hosts fan these out over the wire;
-    /// deliberately NOT extracted from ClaudeCodeFile stream events, which would double-record.
+    /// deliberately NOT extracted from the claude CLI's stream-json events, which would double-record.
     /// </summary>
     IObservable<TurnUsageRecord> UsageFeed { get; }
     /// <summary>

@@ -5,8 +5,8 @@ using Singular.Contracts;
 namespace Singular.Core.Orchestration;
 
 /// <summary>
-/// The committed per-agent conversation (01-CONTEXT D-10): the role-tagged messages sent to and
-/// received from the agent's session, which IS the agent's reconstructable context (D-04). A
+/// The committed per-agent conversation: the role-tagged messages sent to and
+/// received from the agent's session, which IS the agent's reconstructable context. A
 /// session is one-shot, so this record — not the session — is what restart-with-context replays.
 /// Nothing is persisted.
 /// </summary>

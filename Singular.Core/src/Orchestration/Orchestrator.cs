@@ -392,21 +392,21 @@ public sealed class Orchestrator(
 
         // A send carrying its own run id (metadata "singular.run_id") makes that run the turn's root:
         // everything this agent's turn does — including anything it delegates — attaches there.
-        Guid? testRootRunId = metadata is not null && metadata.TryGetValue("singular.run_id", out var rr) && Guid.TryParse(rr, out var rootRun)
+        Guid? rootRunId = metadata is not null && metadata.TryGetValue("singular.run_id", out var runIdText) && Guid.TryParse(runIdText, out var rootRun)
             ? rootRun
             : null;
         var userMessage = new ConversationMessage(
             Guid.NewGuid(), id, MessageRole.User,
             text, DateTimeOffset.UtcNow,
-            testRootRunId is null ? null : new MessageContext(RootRunId: testRootRunId));
+            rootRunId is null ? null : new MessageContext(RootRunId: rootRunId));
         // Only a send with a root run is remembered for attaching replies and failures. Every send
         // still gets a turn binding.
-        if (testRootRunId is { } root)
+        if (rootRunId is { } root)
         {
             _runsByInput[userMessage.MessageId.ToString()] = (id, root);
         }
         // The binding is made before SendAsync so that even an immediate TurnCompleted finds it.
-        OpenTurnFor(id, new OpenTurn(userMessage.MessageId.ToString(), RunId: testRootRunId, testRootRunId, TaskId: null));
+        OpenTurnFor(id, new OpenTurn(userMessage.MessageId.ToString(), RunId: rootRunId, rootRunId, TaskId: null));
         AppendMessage(id, userMessage);
 
         await live.SendAsync(new AgentInput(text, metadata, userMessage.MessageId), ct);
@@ -552,10 +552,10 @@ public sealed class Orchestrator(
             // recorded when the task was opened, and the delegator's current root is used only
             // when none was recorded. A failed delivery puts the record back, so the task can still
             // be reported or time out.
-            Guid done;
+            Guid deliveredMessageId;
             try
             {
-                done = await DeliverAsync(team, from, senderName, to, kind, text, null, 0, ct,
+                deliveredMessageId = await DeliverAsync(team, from, senderName, to, kind, text, null, 0, ct,
                     taskId, open.RootRunId ?? ActiveRootRun(to));
             }
             catch
@@ -570,11 +570,11 @@ public sealed class Orchestrator(
             PublishTeamEvent(open.TeamId, new TeamEventPayload.TaskCompleted(tid, from, to));
             log.LogInformation("Task {TaskId} completed by {Assignee} on another machine",
                 tid, from);
-            return done;
+            return deliveredMessageId;
         }
         if (kind == "task")
         {
-            var tid = (Guid)taskId!;
+            var tid = taskId!.Value;
             if (_openTasks.ContainsKey(tid) || _inboundRemoteTasks.ContainsKey(tid))
             {
                 // Task ids are minted once per delegation; a repeat is a confused or hostile relay,
@@ -943,8 +943,7 @@ public sealed class Orchestrator(
         // Label every message against the agent's known identity so threads can be rendered per team.
         message = Label(id, message);
         conversations.Append(id, message);
-        var subject = ConversationSubject(id);
-        subject.OnNext(new ConversationStreamEvent.FullMessage(message));
+        ConversationSubject(id).OnNext(new ConversationStreamEvent.FullMessage(message));
         _conversationFeed.OnNext((id, message));
     }
 
@@ -1249,7 +1248,7 @@ public sealed class Orchestrator(
     /// </summary>
     private sealed class StreamingMessageBuffer
     {
-        private readonly Dictionary<string, System.Text.StringBuilder> _by = new();
+        private readonly Dictionary<string, System.Text.StringBuilder> _byMessageId = new();
 
         /// <summary>
         /// Used only from one agent's event handler, and keyed by chunk message id. The final chunk
@@ -1257,9 +1256,9 @@ public sealed class Orchestrator(
         /// </summary>
         public void Append(string id, string text)
         {
-            if (!_by.TryGetValue(id, out var sb))
+            if (!_byMessageId.TryGetValue(id, out var sb))
             {
-                _by[id] = sb = new System.Text.StringBuilder();
+                _byMessageId[id] = sb = new System.Text.StringBuilder();
             }
             sb.Append(text);
         }
@@ -1267,7 +1266,7 @@ public sealed class Orchestrator(
         public string Complete(string id)
         {
             // An id with no buffered text completes as an empty string.
-            if (!_by.Remove(id, out var sb))
+            if (!_byMessageId.Remove(id, out var sb))
             {
                 return "";
             }
@@ -1306,11 +1305,11 @@ public sealed class Orchestrator(
         // Tell the delegator, in the trace that opened the task, so it can re-delegate or proceed.
         try
         {
-            var timedOut = await teams.GetOrCreateAsync(open.TeamId, CancellationToken.None);
-            var delegatorName = timedOut.NameOf(open.Assignee) ?? open.Assignee.ToString();
+            var team = await teams.GetOrCreateAsync(open.TeamId, CancellationToken.None);
+            var assigneeName = team.NameOf(open.Assignee) ?? open.Assignee.ToString();
             // The minutes use the "0.#" format: a 10-minute timeout prints "10", and a 90-second
             // one prints "1.5".
-            var prompt = $"[task-timeout — task {open.TaskId}] \"{delegatorName}\" did not report a result within {_coordination.DelegationTimeout.TotalMinutes:0.#} minutes. Re-delegate, ask them directly, or proceed without it.";
+            var prompt = $"[task-timeout — task {open.TaskId}] \"{assigneeName}\" did not report a result within {_coordination.DelegationTimeout.TotalMinutes:0.#} minutes. Re-delegate, ask them directly, or proceed without it.";
             // The system message reaches its target as a user turn, so its origin is said the same
             // way an inter-agent envelope says it.
             var metadata = new Dictionary<string, string>

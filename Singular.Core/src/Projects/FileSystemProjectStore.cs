@@ -59,8 +59,10 @@ public sealed class FileSystemProjectStore : IProjectStore
         var dir = Path.Combine(_root, project.Slug);
         Directory.CreateDirectory(Path.Combine(dir, "members"));
 
-        var meta = Frontmatter.Serialize(ProjectFields(project), project.Notes);
-        await WriteAtomicAsync(Path.Combine(dir, "project.md"), meta, ct);
+        await WriteAtomicAsync(
+            Path.Combine(dir, "project.md"),
+            Frontmatter.Serialize(ProjectFields(project), project.Notes),
+            ct);
 
         // Reconcile members/ — drop any files for agents no longer in the team, then write fresh.
         var current = project.Team.Agents
@@ -120,7 +122,7 @@ public sealed class FileSystemProjectStore : IProjectStore
         var repoPath = ReadString(fm.Fields, "repo_path") ?? "";
         var baseBranch = ReadString(fm.Fields, "base_branch") ?? "";
         var mode = ParseMode(ReadString(fm.Fields, "worktree_mode"));
-        var shared = ReadString(fm.Fields, "shared_worktree_path");
+        var sharedWorktreePath = ReadString(fm.Fields, "shared_worktree_path");
         var notes = fm.Body.TrimEnd('\n');
 
         var members = new List<ProjectAgent>();
@@ -152,7 +154,7 @@ public sealed class FileSystemProjectStore : IProjectStore
             Notes: fm.Body.TrimEnd('\n'),
             Agents: members);
 
-        return new StoredProject(slug, name, createdAt, repoPath, baseBranch, mode, shared, notes, team);
+        return new StoredProject(slug, name, createdAt, repoPath, baseBranch, mode, sharedWorktreePath, notes, team);
     }
 
     private static async Task WriteAtomicAsync(string path, string contents, CancellationToken ct)

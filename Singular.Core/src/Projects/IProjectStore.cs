@@ -3,7 +3,7 @@ using Singular.Contracts;
 namespace Singular.Core.Projects;
 
 /// <summary>
-/// Persistence seam for projects (MULTI-AGENT-BUILD.md §3.2, §6; §9 M-A1). A Project is the
+/// Persistence seam for projects. A Project is the
 /// stored-profile kind a team instantiates from: one provisioning step (repo check + git
 /// worktrees per the declared policy) creates isolated per-member workspaces and returns the
 /// ready-to-spawn team shape. Each member then launches inside its own isolated worktree.
@@ -34,14 +34,14 @@ public interface IProjectStore
 }
 
 /// <summary>
-/// How a project's team provisions working directories (PLAN.md §2.3 settled: per-member isolated
+/// How a project's team provisions working directories (per-member isolated
 /// workspaces by default; a declared policy may offer shared/explicit modes).
 /// </summary>
 public enum WorktreeMode
 {
     /// <summary>
     /// Every member gets its own <c>singular/{project}/{member}</c> branch and worktree — isolation
-    /// by default (PLAN.md §2.3):
+    /// by default:
     ///
     /// <code>
     /// ~/worktrees/{repo}/singular-{project}-{member}    ← each member's launch home

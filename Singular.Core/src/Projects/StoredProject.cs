@@ -1,6 +1,6 @@
 namespace Singular.Core.Projects;
 
-/// <summary>A project record as persisted in the projects.yaml index.</summary>
+/// <summary>A project record as persisted in its project.md.</summary>
 public sealed record StoredProject(
     string Slug,
     string Name,

@@ -38,7 +38,7 @@ public sealed class FileSystemTeamStore : ITeamStore
 
     public Task<IReadOnlyList<StoredTeam>> ListAsync(CancellationToken ct)
     {
-        var kinds = new List<StoredTeam>();
+        var teams = new List<StoredTeam>();
         // Ordinal ordering keeps the listing order stable across file systems, whose own
         // enumeration order is not guaranteed.
         foreach (var teamDir in Directory.EnumerateDirectories(_root).OrderBy(p => p, StringComparer.Ordinal))
@@ -51,14 +51,14 @@ public sealed class FileSystemTeamStore : ITeamStore
             {
                 var team = LoadTeam(teamDir, slug);
                 // A directory without team.md yields null and is dropped without any warning.
-                if (team is not null) kinds.Add(team);
+                if (team is not null) teams.Add(team);
             }
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Skipping malformed team at {Dir}", teamDir);
             }
         }
-        return Task.FromResult<IReadOnlyList<StoredTeam>>(kinds);
+        return Task.FromResult<IReadOnlyList<StoredTeam>>(teams);
     }
 
     /// <summary>

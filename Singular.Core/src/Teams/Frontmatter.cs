@@ -34,7 +34,7 @@ public static class Frontmatter
         // Find the closing delimiter. It must be its own line; an inline
         // "---" inside a YAML value is fine (e.g. a horizontal-rule comment)
         // but the fence itself always starts at column 0.
-        const int searchFrom = 3 + 1; // skip the opening "---\n"
+        var searchFrom = Delimiter.Length + 1; // skip the opening "---\n"
         // Starting at index 3 lets the opening fence's newline double as the closing fence's
         // leading one. So "---\n---\nbody" gives close = 3, empty YAML and body "body".
         var close = normalised.IndexOf("\n" + Delimiter + "\n", searchFrom - 1, StringComparison.Ordinal);
