@@ -1,6 +1,6 @@
 namespace Singular.Contracts;
 
-/// <summary>Well-known capability flags (open strings, §3.5). Namespace with '.' per spec §5.3.4.</summary>
+/// <summary>Well-known capability flags (open strings). Namespace with '.'.</summary>
 public static class Capabilities
 {
     public const string Conversation = "conversation";

@@ -2,7 +2,7 @@ namespace Singular.Contracts;
 
 /// <summary>
 /// A single event in a team's event log.
-/// Sequence is assigned by the shepherd when the event is appended (monotonic per team).
+/// Sequence is assigned by the orchestrator when the event is appended (monotonic per team).
 /// </summary>
 public sealed record TeamEvent(
     Guid EventId,

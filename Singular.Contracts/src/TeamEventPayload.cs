@@ -3,7 +3,7 @@ namespace Singular.Contracts;
 /// <summary>
 /// The actual change carried by a TeamEvent. Every state mutation in the swarm
 /// is recorded as one of these variants — events are the source of truth, and
-/// TeamState is a projection of them.
+/// the team's state is a projection of them.
 /// </summary>
 public abstract record TeamEventPayload
 {

@@ -3,7 +3,7 @@ namespace Singular.Contracts;
 /// <summary>
 /// One model's tally within a turn: tokens by kind plus the billed cost. A turn can fan out
 /// across several models, so a TurnUsage carries one of these per distinct model. Kind-specific
-/// tokens live in typed columns rather than a heterogeneous array (§19), but mirror the Anthropic
+/// tokens live in typed columns rather than a heterogeneous array, but mirror the Anthropic
 /// kinds so a token-granular price sheet can reconstruct the bill.
 /// </summary>
 public sealed record ModelUsage(
@@ -18,7 +18,7 @@ public sealed record ModelUsage(
     long? CostMicroUsd = null)
 {
     /// <summary>Converts a decimal USD figure to whole micro-USD, or null when there is no figure.
-    /// The single seam that keeps creeping float dust out of the store (§4).</summary>
+    /// The single seam that keeps creeping float dust out of the store.</summary>
     public static long? ToMicroUsd(double? usd) =>
         usd is { } v && double.IsFinite(v) && v >= 0 ? (long)Math.Round(v * 1_000_000) : null;
 }
@@ -28,10 +28,10 @@ public sealed record TurnUsage(
     IReadOnlyList<ModelUsage> Models,   // one entry per distinct model
     long DurationMs = 0,                // wall duration of the turn (hook envelope)
     long ApiDurationMs = 0,             // time actually waiting on the model API
-    int ModelTurns = 0);                // 1-based count of agentic turns = steps in ChildrenJson
+    int ModelTurns = 0);                // 1-based count of agentic turns
 
-/// <summary>One completed turn, ready to be appended to the usage store (§19). Agent and team
-/// labels are denormalized so because-why queries (§24) don't have to join to the registry for
+/// <summary>One completed turn, ready to be appended to the usage store. Agent and team
+/// labels are denormalized so because-why queries don't have to join to the registry for
 /// names — a turn's record stays true even after the agent is stopped and re-spawned.</summary>
 public sealed record TurnUsageRecord(
     Guid TurnId,
@@ -39,8 +39,8 @@ public sealed record TurnUsageRecord(
     string AgentName,
     TeamId? TeamId,
     string? TeamName,
-    Guid? RunId,                   // caller-supplied correlation (§5.1); null for agent-owned loops
-    Guid? RootRunId,               // the run the work was ultimately caused by (§5.2 / §15)
+    Guid? RunId,                   // caller-supplied correlation; null for agent-owned loops
+    Guid? RootRunId,               // the run the work was ultimately caused by
     Guid? TaskId,                  // the team task this agent was working, if any — set by the
                                    // framework from the assignment, never reported by the agent
     bool Ok,                       // CC reported a success or is_error=false result
