@@ -25,7 +25,7 @@ public sealed record ToolManifest(
     public const string FileName = "tool.json";
 
     /// <summary>
-    /// The bridge every agent is given so it can talk to its own team (<see cref="McpServerWorker"/>).
+    /// The bridge every agent is given so it can talk to its own team (<c>McpStdioServer</c>).
     /// A tool that declares this name would silently replace that bridge in the same merged
     /// <c>--mcp-config</c>, so a tool may not declare it.
     /// </summary>
