@@ -7,7 +7,6 @@ namespace Singular.Agents.Claude;
 /// Required: <see cref="AgentId"/> and <see cref="SocketPath"/>.
 /// Optional: <see cref="Model"/>, <see cref="SystemPrompt"/>, <see cref="ClaudeExecutable"/>.
 /// </summary>
-/// <summary>Initializes a new <see cref="ClaudeAgentArgs"/> with the given parameters.</summary>
 public sealed record ClaudeAgentArgs(
     string AgentId,
     string SocketPath,

@@ -6,7 +6,7 @@ namespace Singular.Agents.Claude;
 /// <param name="ExecutablePath">Path to the claude executable. Defaults to <c>claude</c>
 /// resolved via PATH.</param>
 /// <param name="Model">Model id (e.g. <c>claude-opus-4-7</c>, <c>claude-sonnet-4-6</c>).</param>
-/// <param name="SystemPrompt">Role prompt passed via <c>--system-prompt</c>.</param>
+/// <param name="SystemPrompt">Role prompt passed via <c>--append-system-prompt</c>.</param>
 /// <param name="WorkingDirectory">Working directory for the spawned process.</param>
 /// <param name="McpConfigPath">Optional path to an MCP config JSON; passed as
 /// <c>--mcp-config &lt;path&gt;</c>.</param>

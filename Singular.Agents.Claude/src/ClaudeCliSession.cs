@@ -363,24 +363,24 @@ public sealed class ClaudeCliSession : IAsyncDisposable
             string? line;
             while ((line = await proc.StandardOutput.ReadLineAsync(ct)) is not null)
             {
-                var obj = ParseLine(line);
-                if (obj is null)
+                var raw = ParseLine(line);
+                if (raw is null)
                     continue;
 
-                var type = obj["type"]?.GetValue<string>();
-                var subtype = obj["subtype"]?.GetValue<string>();
+                var type = raw["type"]?.GetValue<string>();
+                var subtype = raw["subtype"]?.GetValue<string>();
 
                 // The init event is captured here and also queued. The first turn then reads it
                 // and skips it as "system".
                 if (type == "system" && subtype == "init")
                 {
-                    CaptureInit(obj);
-                    _initReady.TrySetResult(obj);
+                    CaptureInit(raw);
+                    _initReady.TrySetResult(raw);
                 }
 
                 // The unbounded channel never makes this wait. It fails only after the writer is
                 // completed, for example by DisposeAsync, and the general catch handles that.
-                await _events.Writer.WriteAsync(obj, ct);
+                await _events.Writer.WriteAsync(raw, ct);
             }
         }
         catch (OperationCanceledException)
