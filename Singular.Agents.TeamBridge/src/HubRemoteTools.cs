@@ -117,18 +117,18 @@ public sealed class HubRemoteTools : IDisposable
                 var req = new FindAgentsRequest { OnlineOnly = true, LendableOnly = args?["lendable_only"]?.GetValue<bool>() ?? false };
                 req.RequiredCapabilities.AddRange(Capabilities(args));
                 var resp = await client.FindAgentsAsync(req, md, cancellationToken: ct);
-                var arr = new JsonArray();
-                foreach (var f in resp.Agents)
-                    arr.Add(new JsonObject
+                var agents = new JsonArray();
+                foreach (var found in resp.Agents)
+                    agents.Add(new JsonObject
                     {
-                        ["machine_id"] = f.MachineId,
-                        ["machine_name"] = f.MachineName,
-                        ["agent_id"] = f.Agent.AgentId,
-                        ["agent_name"] = f.Agent.Name,
-                        ["capabilities"] = new JsonArray(f.Agent.Capabilities.Select(c => (JsonNode?)c).ToArray()),
-                        ["lendable"] = f.Agent.Lendable
+                        ["machine_id"] = found.MachineId,
+                        ["machine_name"] = found.MachineName,
+                        ["agent_id"] = found.Agent.AgentId,
+                        ["agent_name"] = found.Agent.Name,
+                        ["capabilities"] = new JsonArray(found.Agent.Capabilities.Select(c => (JsonNode?)c).ToArray()),
+                        ["lendable"] = found.Agent.Lendable
                     });
-                return (arr.ToJsonString(), false);
+                return (agents.ToJsonString(), false);
             }
 
             case "borrow_agent":
@@ -141,14 +141,14 @@ public sealed class HubRemoteTools : IDisposable
                 // is read as a grant.
                 if (resp.ResultCase == BorrowAgentResponse.ResultOneofCase.DeniedReason)
                     return ($"Borrow denied: {resp.DeniedReason}", true);
-                var g = resp.Granted;
+                var grant = resp.Granted;
                 return (new JsonObject
                 {
-                    ["lease_id"] = g.LeaseId,
-                    ["machine_id"] = g.LenderMachineId,
-                    ["agent_id"] = g.AgentId,
-                    ["agent_name"] = g.AgentName,
-                    ["expires_at"] = g.ExpiresAt.ToDateTimeOffset().ToString("O")
+                    ["lease_id"] = grant.LeaseId,
+                    ["machine_id"] = grant.LenderMachineId,
+                    ["agent_id"] = grant.AgentId,
+                    ["agent_name"] = grant.AgentName,
+                    ["expires_at"] = grant.ExpiresAt.ToDateTimeOffset().ToString("O")
                 }.ToJsonString(), false);
             }
 
@@ -233,9 +233,9 @@ public sealed class HubRemoteTools : IDisposable
             var client = new HubDesktopGateway.HubDesktopGatewayClient(_channel);
             // Sign-in carries no bearer metadata; the stored machine credential is what
             // authenticates it.
-            var sign = await client.SignInMachineAsync(new SignInMachineRequest { MachineId = machineId, Credential = credential }, cancellationToken: ct);
-            _token = sign.Token;
-            _tokenExpires = sign.ExpiresAt.ToDateTimeOffset();
+            var signIn = await client.SignInMachineAsync(new SignInMachineRequest { MachineId = machineId, Credential = credential }, cancellationToken: ct);
+            _token = signIn.Token;
+            _tokenExpires = signIn.ExpiresAt.ToDateTimeOffset();
             // Set only after the hub accepted the sign-in, so a failure leaves the expiry stale
             // and the next call tries again.
             _client = client;
