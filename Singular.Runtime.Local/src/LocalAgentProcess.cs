@@ -84,7 +84,7 @@ public sealed class LocalAgentProcess : IAgent, IAsyncDisposable
 
         try
         {
-            var spec = _launchSpec.WithVariable("SINGULAR_LAUNCH_TOKEN", token);
+            var spec = _launchSpec.WithVariable(LaunchToken.EnvironmentVariable, token);
             _process = await _launcher.LaunchAsync(spec, ct).ConfigureAwait(false);
             _stderrSubscription = _process.StderrLines.Subscribe(line =>
                 _log.LogWarning("Agent {AgentId} stderr: {Line}", Id, line));
@@ -129,7 +129,7 @@ public sealed class LocalAgentProcess : IAgent, IAsyncDisposable
 
     private void OnAgentEvent(AgentEvent ev)
     {
-        // Hello establishes the contractual capability set (Contract/AgentProtocol).
+        // Hello establishes the contractual capability set.
         if (ev.Payload is AgentEventPayload.Hello hello)
         {
             // Each Hello replaces the whole capability set and compares names ordinally; a

@@ -25,6 +25,6 @@ public sealed record MaterializedTools(
     /// A shared empty plan. IsEmpty is true on it and its RequiredEnvironment is empty.
     /// </summary>
     public static readonly MaterializedTools None =
-        new((IReadOnlyList<McpServerSpec>)Array.Empty<McpServerSpec>(), (IReadOnlyList<string>)Array.Empty<string>(),
-            (IReadOnlyList<string>)Array.Empty<string>(), (IReadOnlyList<string>)Array.Empty<string>(), (string?)null);
+        new(Array.Empty<McpServerSpec>(), Array.Empty<string>(),
+            Array.Empty<string>(), Array.Empty<string>(), null);
 }

@@ -1,7 +1,7 @@
 namespace Singular.Runtime.Local;
 
 /// <summary>
-/// Everything ProcessManager needs to start an agent process: the executable,
+/// Everything IProcessLauncher needs to start an agent process: the executable,
 /// its arguments, working directory, and environment overrides.  Assembled by
 /// the factory from a typed tool/agent configuration.
 /// </summary>

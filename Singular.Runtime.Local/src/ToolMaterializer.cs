@@ -105,7 +105,7 @@ public static class ToolMaterializer
                         break;
 
                     case ToolKind.Agent:
-                        // Personas need no work at launch: `Source.ClaudeAgentsDirectory()` is
+                        // Personas need no work at launch: they are
                         // already surfaced raw by the provider, so a name in
                         // `"bundles": ["security-reviewer"]` resolves without anything being
                         // copied.
@@ -174,8 +174,7 @@ public static class ToolMaterializer
 
         // Blank names are dropped here because array entries are trimmed but not filtered. For
         // example, ["redis", "  "] becomes {"redis"}.
-        var set = names.Where(static s => s.Length > 0).ToHashSet(StringComparer.Ordinal);
-        return set;
+        return names.Where(static s => s.Length > 0).ToHashSet(StringComparer.Ordinal);
     }
 
     /// <summary>
