@@ -93,13 +93,13 @@ public class Program
                 o.AgentEnvironmentPassthrough = hostOptions.AgentEnvironmentList();
                 // Inject the BCL team-bridge child process to every agent. AgentRuntimeService
                 // augments args at Prepare-time with `--team-session <id>` and `--team-label <name>`.
-                if (ResolveTeamBridgeSpec(hostOptions) is var (teamBridgeExe, teamBridgeArgs2))
+                if (ResolveTeamBridgeSpec(hostOptions) is var (teamBridgeExe, baseTeamBridgeArgs))
                 {
                     // With a hub, the bridge's discovery reads the hub-backed store — give it the
                     // hub URL + Ed25519 dir so it mirrors into that store rather than the
                     // filesystem. Without a hub it keeps the filesystem fallback (xcopy /
                     // no-agent-host deployments).
-                    var teamBridgeArgs = teamBridgeArgs2.ToList();
+                    var teamBridgeArgs = baseTeamBridgeArgs.ToList();
                     // This uses the same whitespace test as the hub registration below, so the
                     // bridge gets hub arguments exactly when the hub relay is registered.
                     if (!string.IsNullOrWhiteSpace(hostOptions.HubUrl))
@@ -312,7 +312,7 @@ public class Program
             return (options.TeamBridgeExecutable, []);
         }
         var dll = options.TeamBridgeAssembly ?? FindAgentAssembly("Singular.Agents.TeamBridge");
-        return dll is null ? null : ("dotnet", (IReadOnlyList<string>)new[] { dll });
+        return dll is null ? null : ("dotnet", new[] { dll });
     }
 
     /// <summary>

@@ -5,10 +5,10 @@ using Singular.Hub.Protocol.V1;
 
 /// <summary>
 ///   The link's conversation outbox: every fact <see cref="IConversationSource"/> announces, held
-///   for the Hub (HUBPRO-030, HUBPRO-076). A push stays queued for a while after it reached the wire,
+///   for the Hub. A push stays queued for a while after it reached the wire,
 ///   so a Hub that lost its half of the outbox is replayed it on the next attach — and nothing
 ///   notices, because the domain behind the source has neither reconnected nor done anything
-///   differently (SOLIL-HUB-028).
+///   differently.
 /// </summary>
 public sealed class ConversationOutbox(
     IConversationSource source, int capacity = ConversationOutbox.DefaultCapacity, TimeProvider? clock = null)

@@ -423,17 +423,17 @@ public sealed class HubConnector : BackgroundService
 			// heartbeat interval later (15s).
 			while (!ct.IsCancellationRequested && !readLoop.IsCompleted)
 			{
-				var agents = await directory.BuildSnapshotAsync(ct);
+				var directorySnapshot = await directory.BuildSnapshotAsync(ct);
 				// The serialized bytes serve as the change check, so the snapshot is resent only
 				// when its bytes differ. Each new stream starts with no last snapshot, so the hub
 				// always gets a full one after a reconnect.
-				var fingerprint = agents.ToByteString();
+				var fingerprint = directorySnapshot.ToByteString();
 
 				if (lastSnapshot is null || !fingerprint.Equals(lastSnapshot))
 				{
-					await Send(new HostToHub { DirectorySnapshot = agents });
+					await Send(new HostToHub { DirectorySnapshot = directorySnapshot });
 					lastSnapshot = fingerprint;
-					log.LogDebug("Published directory snapshot ({Count} agents)", agents.Agents.Count);
+					log.LogDebug("Published directory snapshot ({Count} agents)", directorySnapshot.Agents.Count);
 				}
 
 				await Send(new HostToHub

@@ -7,18 +7,18 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-///   A link's outbox (HUBPRO-030): the facts a node has told the Hub, capped at
-///   <see cref="Capacity"/> pushes (HUBPRO-031) and dropped oldest-first past it. A push stays
-///   queued for <see cref="ResendWindow"/> after it reached the wire (HUBPRO-076), so a Hub that lost
+///   A link's outbox: the facts a node has told the Hub, capped at
+///   <see cref="Capacity"/> pushes and dropped oldest-first past it. A push stays
+///   queued for <see cref="ResendWindow"/> after it reached the wire, so a Hub that lost
 ///   its half of the outbox is replayed what it was recently sent; past that window it is evicted.
 ///
-///   Shields the domain from the link (HUBPRO-030): the runtime connects, reconnects and replays
+///   Shields the domain from the link: the runtime connects, reconnects and replays
 ///   freely and the session domain behind <see cref="_subscription"/> stays untouched, because
 ///   nothing it has emitted is lost — it waits here instead. A push not yet on the wire and one the
-///   Hub has not yet acknowledged are the same thing to everything above (HUBPRO-031).
+///   Hub has not yet acknowledged are the same thing to everything above.
 ///
-///   The queue is the surface the persistence decision (HUBPRO-062) acts behind: it is in memory
-///   today, and when state survival is judged worth storing (SOLIL-HUB-056) it can be stored without
+///   The queue is the surface the persistence decision acts behind: it is in memory
+///   today, and when state survival is judged worth storing it can be stored without
 ///   the protocol above it changing — the Hub already treats a node that lost its outbox exactly like
 ///   one that lost its connection.
 /// </summary>
@@ -26,7 +26,7 @@ using System.Threading.Tasks;
 public class HubOutbox<T> : IDisposable
     where T : class
 {
-    /// <summary>The outbox's default capacity (HUBPRO-080).</summary>
+    /// <summary>The outbox's default capacity.</summary>
     public const int DefaultCapacity = 5000;
 
     private readonly TimeProvider _clock;
@@ -47,13 +47,13 @@ public class HubOutbox<T> : IDisposable
         _subscription = subscribe(EnqueueAsync);
     }
 
-    /// <summary>The configured capacity (HUBPRO-080) — the ceiling past which the oldest push is dropped.</summary>
+    /// <summary>The configured capacity — the ceiling past which the oldest push is dropped.</summary>
     public int Capacity { get; }
 
-    /// <summary>How many pushes have been dropped past <see cref="Capacity"/> (HUBPRO-031, HUBPRO-082).</summary>
+    /// <summary>How many pushes have been dropped past <see cref="Capacity"/>.</summary>
     public long Dropped { get; private set; }
 
-    /// <summary>How many pushes are queued but not yet on the wire (HUBPRO-082).</summary>
+    /// <summary>How many pushes are queued but not yet on the wire.</summary>
     public int Pending
     {
         // This is a linear count under the lock.
@@ -75,8 +75,8 @@ public class HubOutbox<T> : IDisposable
     }
 
     /// <summary>
-    ///   Connects the outbox to a wire and pumps every push until the wire goes (HUBPRO-030) —
-    ///   resending any push that reached the wire within <see cref="ResendWindow"/> (HUBPRO-076).
+    ///   Connects the outbox to a wire and pumps every push until the wire goes —
+    ///   resending any push that reached the wire within <see cref="ResendWindow"/>.
     ///   Disposing the returned handle leaves the outbox intact, which is precisely what makes a
     ///   reconnect event-free above this type.
     /// </summary>
@@ -85,7 +85,7 @@ public class HubOutbox<T> : IDisposable
         lock (_gate)
         {
             // A push sent within the window is resent: the Hub may have lost it with its half of
-            // the conversation (HUBPRO-076).
+            // the conversation.
             var cutoff = _clock.GetUtcNow() - ResendWindow;
             // For example, attaching at t=100 s with a 60 s window makes pushes sent at t≥40 s
             // pending again. Older sent pushes stay sent and are not resent.
@@ -128,7 +128,7 @@ public class HubOutbox<T> : IDisposable
                 catch
                 {
                     // The wire dropped mid-push: forget it, so nothing is evicted and nothing is
-                    // reported to whoever is producing facts (HUBPRO-030).
+                    // reported to whoever is producing facts.
                     lock (_gate)
                         if (ReferenceEquals(_send, send))
                             _send = null;
@@ -171,7 +171,7 @@ public class HubOutbox<T> : IDisposable
         while (_entries.Count > Capacity)
         {
             if (!Acknowledged(_entries.First!))
-                Dropped++;             // a push the Hub had not yet seen, dropped (HUBPRO-031/060)
+                Dropped++;             // a push the Hub had not yet seen, dropped
             _entries.RemoveFirst();
         }
     }
@@ -183,14 +183,14 @@ public class HubOutbox<T> : IDisposable
         _pump.Dispose();
     }
 
-    /// <summary>How long a push stays queued after it reached the wire (HUBPRO-076, HUBPRO-060).</summary>
+    /// <summary>How long a push stays queued after it reached the wire.</summary>
     public static readonly TimeSpan ResendWindow = TimeSpan.FromSeconds(60);
 
     private sealed class Entry(T push)
     {
         public T Push { get; } = push;
 
-        /// <summary>When the push reached the wire, or <see langword="null"/> while it is queued (HUBPRO-082).</summary>
+        /// <summary>When the push reached the wire, or <see langword="null"/> while it is queued.</summary>
         public DateTimeOffset? SentAt { get; set; }
     }
 

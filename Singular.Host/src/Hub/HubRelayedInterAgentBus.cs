@@ -40,18 +40,18 @@ public sealed class HubRelayedInterAgentBus : IInterAgentBus
     {
         var mates = (await local.ListTeammatesAsync(requester, ct)).ToList();
 
-        foreach (var remote in await RemoteTeammatesAsync(requester, ct))
+        foreach (var remoteMate in await RemoteTeammatesAsync(requester, ct))
         {
             // Hub entries whose id is not a GUID are skipped so that one of them cannot fail the
             // whole list.
-            if (!Guid.TryParse(remote.AgentId, out var id)) continue;
+            if (!Guid.TryParse(remoteMate.AgentId, out var id)) continue;
             if (mates.Any(m => m.Id.Value == id)) continue;   // a local agent is the same agent
             // The hub's status number is cast straight to the local protocol enum, so both sides
             // must number statuses the same way.
             mates.Add(new TeammateInfo(
-                new AgentId(id), remote.Name,
-                ProtoConverters.ToDomain((Singular.Protocol.V1.AgentStatusProto)remote.Status),
-                remote.Capabilities.ToHashSet(StringComparer.Ordinal)));
+                new AgentId(id), remoteMate.Name,
+                ProtoConverters.ToDomain((Singular.Protocol.V1.AgentStatusProto)remoteMate.Status),
+                remoteMate.Capabilities.ToHashSet(StringComparer.Ordinal)));
         }
         return mates;
     }
@@ -100,17 +100,17 @@ public sealed class HubRelayedInterAgentBus : IInterAgentBus
                 try { first = await local.SendToTeammateAsync(from, to, mode, text, conversationId, hopCount, ct); }
                 catch (InvalidOperationException x) { localFailure = x; }   // no local teammates is normal here
 
-                IReadOnlyList<Guid> remote = Array.Empty<Guid>();
+                IReadOnlyList<Guid> remoteIds = Array.Empty<Guid>();
                 // The quiet flag swaps the hub's error text for a fixed message. An empty remote
                 // roster is common when the team has no hub team, and an unpaired or unreachable
                 // hub answers with an RpcException.
-                try { remote = await RelayAsync(from, null, "broadcast", text, conversationId, hopCount, ct, quietWhenUnmanaged: true); }
+                try { remoteIds = await RelayAsync(from, null, "broadcast", text, conversationId, hopCount, ct, quietWhenUnmanaged: true); }
                 catch (Exception x) when (x is InvalidOperationException or RpcException && first is not null) { /* got it locally anyway */ }
                 catch (Exception x) when (x is InvalidOperationException or RpcException && localFailure is not null) { throw localFailure; }
 
                 // The local message id wins over a hub id when both sends succeed.
                 if (first is not null) return first.Value;
-                if (remote.Count > 0) return remote[0];
+                if (remoteIds.Count > 0) return remoteIds[0];
                 throw localFailure ?? new InvalidOperationException("Broadcast failed: no reachable teammates");
             }
 
@@ -126,9 +126,9 @@ public sealed class HubRelayedInterAgentBus : IInterAgentBus
     {
         // This uses the same local test as a direct send: the sender itself, or a live local
         // agent.
-        var local = from == to || await orchestrator.GetAgentAsync(to, ct) is not null;
-        if (local || remote is null)
-            return await this.local.DelegateTaskAsync(from, to, task, ct);
+        var isLocal = from == to || await orchestrator.GetAgentAsync(to, ct) is not null;
+        if (isLocal || remote is null)
+            return await local.DelegateTaskAsync(from, to, task, ct);
 
         // The remote delivery picks the task id and passes it in. The hub message carries that id
         // so the worker's report can be matched back.

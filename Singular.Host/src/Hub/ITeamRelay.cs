@@ -3,7 +3,7 @@ using Singular.Hub.Protocol.V1;
 namespace Singular.Host.Hub;
 
 /// <summary>
-/// Backend hook for the team-relay slice: relays a team message from a sender agent to a
+/// Backend hook for the team relay: relays a team message from a sender agent to a
 /// recipient agent, and lists the teammates of an agent.
 /// </summary>
 public interface ITeamRelay

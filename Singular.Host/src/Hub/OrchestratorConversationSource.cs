@@ -21,7 +21,7 @@ public sealed class OrchestratorConversationSource : IConversationSource
         // and pushes can overlap.
         return orchestrator.ConversationFeed.Subscribe(item =>
         {
-            emit(ToPush(item.Item1, item.Item2));
+            emit(ToPush(item.Agent, item.Message));
         });
     }
 

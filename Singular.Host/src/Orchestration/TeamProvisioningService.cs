@@ -12,19 +12,19 @@ using Singular.Core.Teams;
 
 /// <summary>
 ///   Brings the node's declared teams into existence once the host is live — the deploy-time
-///   expression of SOLIL-TEAM-018 (a node lives off its own teams.json) and SOLIL-TEAM-020 (it adopts,
-///   by method, those already running and creates whatever is missing).
+///   expression of two rules: a node lives off its own teams.json, and it adopts,
+///   by method, those already running and creates whatever is missing.
 ///
 ///   Deliberately a background service, not a stage of booting: <see cref="TeamProvisioner"/> places
-///   requestors and drops an instruction into each one, so it needs the control session
-///   (SOLIL-ORCH-028), the model catalog and the messaging host behind the Orchestrator — none of
+///   requestors and drops an instruction into each one, so it needs the control session,
+///   the model catalog and the messaging host behind the Orchestrator — none of
 ///   which exist until the server is listening. Provisioning at start-up would do the work for the
 ///   *previous* instance: the requestor answers the delegate and exits, its parent goes with it, and
-///   the whole team would vanish the moment the work was done (SOLIL-TEAM-053).
+///   the whole team would vanish the moment the work was done.
 ///
 ///   Waiting on <see cref="IHostApplicationLifetime.ApplicationStarted"/> means the gap between "a
 ///   requestor asked for a team" and "a team exists" never outlives the host, and a team that fails
-///   to come up is logged rather than allowed to stop the node serving (SOLIL-TEAM-054): the team a
+///   to come up is logged rather than allowed to stop the node serving: the team a
 ///   machine declares is not more important than the node itself.
 /// </summary>
 public sealed class TeamProvisioningService : BackgroundService
@@ -83,8 +83,7 @@ public sealed class TeamProvisioningService : BackgroundService
                 }
                 catch (Exception e)
                 {
-                    // Any other failure is logged per folder so the node keeps serving
-                    // (SOLIL-TEAM-054).
+                    // Any other failure is logged per folder so the node keeps serving.
                     _log.LogError(e, "--team {Folder}: could not bring the team up", folder);
                 }
             }

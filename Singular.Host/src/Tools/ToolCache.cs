@@ -30,7 +30,7 @@ public sealed class ToolCache : IToolLibrary
     {
         get
         {
-            // The shown code only ever replaces the whole list, never changes it. So the lock
+            // This class only ever replaces the whole list, never changes it. So the lock
             // guards the reference, and a reader keeps the list it got even while a later sync
             // runs.
             lock (_gate) return _applied;
@@ -75,7 +75,7 @@ public sealed class ToolCache : IToolLibrary
     /// as such.
     /// </summary>
     public async Task<IReadOnlyList<ToolOutcome>> ApplyAsync(
-        IReadOnlyList<(string Slug, string Version, string Digest, string ContentType, bool ByAssignment)> snapshot,
+        IReadOnlyList<(string Slug, string Version, string Digest, string ManifestJson, bool ByAssignment)> snapshot,
         Func<string, CancellationToken, Task<byte[]>> fetch,
         CancellationToken ct)
     {
@@ -85,7 +85,7 @@ public sealed class ToolCache : IToolLibrary
         // index.
         List<InstalledTool> installed = new(snapshot.Count);
 
-        foreach (var (slug, version, digest, contentType, byAssignment) in snapshot)
+        foreach (var (slug, version, digest, manifestJson, byAssignment) in snapshot)
         {
             // A per-tool failure becomes an outcome and the loop moves on. Cancellation escapes
             // instead, leaving Applied and the index as they were.
