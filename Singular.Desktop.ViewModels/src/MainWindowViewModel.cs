@@ -458,8 +458,7 @@ public sealed class MainWindowViewModel : ReactiveObject, IDisposable
         string? failure = null;
         try
         {
-            var td = await _client.CreateTeamAsync(project.Name);
-            runtimeTeam = td.Id;
+            runtimeTeam = (await _client.CreateTeamAsync(project.Name)).Id;
         }
         catch (Exception ex)
         {

@@ -72,7 +72,7 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
             {
                 // Example: SelectedBranch "main" suggests "agent/main"; a blank branch suggests
                 // null.
-                var reset = string.IsNullOrWhiteSpace(branch)
+                var suggestion = string.IsNullOrWhiteSpace(branch)
                     ? null
                     : "agent/" + branch;
                 // Overwrite only a blank name or one still equal to the last suggestion, so a name
@@ -80,11 +80,11 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
                 if (string.IsNullOrWhiteSpace(WorktreeBranchName) ||
                     WorktreeBranchName == _lastSuggestedBranch)
                 {
-                    WorktreeBranchName = reset;
+                    WorktreeBranchName = suggestion;
                 }
                 // Always record the newest suggestion, even when it was not applied, so the next
                 // comparison is against it.
-                _lastSuggestedBranch = reset;
+                _lastSuggestedBranch = suggestion;
             });
 
         // WorktreePath is computed, so nothing raises its change on its own; re-raise it when
@@ -373,13 +373,13 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
             IsRepo = isRepo;
             if (IsRepo)
             {
-                var bs = await _git.ListBranchesAsync(path);
+                var branches = await _git.ListBranchesAsync(path);
                 if (path != RepoPath) return;
-                AvailableBranches = bs;
+                AvailableBranches = branches;
                 // Prefer main or master, else the first branch; an empty list leaves the selection
                 // null.
-                SelectedBranch = bs.FirstOrDefault(b => b is "main" or "master")
-                                 ?? bs.FirstOrDefault();
+                SelectedBranch = branches.FirstOrDefault(b => b is "main" or "master")
+                                 ?? branches.FirstOrDefault();
             }
             else
             {
@@ -405,7 +405,7 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
         if (!string.IsNullOrWhiteSpace(SystemPrompt)) AddString("system", SystemPrompt!);
         if (SelectedModel is not null) AddString("model", SelectedModel.Id);
 
-        string? resolvedWorktreePath = null;
+        string? workdir = null;
         if (!string.IsNullOrWhiteSpace(RepoPath) && IsRepo)
         {
             // Without a git service a worktree cannot be made, so the repo folder itself becomes
@@ -422,12 +422,12 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
                 // The new branch starts from SelectedBranch. If this throws, cfg gets no workdir
                 // and the exception reaches ThrownExceptions, which sets StatusMessage.
                 await _git.AddWorktreeAsync(RepoPath!, target, newBranch, SelectedBranch);
-                resolvedWorktreePath = target;
+                workdir = target;
                 AddString("git_branch", newBranch);
             }
             else
             {
-                resolvedWorktreePath = RepoPath;
+                workdir = RepoPath;
                 // Record the branch only if one is selected; the agent then works in the repo on
                 // that branch.
                 if (!string.IsNullOrWhiteSpace(SelectedBranch)) AddString("git_branch", SelectedBranch!);
@@ -437,7 +437,7 @@ public sealed partial class NewAgentDialogViewModel : ReactiveObject
         // Always record the resolved workdir — when omitted the adapter falls
         // back to its own cwd, which is a different directory when Singular is
         // launched from an installed location rather than the repo root.
-        if (resolvedWorktreePath is not null) AddString("workdir", resolvedWorktreePath);
+        if (workdir is not null) AddString("workdir", workdir);
 
         return new AgentDefinition(
             Id: _agentId,

@@ -41,7 +41,7 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
 
     // Track the worktree path we mint per member so the saved StoredProject
     // can reference each. Keyed by member Slug.
-    private readonly Dictionary<string, string> DraftPaths = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _draftPaths = new(StringComparer.Ordinal);
 
     private readonly System.Reactive.Disposables.CompositeDisposable _subs = new();
 
@@ -446,7 +446,7 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
                     m.WorktreeBranch = branch;
                     // Keyed by slug, so two included members sharing a slug end up with the last
                     // path written.
-                    DraftPaths[m.Slug] = target;
+                    _draftPaths[m.Slug] = target;
                 }
             }
         }
@@ -463,7 +463,7 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
                 SystemPrompt: m.SystemPrompt,
                 WorktreePath: WorktreeMode == WorktreeMode.Shared
                     ? (sharedWorktreePath ?? "")
-                    : (DraftPaths.TryGetValue(m.Slug, out var p) ? p : ""),
+                    : (_draftPaths.TryGetValue(m.Slug, out var p) ? p : ""),
                 WorktreeBranch: WorktreeMode == WorktreeMode.Shared
                     ? (sharedBranch ?? "")
                     : m.WorktreeBranch,
@@ -472,7 +472,7 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
             .ToList();
 
         // Without a selected team, the project name doubles as the team name.
-        var orgTeam = new ProjectTeam(
+        var projectTeam = new ProjectTeam(
             Name: SelectedTeam?.Name ?? Name.Trim(),
             Description: SelectedTeam?.Description,
             Notes: SelectedTeam?.Notes ?? "",
@@ -489,7 +489,7 @@ public sealed class NewProjectDialogViewModel : ReactiveObject
             WorktreeMode: WorktreeMode,
             SharedWorktreePath: sharedWorktreePath,
             Notes: "",
-            Team: orgTeam);
+            Team: projectTeam);
 
         // Saved only after all worktrees were added, so a git failure leaves no stored project.
         await _projectStore.SaveAsync(project);

@@ -98,12 +98,12 @@ public sealed class TeamsViewModel : ReactiveObject, IDisposable
             _teams.Edit(u =>
             {
                 var keep = new HashSet<string>(StringComparer.Ordinal);
-                foreach (var m in list)
+                foreach (var team in list)
                 {
-                    keep.Add(m.Slug);
+                    keep.Add(team.Slug);
                     // Rows that already exist are updated in place rather than replaced.
-                    if (_teams.Lookup(m.Slug).HasValue) _teams.Lookup(m.Slug).Value!.Update(m);
-                    else u.AddOrUpdate(new TeamSummaryViewModel(m));
+                    if (_teams.Lookup(team.Slug).HasValue) _teams.Lookup(team.Slug).Value!.Update(team);
+                    else u.AddOrUpdate(new TeamSummaryViewModel(team));
                 }
                 // ToList takes a snapshot of the stale keys before they are removed.
                 foreach (var k in _teams.Keys.Except(keep, StringComparer.Ordinal).ToList())
