@@ -5,7 +5,7 @@ using Singular.Desktop.ViewModels.Services;
 
 namespace Singular.Desktop.Services;
 
-/// <summary>Talks to a Singular Central (spec 0032): the desktop's account session for pairing and the org tree.
+/// <summary>Talks to a Singular Central: the desktop's account session for pairing and the org tree.
 /// The session lives only in memory — closing the app signs out, so the password migration rule is respected by having
 /// no long-lived token at all.</summary>
 public sealed class CentralAccess : ICentralAccess, IDisposable
@@ -100,7 +100,7 @@ public sealed class CentralAccess : ICentralAccess, IDisposable
         // plain HttpRequestException.
         if (response.StatusCode == HttpStatusCode.NotFound)
             throw new InvalidOperationException("That request is no longer pending");
-        // A hub already registered to another account cannot be taken over (spec 0032 REQ ATH-20).
+        // A hub already registered to another account cannot be taken over.
         if (response.StatusCode == HttpStatusCode.Conflict)
             throw new InvalidOperationException("That hub is registered to a different account");
         EnsureAuthorized(response);

@@ -4,7 +4,7 @@ using Singular.Desktop.ViewModels.Services;
 namespace Singular.Desktop.Services;
 
 /// <summary>
-/// MVL-46: invokes <c>claude --version</c> as a subprocess. Uses
+/// Invokes <c>claude --version</c> as a subprocess. Uses
 /// <see cref="ProcessStartInfo.ArgumentList"/> with a fixed arg list (no shell)
 /// so input cannot influence the command line — DevSkim TFD3000 defense.
 /// </summary>

@@ -51,13 +51,13 @@ public sealed class HubAccess : IHubAccess, IDisposable
   {
     var session = RequireSession();
     var response = await session.Client.ListJoinRequestsAsync(new ListJoinRequestsRequest(), session.AuthHeaders, cancellationToken: ct);
-    var team = "Hub · " + SignedInEmail;
+    var path = "Hub · " + SignedInEmail;
     // Empty os, arch and version strings become null.
     return response.Requests.Select(r => new JoinRequest(
       Guid.Parse(r.RequestId),
       JoinRequestKind.Machine,
       r.DisplayName,
-      team,
+      path,
       NullIfEmpty(r.Os),
       NullIfEmpty(r.Arch),
       NullIfEmpty(r.Version),
